@@ -1,0 +1,188 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+/// <summary>
+/// Wraps a scheduler captured at construction so actions and task continuations run on the thread
+/// that created this runner.
+/// </summary>
+public sealed class UiTaskRunner
+{
+	private readonly TaskScheduler scheduler;
+
+	public UiTaskRunner()
+	{
+		// Throws if the creating thread has no synchronization context, so construct this on the
+		// UI thread.
+		this.scheduler = TaskScheduler.FromCurrentSynchronizationContext();
+	}
+
+	public TaskScheduler GetScheduler()
+	{
+		return this.scheduler;
+	}
+
+	public Task StartOnUi(Action action)
+	{
+		return Task.Factory.StartNew(action, CancellationToken.None, TaskCreationOptions.None, this.scheduler);
+	}
+
+	public void RunOnUiAndWait(Action action)
+	{
+		// Blocks the caller until the action finishes; calling this from the UI thread itself
+		// would wait on work queued behind it.
+		this.StartOnUi(action).Wait();
+	}
+
+	public Task ContinueWithUi(Task antecedent, Action action)
+	{
+		Task task = antecedent;
+		var handler = new ContinueHandler();
+		handler.Callback = action;
+		// Runs whatever state the antecedent ends in, so the action cannot tell success from fault
+		// or cancellation.
+		return task.ContinueWith(new Action<Task>(handler.Handle), CancellationToken.None, TaskContinuationOptions.None, this.scheduler);
+	}
+
+	public Task ContinueWithUi2<TResult>(Task<TResult> antecedent, Action action)
+	{
+		Task<TResult> task = antecedent;
+		var handler = new SuccessHandler2<TResult>();
+		handler.Callback = action;
+		return task.ContinueWith(new Action<Task<TResult>>(handler.Handle), CancellationToken.None, TaskContinuationOptions.None, this.scheduler);
+	}
+
+	public Task ContinueOnSuccess(Task antecedent, Action action)
+	{
+		Task task = antecedent;
+		var handler = new SuccessHandler();
+		handler.Callback = action;
+		// Skipped when the antecedent faults or is cancelled; the returned task is then cancelled.
+		return task.ContinueWith(new Action<Task>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, this.scheduler);
+	}
+
+	public Task ContinueOnSuccess2<TResult>(Task<TResult> antecedent, Action<TResult> action)
+	{
+		Task<TResult> task = antecedent;
+		var handler = new ResultHandler<TResult>();
+		handler.Callback = action;
+		// Runs only after success, so reading the result here does not rethrow.
+		return task.ContinueWith(new Action<Task<TResult>>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, this.GetScheduler());
+	}
+
+	public Task ContinueOnFault(Task antecedent, Action<Exception> action)
+	{
+		Task task = antecedent;
+		var handler = new FaultedHandler();
+		handler.Callback = action;
+		// The action receives the AggregateException wrapping the antecedent's errors, not the
+		// inner exception.
+		return task.ContinueWith(new Action<Task>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, this.GetScheduler());
+	}
+
+	public Task ContinueOnFault2<TResult>(Task<TResult> antecedent, Action<Exception> action)
+	{
+		Task<TResult> task = antecedent;
+		var handler = new FaultedHandler2<TResult>();
+		handler.Callback = action;
+		return task.ContinueWith(new Action<Task<TResult>>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, this.GetScheduler());
+	}
+
+	public Task ContinueOnCancel2(Task antecedent, Action action)
+	{
+		Task task = antecedent;
+		var handler = new CanceledHandler2();
+		handler.Callback = action;
+		// Runs only if the antecedent ends cancelled.
+		return task.ContinueWith(new Action<Task>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnCanceled, this.GetScheduler());
+	}
+
+	public Task ContinueOnCancel<TResult>(Task<TResult> antecedent, Action action)
+	{
+		Task<TResult> task = antecedent;
+		var handler = new CanceledHandler<TResult>();
+		handler.Callback = action;
+		return task.ContinueWith(new Action<Task<TResult>>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnCanceled, this.GetScheduler());
+	}
+
+	private sealed class ResultHandler<T>
+	{
+		public Action<T> Callback;
+
+		public void Handle(Task<T> task)
+		{
+			// Safe to read only because this is registered with OnlyOnRanToCompletion.
+			this.Callback.Invoke(task.Result);
+		}
+	}
+
+	private sealed class SuccessHandler
+	{
+		public Action Callback;
+
+		public void Handle(Task task)
+		{
+			this.Callback.Invoke();
+		}
+	}
+
+	private sealed class SuccessHandler2<T>
+	{
+		public Action Callback;
+
+		public void Handle(Task<T> task)
+		{
+			this.Callback.Invoke();
+		}
+	}
+
+	private sealed class CanceledHandler<T>
+	{
+		public Action Callback;
+
+		public void Handle(Task<T> task)
+		{
+			this.Callback.Invoke();
+		}
+	}
+
+	private sealed class CanceledHandler2
+	{
+		public Action Callback;
+
+		public void Handle(Task task)
+		{
+			this.Callback.Invoke();
+		}
+	}
+
+	private sealed class ContinueHandler
+	{
+		public Action Callback;
+
+		public void Handle(Task task)
+		{
+			this.Callback.Invoke();
+		}
+	}
+
+	private sealed class FaultedHandler2<T>
+	{
+		public Action<Exception> Callback;
+
+		public void Handle(Task<T> task)
+		{
+			this.Callback.Invoke(task.Exception);
+		}
+	}
+
+	private sealed class FaultedHandler
+	{
+		public Action<Exception> Callback;
+
+		public void Handle(Task task)
+		{
+			this.Callback.Invoke(task.Exception);
+		}
+	}
+}
