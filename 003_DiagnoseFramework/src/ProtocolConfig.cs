@@ -30,7 +30,10 @@ namespace DiagnoseFramework
         private int m_BitLength;
         private KWPFastStatus m_CurrentKWPFastStatus;
 
-    
+        public ProtocolConfig()
+        {
+        }
+
         /// <summary>
         /// Every node in the list is read in turn, so a later node overrides attributes set by an
         /// earlier one, and Protocol ends up as the text of the last node. An empty list leaves

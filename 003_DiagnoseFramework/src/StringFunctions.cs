@@ -13,7 +13,7 @@ using Microsoft.Win32;
 
 namespace DiagnoseFramework
 {
-    public class StringFunctions
+    public static class StringFunctions
     {
         public const int BitSizeByte = 8;
         public const int BitSizeShort = 16;
@@ -888,7 +888,7 @@ namespace DiagnoseFramework
         /// <param name="strParam">The STR param.</param>
         /// <param name="iLen">The i len.</param>
         /// <returns></returns>
-        public static string Right(string strParam, int iLen)
+        public static string Right(this string strParam, int iLen)
         {
             if (iLen > 0)
             {
@@ -1944,7 +1944,7 @@ namespace DiagnoseFramework
         }
 
         //Encrypted File Decoding
-        public static Stream GetEncryptedFile(string sInputFilename, string sKey)
+        public static Stream GetEncryptedFile(this string sInputFilename, string sKey)
         {
             var des = new DESCryptoServiceProvider
             {
