@@ -15,10 +15,13 @@ namespace DiagnoseFramework
     public static class Calcs
     {
         /// <summary>
-        /// Drops the first <paramref name="length"/> bytes. A reply shorter than that throws.
+        /// Drops the first <paramref name="length"/> bytes. A reply no longer than that gives an
+        /// empty array, which the callers test for.
         /// </summary>
         public static byte[] RemoveResponseByLength(byte[] data, int length)
         {
+            if (data.Length <= length)
+                return new byte[0];
             var result = new byte[data.Length - length];
             Array.Copy(data, length, result, 0, result.Length);
             return result;
@@ -32,9 +35,12 @@ namespace DiagnoseFramework
             return StringFunctions.RemoveResponseHeader2Byte(data);
         }
 
+        /// <summary>
+        /// Rounds and writes exactly <paramref name="digits"/> decimals: 100 with one digit is "100.0".
+        /// </summary>
         public static string RoundOff(double value, int digits)
         {
-            return Math.Round(value, digits, MidpointRounding.AwayFromZero).ToString(CultureInfo.InvariantCulture);
+            return Math.Round(value, digits, MidpointRounding.AwayFromZero).ToString("F" + digits, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
