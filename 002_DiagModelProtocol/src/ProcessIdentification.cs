@@ -1528,7 +1528,7 @@ namespace DiagModel.Protocol
                 string foundDescription = null;
                 // The module reference is looked up from message address, diagnostic index and
                 // variant index, so those two fields must be stored before this call.
-                this.controlModule.ModuleIDReferance = ControlModule.FindModuleId(this.controlModule.ProtocolConfig.MessageAddress, this.controlModule.DiagnosticIndex, this.controlModule.VariantIndex, ref foundName, ref foundDescription);
+                this.controlModule.ModuleIDReferance = ControlModule.FindModuleId(this.controlModule.ProtocolConfig.MessageAddress, this.controlModule.DiagnosticIndex, this.controlModule.VariantIndex, out foundName, out foundDescription);
 
                 if (this.controlModule.ModuleIDReferance.Length > 0)
                 {
