@@ -301,6 +301,7 @@ namespace DiagnoseFramework {
                     if (variantIndex == refId) {
                         fileName = module.FileName;
                         description = module.Description;
+                        FoundModuleDesc = description;
                         return module.ModuleID;
                     }
                 }
@@ -374,9 +375,9 @@ namespace DiagnoseFramework {
                 VAGSharedObjects.FaultCodeFormat = FaultCodeFormat;
                 VAGSharedObjects.FaultCodePacketLength = FaultCodePacketLength;
                 VAGSharedObjects.FaultCodeByteLength = FaultCodeByteLength;
-                FaultCodeOffset = VAGSharedObjects.FaultCodeOffset;
-                DisplayPCode = VAGSharedObjects.DisplayPCode;
-                FreezeFrameType = VAGSharedObjects.FreezeFrameType;
+                VAGSharedObjects.FaultCodeOffset = FaultCodeOffset;
+                VAGSharedObjects.DisplayPCode = DisplayPCode;
+                VAGSharedObjects.FreezeFrameType = FreezeFrameType;
             }
         }
 
@@ -589,6 +590,7 @@ namespace DiagnoseFramework {
                     // Codes are appended, not replaced, so codes from linked files and the module
                     // file accumulate in one list.
                     _possibleFaultCodes.Add(faultCode);
+                    _faultCodeConfig.PossibleFaultCodes[faultCode.FaultId] = faultCode;
                     num++;
                 }
             }
@@ -709,9 +711,9 @@ namespace DiagnoseFramework {
                             actualValueGroups.SortPost = Convert.ToInt32(xmlAttribute3.Value);
                         }
                         if (xmlAttribute3.Name == "avsList") {
-                            string[] array = xmlAttribute3.Value.Split(',');
-                            actualValueGroups.AVIds = new int[array.GetUpperBound(0)];
-                            for (int i = 0; i < array.GetUpperBound(0); i++) {
+                            string[] array = xmlAttribute3.Value.TrimEnd(',').Split(',');
+                            actualValueGroups.AVIds = new int[array.Length];
+                            for (int i = 0; i < array.Length; i++) {
                                 actualValueGroups.AVIds[i] = Convert.ToInt32(array[i]);
                             }
                         }
@@ -1159,7 +1161,7 @@ namespace DiagnoseFramework {
             // modules get them through the linked-file path.
             if (!VAGSharedObjects.VagObjLoaded) {
                 XmlNodeList elementsByTagName19 = doc.GetElementsByTagName("VAGLookup");
-                if (elementsByTagName19.Count > 1) {
+                if (elementsByTagName19.Count > 0) {
                     VAGLookups = new VAGLookup[elementsByTagName19.Count];
                     VAGSharedObjects.VagObjLoaded = true;
                 }

@@ -107,10 +107,10 @@ namespace DiagnoseFramework
         }
 
         /// <summary>
-        /// Keys are uint fault identifiers; the dictionaries stay null until assigned, so callers
-        /// must check them before looking anything up.
+        /// Keys are uint fault identifiers. ControlModule fills PossibleFaultCodes from its
+        /// faultCode elements; the freeze-frame dictionaries stay null until assigned.
         /// </summary>
-        private Dictionary<uint, FaultCode> possibleFaultCodes;
+        private Dictionary<uint, FaultCode> possibleFaultCodes = new Dictionary<uint, FaultCode>();
         public Dictionary<uint, FaultCode> PossibleFaultCodes
         {
             get { return possibleFaultCodes; }
