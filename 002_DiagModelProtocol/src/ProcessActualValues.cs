@@ -549,9 +549,9 @@ namespace DiagModel.Protocol
                     }
                 }
 
-                // Only responses shorter than bytePos are skipped. A skipped entry does not move
+                // Responses that do not reach bytePos are skipped. A skipped entry does not move
                 // counter.
-                if (crData.Length < input.bytePos) continue;
+                if (crData.Length <= input.bytePos) continue;
 
                 success = true;
                 if (input.values == null)
@@ -1187,7 +1187,7 @@ namespace DiagModel.Protocol
         {
             if (controlModule.VAGLookups == null)
                 return "VagLookup is empty";
-            for (var i = 0; i < controlModule.VAGLookups.GetUpperBound(0); i++)
+            for (var i = 0; i <= controlModule.VAGLookups.GetUpperBound(0); i++)
             {
                 if (controlModule.VAGLookups[i].type == adptionType && byte1 == controlModule.VAGLookups[i].byte_1 &&
                     byte2 == controlModule.VAGLookups[i].byte_2)

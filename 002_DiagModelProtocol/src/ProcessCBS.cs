@@ -201,7 +201,7 @@ namespace DiagModel.Protocol
                              Convert.ToString(AdjustYear));
                 if (AdjustYear > 15)
                 {
-                    AdjustYear = (byte) (0xD0 + (AdjustYear - 15));
+                    AdjustYear = (byte) (0xD0 + (AdjustYear - 16));
                 }
                 TestCBSTimeService[7] = AdjustMonth;
                 TestCBSTimeService[8] = AdjustYear;

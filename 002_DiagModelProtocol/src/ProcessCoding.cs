@@ -123,6 +123,7 @@ namespace DiagModel.Protocol
                 }
                 var tempCmd = new byte[blockID.Length + codingData.Length];
                 blockID.CopyTo(tempCmd, 0);
+                tempCmd[0] = 0x3B;
                 codingData.CopyTo(tempCmd, blockID.Length);
                 var response = _vehicleConnector.SendRead(tempCmd);
                 if (response.Length > 1)
@@ -296,7 +297,7 @@ namespace DiagModel.Protocol
                     }
                     default:
                     {
-                        if ((rawCoding[18] & 32) == 32)
+                        if ((rawCoding[18] & 48) == 32)
                         {
                             result = 4;
                         }

@@ -1020,7 +1020,7 @@ namespace DiagModel.Protocol
                     fc[counter].FaultDesc += ProcessStatusByte(faultData[i + 2]);
                     if (controlModule.SupportsFreezeFrames)
                     {
-                        fc[counter].FreezeFrames = ReadFreezeFrames(fc[counter]);
+                        fc[counter].FreezeFrames = ReadFreezeFrames(ref fc[counter]);
                     }
                     counter++;
                 }
@@ -1640,7 +1640,7 @@ namespace DiagModel.Protocol
                     fc[counter].FaultDesc += ProcessStatusByte(faultData[i + 2]);
                     if (controlModule.SupportsFreezeFrames)
                     {
-                        fc[counter].FreezeFrames = ReadFreezeFrames(fc[counter]);
+                        fc[counter].FreezeFrames = ReadFreezeFrames(ref fc[counter]);
                     }
                     // The P-code text is cut to 5 characters after matching, so the table
                     // comparison above uses the full text.
@@ -1700,7 +1700,7 @@ namespace DiagModel.Protocol
                     fc[counter].FaultDesc += ProcessStatusByte(faultData[i + 2]);
                     if (controlModule.SupportsFreezeFrames)
                     {
-                        fc[counter].FreezeFrames = ReadFreezeFrames(fc[counter]);
+                        fc[counter].FreezeFrames = ReadFreezeFrames(ref fc[counter]);
                     }
                     if (fc[counter].PCode.Length > 5)
                     {
@@ -1753,7 +1753,7 @@ namespace DiagModel.Protocol
                     fc[i].FaultDesc += ProcessStatusByte(faultData[i + 2]);
                     if (controlModule.SupportsFreezeFrames)
                     {
-                        fc[i].FreezeFrames = ReadFreezeFrames(fc[i]);
+                        fc[i].FreezeFrames = ReadFreezeFrames(ref fc[i]);
                     }
                 }
             }
@@ -1802,7 +1802,7 @@ namespace DiagModel.Protocol
                     fc[counter].FaultDesc += ProcessStatusByte(faultData[i + 2]);
                     if (controlModule.SupportsFreezeFrames)
                     {
-                        fc[counter].FreezeFrames = ReadFreezeFrames(fc[counter]);
+                        fc[counter].FreezeFrames = ReadFreezeFrames(ref fc[counter]);
                     }
                     counter++;
                 }
@@ -2529,7 +2529,7 @@ namespace DiagModel.Protocol
                     }
                     if (controlModule.SupportsFreezeFrames)
                     {
-                        fc[counter].FreezeFrames = ReadFreezeFrames(fc[counter]);
+                        fc[counter].FreezeFrames = ReadFreezeFrames(ref fc[counter]);
                     }
                     counter++;
                 }
@@ -2696,7 +2696,7 @@ namespace DiagModel.Protocol
             int count = 0;
             var faults = new byte[9];
             // Nothing is decoded unless bit 0x80 of byte 1 is set. Bits 0x80 to 0x02 of byte 2
-            // give ids 8 down to 2. Bit 0x01 of byte 1 adds both 1 and 9.
+            // give ids 8 down to 1. Bit 0x01 of byte 1 adds 9.
             if ((faultData[1] & 0x80) == 0x80)
             {
                 if ((faultData[2] & 0x80) == 0x80)
@@ -2734,7 +2734,7 @@ namespace DiagModel.Protocol
                     faults[count] = 0x02;
                     count++;
                 }
-                if ((faultData[1] & 0x01) == 0x01)
+                if ((faultData[2] & 0x01) == 0x01)
                 {
                     faults[count] = 0x01;
                     count++;
@@ -2827,7 +2827,7 @@ namespace DiagModel.Protocol
                     }
                     if (controlModule.SupportsFreezeFrames)
                     {
-                        fc[counter].FreezeFrames = ReadFreezeFrames(fc[counter]);
+                        fc[counter].FreezeFrames = ReadFreezeFrames(ref fc[counter]);
                     }
                     counter++;
                 }
@@ -2909,7 +2909,7 @@ namespace DiagModel.Protocol
                     }
                     if (controlModule.SupportsFreezeFrames)
                     {
-                        fc[counter].FreezeFrames = ReadFreezeFrames(fc[counter]);
+                        fc[counter].FreezeFrames = ReadFreezeFrames(ref fc[counter]);
                     }
                     counter++;
                 }
@@ -2977,7 +2977,7 @@ namespace DiagModel.Protocol
                     }
                     if (controlModule.SupportsFreezeFrames)
                     {
-                        fc[counter].FreezeFrames = ReadFreezeFrames(fc[counter]);
+                        fc[counter].FreezeFrames = ReadFreezeFrames(ref fc[counter]);
                     }
                     counter++;
                 }
@@ -2993,7 +2993,7 @@ namespace DiagModel.Protocol
         /// Needs a reference entry for the id, a reply longer than 16 bytes and a configured frame
         /// layout. At most 3 frames are built, even if the counter is higher.
         /// </summary>
-        private FreezeFrame[] ReadFreezeFrames(FaultCode faultCode)
+        private FreezeFrame[] ReadFreezeFrames(ref FaultCode faultCode)
         {
             var frames = new FreezeFrame[0];
             FreezeFrameReferance referance = FindFreezeFrameReferance(faultCode.FaultId);
@@ -3012,8 +3012,7 @@ namespace DiagModel.Protocol
             }
             if (reply.Length > 16)
             {
-                // The counter and AltCode are set on the local copy passed in, so the caller's
-                // code only receives FreezeFrames.
+                // The counter and AltCode are set on the caller's code, which is passed by ref.
                 faultCode.FrequencyCounter = reply[(int)controlModule.FreezeFrameFormatting.countPosition];
                 faultCode.AltCode = StringFunctions.ConvertBytesPCodeToString(reply, (int)controlModule.FreezeFrameFormatting.pCodePosition, 2);
                 int frameCount = faultCode.FrequencyCounter;

@@ -1639,9 +1639,9 @@ namespace DiagModel.Protocol
                 return returnResults;
             }
 
-            // When byte 1 is not 6, the mask keeps only its top two bits. Example: 0xC5 gives 192,
-            // 0x45 gives 64, and 0x05 gives 0. A byte 1 of 6 selects the case 6 layout.
-            if (resultArray[1] != 6)
+            // When byte 1 is neither 3 nor 6, the mask keeps only its top two bits. Example: 0xC5
+            // gives 192, 0x45 gives 64, and 0x05 gives 0. A byte 1 of 3 or 6 selects that layout.
+            if (resultArray[1] != 6 && resultArray[1] != 3)
             {
                 resultMask &= resultArray[1];
             }
@@ -1720,7 +1720,7 @@ namespace DiagModel.Protocol
                     extraPartNumber = StringFunctions.ConvertByteToHexString(resultArray[8]);
                     extraVer = Convert.ToInt16(resultArray[9]);
                     extraVer2 = Convert.ToInt16(resultArray[10]);
-                    extraSupplierString = StaticValues.BMWSuppliers(Convert.ToString(resultArray[11]));
+                    extraSupplierString = StaticValues.BMWSuppliers(StringFunctions.ConvertByteToHexString(resultArray[11]));
                     extraConfigMod3 = StringFunctions.ConvertByteToHexString(resultArray[11]);
                     extraPartsupplier2 = StringFunctions.ConvertByteToHexString(resultArray[12]);
                     break;

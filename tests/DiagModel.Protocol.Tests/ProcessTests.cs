@@ -1,0 +1,215 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using DiagnoseFramework;
+using Xunit;
+
+namespace DiagModel.Protocol.Tests
+{
+    /// <summary>
+    /// The 002 jobs on a module loaded from Data/Module.xml (unit address 0x10) and a FakeEcu
+    /// that holds the unit's records. The connector gets the module's ProtocolConfig first, as
+    /// the client does before it starts a job.
+    /// </summary>
+    public class ProcessTests
+    {
+        private readonly ControlModule cm;
+        private readonly FakeEcu ecu = new FakeEcu();
+
+        public ProcessTests()
+        {
+            // The lookups are shared once loaded; each test loads its own module.
+            VAGSharedObjects.VagObjLoaded = false;
+            cm = new ControlModule(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Module.xml"));
+            ecu.SetProtocolConfig(cm.ProtocolConfig);
+            ecu.Set(0x10, "01", "00 0F A0 00 5A").Set(0x10, "02", "05 81").Set(0x10, "03", "25 03 04");
+        }
+
+        private static object Call(object target, string method, params object[] args)
+        {
+            return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
+        }
+
+        [Fact]
+        public void ActualValues_DefinedRecordIsReadBackAsValues()
+        {
+            cm.ProtocolConfig.Protocol = "Kwp2000";
+            cm.SelectedActualValues = cm.ActualValues.Take(2).ToArray();
+            var av = new ProcessActualValues(cm, ecu);
+
+            Assert.True(av.CreateActualValueView());
+            Assert.Equal(new[] {"1000", "50"}, av.RefreshActualValuesView());
+            Assert.Equal(FakeEcu.Hex("2C F0 01 01 02 01 02 01 02 01 01 05"), ecu.Requests[0]);
+        }
+
+        [Fact]
+        public void ReadyStatusAndInputSignals_TestBitsOfOneSharedBlock()
+        {
+            cm.ProtocolConfig.Protocol = "Kwp2000";
+            var av = new ProcessActualValues(cm, ecu);
+
+            Assert.Equal(new[] {true, false}, av.RefreshReadyStatus());
+            Assert.Equal(new[] {"Active", "BaseException"}, av.RefreshInputSignals());
+            Assert.Equal(2, ecu.Requests.Count);
+        }
+
+        [Fact]
+        public void InputSignals_ByteJustPastTheReplyIsSkipped()
+        {
+            cm.ProtocolConfig.Protocol = "Iso14230";
+
+            Assert.Equal(new[] {"Active", null}, new ProcessActualValues(cm, ecu).RefreshInputSignals());
+        }
+
+        [Fact]
+        public void ActualValues_VagAdaptationValueFindsTheLastLookup()
+        {
+            cm.ProtocolConfig.Protocol = "Kwp2000";
+            cm.FaultCodeFormat = "Vag";
+            cm.SelectedActualValues = new[] {cm.ActualValues[2]};
+
+            Assert.Equal(new[] {"Open"}, new ProcessActualValues(cm, ecu).RefreshActualValuesView());
+        }
+
+        [Fact]
+        public void Coding_WrittenCodingIsReadBack()
+        {
+            var coding = new ProcessCoding(cm, ecu);
+            bool success;
+
+            Assert.True(coding.WriteCoding(new byte[] {0x21, 0x07}, false, new byte[] {0xAA, 0xBB}));
+            Assert.Equal(new byte[] {0xAA, 0xBB}, coding.ReadCoding(new byte[] {0x21, 0x07}, false, out success));
+            Assert.True(success);
+        }
+
+        [Fact]
+        public void UserData_WrittenDataIsReadBack()
+        {
+            cm.ProtocolConfig.Protocol = Protocols.KWP2000_fast;
+            var coding = new ProcessCoding(cm, ecu);
+            bool success;
+
+            Assert.True(coding.WriteUserData(0x05, new byte[] {1, 2, 3}));
+            Assert.Equal(new byte[] {1, 2, 3}, coding.ReadUserData(0x05, out success));
+        }
+
+        [Theory]
+        [InlineData(0x03, 2, "12 34 56")]
+        [InlineData(0x30, 16, "")]
+        public void VagCodingRead_CodingTypeGivesResultAndCoding(byte type, int expected, string coding)
+        {
+            ecu.Set(0x10, "9B", "00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 " + type.ToString("X2") + " 12 34 56 00 00");
+            int result;
+
+            Assert.Equal(FakeEcu.Hex(coding), new ProcessCoding(cm, ecu).VAGCodingRead(out result));
+            Assert.Equal(expected, result);
+        }
+
+        [Theory]
+        [InlineData("00 00", true)]
+        [InlineData("12 34", false)]
+        public void SecureAccess_OnlyAnUnlockedUnitCountsAsGranted(string seed, bool granted)
+        {
+            ecu.Set(0x10, "seed", seed);
+
+            Assert.Equal(granted, new ProcessSecureAccess(cm, ecu).SecureAccess());
+            Assert.Equal(new[] {"27-01"}, ecu.Requests.Select(r => BitConverter.ToString(r)));
+        }
+
+        [Fact]
+        public void Cbs_ItemsAreReadAndAResetWritesTheYearTheReaderReads()
+        {
+            ecu.Set(0x60, "80", "").Set(0x60, "1001",
+                "01 13 88 01 02 50 00 06 15 00 00 00 " +
+                "14 01 F4 02 01 64 00 06 D0 00 00 00");
+            var cbs = new ProcessCBS(cm, ecu);
+
+            var items = cbs.GetCBSValues(false);
+
+            Assert.Equal(new[] {"Change engine oil", "Brake fluid"}, items.Select(i => i.Desc));
+            Assert.Equal(new short[] {5000, 500}, items.Select(i => i.RemainingDistace));
+            Assert.Equal(new byte[] {21, 16}, items.Select(i => i.ServiceYear));
+            Assert.Equal(0, cbs.ResetCBSValue(items[1], 0, 0, 6, 16));
+            var write = ecu.Requests.Last();
+            Assert.Equal(new byte[] {0x2E, 0x10, 0x01, 0x01, 0x14}, write.Take(5));
+            Assert.Equal(new byte[] {6, 0xD0}, write.Skip(11).Take(2));
+        }
+
+        [Fact]
+        public void HiddenStringJobs_EndInTheirUnknownProtocolPath()
+        {
+            var faults = new ProcessFaultCodes(cm, ecu);
+            var identification = new ProcessIdentification(cm, ecu);
+
+            Assert.Empty(faults.RequestFaultCodesWithStatus(false));
+            Assert.Equal("KWP2000", cm.CommErrors.desc);
+            Assert.Empty(faults.RequestFaultCodesWithData(new byte[] {0x58, 0x01, 0x01, 0x23}, false));
+            Assert.Empty(identification.RequestIdentification());
+            Assert.Equal(0, identification.RequestInformationTable().Rows.Count);
+            Assert.Empty(ecu.Requests);
+        }
+
+        [Fact]
+        public void EraseFaultCodes_SendsTheModulesClearCommand()
+        {
+            new ProcessFaultCodes(cm, ecu).EraseFaultCodes(false);
+
+            Assert.Equal(new[] {"14-FF-00"}, ecu.Requests.Select(r => BitConverter.ToString(r)));
+        }
+
+        [Theory]
+        [InlineData("19", "59", true)]
+        [InlineData("59", "19", true)]
+        [InlineData("19", "7F 19 31", false)]
+        [InlineData("19", "", false)]
+        public void ValidateResponse_ReplyIdIsRequestIdPlus40(string sent, string received, bool valid)
+        {
+            Assert.Equal(valid, new ProcessFaultCodes(cm, ecu).ValidateResponse(ecu, FakeEcu.Hex(sent), FakeEcu.Hex(received)));
+        }
+
+        [Fact]
+        public void DiscoverModulesBmwdcan_ListsTheUnitsOnTheBus()
+        {
+            ecu.Set(0x60, "80", "");
+
+            Assert.Equal(new byte[] {0x10, 0x60}, new ProcessIdentification(cm, ecu).DiscoverModulesBmwdcan().Select(m => m.DeviceAddress));
+            Assert.Equal(0xDF, cm.ProtocolConfig.MessageAddress);
+            Assert.False(cm.ProtocolConfig.FilterCAN);
+        }
+
+        // The decoders below are reached only through protocol names the code hides, so they are
+        // called directly.
+
+        [Fact]
+        public void FordSingles_Byte2Bit0IsId1()
+        {
+            var codes = (FaultCode[]) Call(new ProcessFaultCodes(cm, ecu), "fordSingles", FakeEcu.Hex("61 80 01"));
+
+            Assert.Equal(new uint[] {1}, codes.Select(c => c.FaultId));
+        }
+
+        [Fact]
+        public void WordFaultRead_FreezeFrameCounterAndPCodeReachTheCode()
+        {
+            ecu.Set(0x10, "012300", "01 01 23 00 10 5A 00 00 00 00 00 00 00 00 00 00");
+
+            var code = ((FaultCode[]) Call(new ProcessFaultCodes(cm, ecu), "WordFaultRead", FakeEcu.Hex("58 01 01 23")))[0];
+
+            Assert.Equal(0x123u, code.FaultId);
+            Assert.Equal(1, code.FrequencyCounter);
+            Assert.Equal("P0123", code.AltCode);
+            Assert.Equal(16, code.FreezeFrames[0].milage);
+        }
+
+        [Fact]
+        public void DetermineSpecialModuleEx_Byte1Of3UsesItsOwnLayoutWithHexSupplier()
+        {
+            var table = (string[,]) Call(new ProcessIdentification(cm, ecu), "DetermineSpecialModuleEx",
+                FakeEcu.Hex("5A 03 12 34 56 78 01 02 42 05 06 1A 0B"));
+
+            Assert.Equal("42", table[1, 4]);
+            Assert.Equal("1A", table[1, 7]);
+        }
+    }
+}
