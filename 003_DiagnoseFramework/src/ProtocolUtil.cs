@@ -24,7 +24,7 @@ namespace DiagnoseFramework
         public static extern int timeGetTime();
         [DllImportAttribute("winmm.dll")]
         public static extern int timeBeginPeriod(int uPeriod);
-        [DllImportAttribute("winmm.dll")]
+        [DllImportAttribute("winmm.dll", EntryPoint = "timeEndPeriod")]
         public static extern int TimeEndPeriod(int uPeriod);
         [DllImport("kernel32.dll", CharSet = CharSet.Auto,SetLastError = true)]
         static extern ExecutionState SetThreadExecutionState(ExecutionState executionState);
@@ -203,9 +203,9 @@ namespace DiagnoseFramework
         {
             List<byte[]> listToSend = new List<byte[]>();
 
-            foreach (byte[] bytes in listToSend)
+            foreach (CommandContainer container in dataToConvert)
             {
-                listToSend.Add(bytes);
+                listToSend.Add(container.command);
             }
 
             return listToSend;

@@ -63,7 +63,7 @@ namespace DiagnoseFramework
             string[] packets = pCode.Split(' ');
             if (packets.Length < 2) return string.Empty;
 
-            byte b = ConvertStringToByteArray(packets[0])[0];
+            byte b = Convert.ToByte(packets[0], BitSizeShort);
 
             code = ((byte)(b >> 6)).ToString();
 
@@ -91,7 +91,7 @@ namespace DiagnoseFramework
             }
 
             string section2 = ((byte)((byte)(b << 2) >> 6)).ToString();
-            string section3 = ((byte)((byte)(b << 4) >> 4)).ToString();
+            string section3 = ((byte)((byte)(b << 4) >> 4)).ToString("X");
 
             return code + section2 + section3 + packets[1];
         }
@@ -103,7 +103,7 @@ namespace DiagnoseFramework
         /// <returns></returns>
         public static byte[] PCodeToByteCode(string pCode)
         {
-            byte[] byteCode = new byte[pCode.Length - 1];
+            byte[] byteCode = new byte[(pCode.Length - 1) / 2];
             string systemBits = pCode.Substring(0, 1);
             string codeBits = pCode.Substring(1, pCode.Length - 1);
 
@@ -127,7 +127,7 @@ namespace DiagnoseFramework
 
             systemByte = (byte)(systemByte << 6);
 
-            byteCode[0] = (byte)(byteCode[0] & systemByte);
+            byteCode[0] = (byte)(byteCode[0] | systemByte);
 
             return byteCode;
         }
@@ -273,8 +273,11 @@ namespace DiagnoseFramework
                     break;
 
                 case 0x88:
-                case 0x89:
                     errorMeaning = "Negative Response 0x88";
+                    break;
+
+                case 0x89:
+                    errorMeaning = "Negative Response 0x89";
                     break;
 
                 case 0x8A:
@@ -652,7 +655,7 @@ namespace DiagnoseFramework
             int count = 0;
             foreach (string subKeyName in allSubKeys.GetValueNames())
             {
-                indexArray[count] = Convert.ToInt16(allSubKeys.GetValue(subKeyName));
+                indexArray[count] = Convert.ToInt32(allSubKeys.GetValue(subKeyName));
                 count++;
             }
 
@@ -791,7 +794,7 @@ namespace DiagnoseFramework
             if (null == data)
                 return string.Empty;
 
-            return Encoding.UTF7.GetString(data);
+            return Encoding.ASCII.GetString(data);
         }
 
         /// <summary>
@@ -1163,7 +1166,7 @@ namespace DiagnoseFramework
                 vinAsciiCodeHeader[i] = data[2 + i];
             }
 
-            string vin = string.Empty + Encoding.UTF7.GetString(vinAsciiCodeHeader);
+            string vin = string.Empty + Encoding.ASCII.GetString(vinAsciiCodeHeader);
             vin += ConvertBytesPartToString(data, start, length);
             vin = Left(vin, vin.Length - 1);
             return vin;
@@ -1184,7 +1187,7 @@ namespace DiagnoseFramework
                     vinBytes[location] = vin[i];
                     location++;
                 }
-                string vinString = Encoding.UTF7.GetString(vinBytes);
+                string vinString = Encoding.ASCII.GetString(vinBytes);
 
                 for (int i = 4; i < 7; i++)
                 {
@@ -1211,7 +1214,7 @@ namespace DiagnoseFramework
                 subData[i - start] = data[i];
             }
 
-            return Encoding.UTF7.GetString(subData);
+            return Encoding.ASCII.GetString(subData);
         }
 
         //Convert Bytes Array To Hex String - on UInt32
@@ -1226,7 +1229,7 @@ namespace DiagnoseFramework
             string result = string.Empty;
             for (int i = 0; i <= data.GetUpperBound(0); i++)
             {
-                result += Convert.ToString(data[i]);
+                result += data[i].ToString("X4");
                 result += " ";
             }
             return result;
@@ -1311,7 +1314,7 @@ namespace DiagnoseFramework
         //Convert Bytes Array To Int16
         public static int ConvertBytesToInt(byte[] data)
         {
-            return Convert.ToUInt16(data);
+            return BitConverter.ToUInt16(data, 0);
         }
 
         //Converts String To Byte[] 
@@ -1735,7 +1738,6 @@ namespace DiagnoseFramework
             {
                 if (inputVal.Length > 4)
                 {
-                    inputVal = inputVal.Replace(" ", "");
                     var vals = inputVal.Split(' ');
                     var bytes = new byte[vals.Length];
 
@@ -1842,13 +1844,6 @@ namespace DiagnoseFramework
             int @out = 0;
             int length = 1;
 
-            if (pInput < 2)
-            {
-                if (pInput > 0)
-                {
-                    return pInput;
-                }
-            }
             int size = SizeOf(pInput);
             // validate startIndex (1-16)
             if (pStartIndex < 1 || pStartIndex > BitSizeShort)
@@ -1895,7 +1890,7 @@ namespace DiagnoseFramework
             }
             else
             {
-                for (int i = 7; i > 1; --i)
+                for (int i = 8; i > 1; --i)
                 {
                     int bitVal = 1 << i - 1;
                     if ((pInput & bitVal) == bitVal)
@@ -2426,18 +2421,9 @@ namespace DiagnoseFramework
         //Round off to nearest value
         public static int RoundToNearest(int iNumberToRound, int iToNearest)
         {
-            bool sFlag = false;
-
             int val = iNumberToRound % iToNearest;
 
-            if (iNumberToRound == 550)
-                sFlag = true;
-
-
-            if (sFlag)
-                return (iNumberToRound - val + iToNearest);
-
-            if (val > iToNearest / 2)
+            if (val >= iToNearest / 2)
             {
                 return iNumberToRound - (val) + (iToNearest);
             }
