@@ -1,0 +1,1 @@
+<%@ Application Inherits="LicenseService.Global" Language="C#" %>
