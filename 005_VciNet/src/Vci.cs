@@ -130,7 +130,7 @@ namespace VciNet
         {
             SetupLogging();
             _selectedDevice = hidId;
-            _selectedDevice.OpenDevice();
+            _selectedDevice?.OpenDevice();
             _logger.Info("Logging started");
             _logger.Info("VCI Detected");
             if (_selectedDevice == null)
@@ -155,6 +155,7 @@ namespace VciNet
         public void ReOpenDevice()
         {
             _selectedDevice.CloseDevice();
+            _selectedDevice = null;
             var hidDevices = HidDevices.Enumerate().ToArray();
             _logger.Info("Logging started");
             foreach (var device in hidDevices)
@@ -202,6 +203,7 @@ namespace VciNet
 
         public bool LeaveBootloader()
         {
+            Bootloader = false;
             SetBootloader(false);
             ResetInterface();
             return OpenDevice(3);
@@ -694,8 +696,7 @@ namespace VciNet
             {
                 return "";
             }
-            // The code is cached even when the signature fails. Later calls then return it without
-            // checking Valid again, and only the first call returns "" for an invalid cable.
+            // Only the code of a cable that passed the signature check is cached.
             if (_productCode != null)
             {
                 return _productCode;
@@ -736,11 +737,11 @@ namespace VciNet
                 Disabled = true;
             }
             Valid = VerifySignature();
-            _productCode = productCode;
             if (!Valid)
             {
                 return "";
             }
+            _productCode = productCode;
             ProductVersion = productCode;
             return productCode;
         }
@@ -1082,7 +1083,7 @@ namespace VciNet
                     }
                     Array.Copy(extraMessage.Data, 3, receiveMessage, readBufferIndex, copyLength);
                     readBufferIndex += copyLength;
-                } while (readBufferIndex < messageLength);
+                } while (readBufferIndex <= messageLength);
             }
             return new VciMessage(receiveMessage);
         }
@@ -1106,7 +1107,7 @@ namespace VciNet
         /// Messages under 65 bytes go out as a single report. Longer ones are split: the first
         /// report carries raw bytes 0–63, and each later report starts with a zero byte followed by
         /// up to 64 message bytes. For a 100-byte message, the first write sends bytes 0–63 and the
-        /// second sends 38 bytes: a zero, then bytes 63–99.
+        /// second sends 37 bytes: a zero, then bytes 64–99.
         /// </summary>
         public void SendVCIMessage(VciMessage sendMessage)
         {
@@ -1120,8 +1121,7 @@ namespace VciNet
             int messageSize = EEPROMBlockSize;
             Array.Copy(sendMessage.RawData, startIndex, writeData, 0, messageSize);
             _selectedDevice.Write(writeData);
-            // Advancing by 63 rather than 64 makes the second report start at message byte 63.
-            startIndex += 63;
+            startIndex += EEPROMBlockSize;
             do
             {
                 if (sendMessage.RawData.Length - startIndex < EEPROMBlockSize)
