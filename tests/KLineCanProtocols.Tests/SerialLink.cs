@@ -3,19 +3,21 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using DiagnoseFramework;
+using MicroCanBox;
+using StandInEcu;
 
 namespace KLineCanProtocols.Tests
 {
     /// <summary>
     /// A socat pseudo-terminal pair in a temporary folder: MicroCAN2's setting names the "host"
-    /// end; the box, when one is started, serves the "box" end.
+    /// end; the stand-in box, given a unit's description, serves the "box" end.
     /// </summary>
     internal sealed class SerialLink : IDisposable
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "microcan-" + Guid.NewGuid().ToString("N"));
         private readonly Process _socat;
 
-        public SerialLink()
+        public SerialLink(string unit = null)
         {
             Directory.CreateDirectory(Folder);
             _socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={HostEnd} pty,raw,echo=0,link={BoxEnd}") { UseShellExecute = false });
@@ -24,6 +26,12 @@ namespace KLineCanProtocols.Tests
                 Thread.Sleep(20);
             }
             Environment.SetEnvironmentVariable(MicroCAN2.Setting, HostEnd);
+            if (unit != null)
+            {
+                File.WriteAllText(Path.Combine(Folder, "unit.xml"), unit);
+                var box = new Box(BoxEnd, Ecu.Load(Path.Combine(Folder, "unit.xml")));
+                new Thread(box.Run) { IsBackground = true }.Start();
+            }
         }
 
         public string HostEnd => Path.Combine(Folder, "host");
