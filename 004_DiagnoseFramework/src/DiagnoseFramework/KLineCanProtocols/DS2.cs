@@ -37,8 +37,8 @@ namespace DiagnoseFramework.KLineCanProtocols
             //for each port until we find the right one.
             if (_protocolConfig.KLine == 3)
             {
-                // Both pins are always tried, even if pin 1 answers. So initResults can hold two
-                // replies before the echoed commands, and the adapter is left open on pin 2.
+                // Pin 2 is tried only when pin 1 gives no payload, so the adapter stays open on
+                // the pin that answered.
                 Initialize(1);
                 init = SendRead(initialCommands[0]);
                 if (init.Length != 0)
@@ -48,14 +48,15 @@ namespace DiagnoseFramework.KLineCanProtocols
                 }
 
 
-                // After this second open, later traffic goes over pin 2 even when only pin 1
-                // replied.
-                Initialize(2);
-                init = SendRead(initialCommands[0]);
-                if (init.Length != 0)
+                if (!result)
                 {
-                    initResults.Add(init);
-                    result = true;
+                    Initialize(2);
+                    init = SendRead(initialCommands[0]);
+                    if (init.Length != 0)
+                    {
+                        initResults.Add(init);
+                        result = true;
+                    }
                 }
             }
             else

@@ -346,10 +346,9 @@ namespace DiagnoseFramework.KLineCanProtocols
                     _microCAN2.CANSend(originAddress, cleartosend, true);
                     
                     // Consecutive frames carry 6 bytes each. For a total of 20: (20-5)/6 = 2, and
-                    // 20-12 = 8 > 0 gives 3 reads, one more than the 15 remaining bytes need. The
-                    // extra read waits up to 200 ms; the copy stops once result is full.
+                    // 15-12 = 3 > 0 gives 3 reads for the 15 remaining bytes.
                     int messagecount = (result.Length - 5) / 6;
-                    if (result.Length - (messagecount * 6) > 0)
+                    if (result.Length - 5 - (messagecount * 6) > 0)
                     {
                         messagecount = messagecount + 1;
                     }
@@ -511,14 +510,14 @@ namespace DiagnoseFramework.KLineCanProtocols
             }
             else
             {
-                // For example, 20 bytes gives 3 frames: a first frame of 5 bytes, then 6 + 6, with
-                // 3 bytes left over unsent. The count is based on length/6 rather than on the
-                // 5-byte first frame, so the tail can be dropped.
-                int messageCount = (dataToSend.Length)/6;
-                if (dataToSend.Length - messageCount*6 > 0)
+                // A first frame of 5 bytes, then consecutive frames of 6: 12 bytes give 3 frames,
+                // 20 bytes give 4.
+                int messageCount = (dataToSend.Length - 5)/6;
+                if (dataToSend.Length - 5 - messageCount*6 > 0)
                 {
                     messageCount++;
                 }
+                messageCount++;
 
                 int counter = 0;
                 int dataSent = 0;
