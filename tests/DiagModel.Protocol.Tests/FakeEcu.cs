@@ -2,26 +2,22 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DiagnoseFramework;
+using StandInEcu;
 
 namespace DiagModel.Protocol.Tests
 {
     /// <summary>
-    /// A test stand-in for the cable and the units behind it: units by address, each a set of
-    /// records by identifier (hex text), answered by the usual KWP2000/UDS service rules. A
-    /// positive reply is the service id + 0x40 and the echoed identifier; an unknown record gives
-    /// 7F sid 31; an absent unit gives no reply. Every request is kept in Requests.
+    /// A test connector for the jobs that cannot run through Vci: units by address, each with records
+    /// by id (hex), answered sid + 0x40, id, record (or 7F sid 31); 2C/21 F0 define and read one, 09 writes one.
     /// </summary>
     public class FakeEcu : IVehicleConnector
     {
         public readonly Dictionary<byte, Dictionary<string, byte[]>> Units = new Dictionary<byte, Dictionary<string, byte[]>>();
         public readonly List<byte[]> Requests = new List<byte[]>();
-        private readonly Dictionary<byte, List<Tuple<string, int, int>>> _defined = new Dictionary<byte, List<Tuple<string, int, int>>>();
+        private readonly List<Tuple<string, int, int>> _defined = new List<Tuple<string, int, int>>();
         private ProtocolConfig _config;
 
-        public static byte[] Hex(string text)
-        {
-            return text.Split(new[] {' '}, StringSplitOptions.RemoveEmptyEntries).Select(b => Convert.ToByte(b, 16)).ToArray();
-        }
+        public static byte[] Hex(string text) { return Ecu.Bytes(text); }
 
         private static string Key(byte[] data, int start, int length)
         {
@@ -45,41 +41,29 @@ namespace DiagModel.Protocol.Tests
             byte[] data;
             switch (sid)
             {
-                case 0x10:
-                case 0x14:
-                    return echo.ToArray();
-                case 0x27:
-                    return (request[1] & 1) == 1 && unit.TryGetValue("seed", out data)
-                        ? echo.Concat(data).ToArray()
-                        : new byte[] {0x7F, sid, 0x35};
                 case 0x2C:
-                    Define(unit, request);
+                    Define(request);
                     return echo.Take(2).ToArray();
                 case 0x09:
-                case 0x3B:
-                case 0x2E:
-                    var idLength = sid == 0x2E ? 2 : 1;
-                    unit[Key(request, 1, idLength)] = request.Skip(1 + idLength).ToArray();
-                    return echo.Take(1 + idLength).ToArray();
+                    unit[Key(request, 1, 1)] = request.Skip(2).ToArray();
+                    return echo.Take(2).ToArray();
             }
-            if (sid == 0x21 && request.Length == 2 && request[1] == 0xF0 && _defined.ContainsKey(_config.MessageAddress))
-                return echo.Concat(_defined[_config.MessageAddress].SelectMany(d => unit[d.Item1].Skip(d.Item2 - 1).Take(d.Item3))).ToArray();
+            if (sid == 0x21 && request.Length == 2 && request[1] == 0xF0)
+                return echo.Concat(_defined.SelectMany(d => unit[d.Item1].Skip(d.Item2 - 1).Take(d.Item3))).ToArray();
             return unit.TryGetValue(Key(request, 1, request.Length - 1), out data)
                 ? echo.Concat(data).ToArray()
                 : new byte[] {0x7F, sid, 0x31};
         }
 
         // 2C F0 entries: 01 pos len lid posInRecord | 02 pos len cidHi cidLo posInRecord | 04 clears.
-        private void Define(Dictionary<string, byte[]> unit, byte[] request)
+        private void Define(byte[] request)
         {
-            if (!_defined.ContainsKey(_config.MessageAddress)) _defined[_config.MessageAddress] = new List<Tuple<string, int, int>>();
-            var defined = _defined[_config.MessageAddress];
             for (var i = 2; i < request.Length;)
             {
                 var mode = request[i];
-                if (mode == 0x04) { defined.Clear(); i++; continue; }
+                if (mode == 0x04) { _defined.Clear(); i++; continue; }
                 var idLength = mode == 0x01 ? 1 : 2;
-                defined.Add(Tuple.Create(Key(request, i + 3, idLength), (int) request[i + 3 + idLength], (int) request[i + 2]));
+                _defined.Add(Tuple.Create(Key(request, i + 3, idLength), (int) request[i + 3 + idLength], (int) request[i + 2]));
                 i += 4 + idLength;
             }
         }
@@ -94,10 +78,7 @@ namespace DiagModel.Protocol.Tests
             _config = protocolConfig;
         }
 
-        public bool Initialize(CommandContainer[] initialCommand)
-        {
-            return Units.ContainsKey(_config.MessageAddress);
-        }
+        public bool Initialize(CommandContainer[] initialCommand) { return true; }
 
         public ControlModuleID[] DiscoverModulesBMWDCAN()
         {

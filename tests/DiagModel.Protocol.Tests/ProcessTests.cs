@@ -3,14 +3,15 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using DiagnoseFramework;
+using StandInEcu;
+using VciNet;
 using Xunit;
 
 namespace DiagModel.Protocol.Tests
 {
     /// <summary>
-    /// The 002 jobs on a module loaded from Data/Module.xml (unit address 0x10) and a FakeEcu
-    /// that holds the unit's records. The connector gets the module's ProtocolConfig first, as
-    /// the client does before it starts a job.
+    /// The 002 jobs on a module loaded from Data/Module.xml (unit address 0x10), through Vci on the
+    /// stand-in cable and ECU of Data/ecu.xml, or on a FakeEcu where noted.
     /// </summary>
     public class ProcessTests
     {
@@ -26,11 +27,25 @@ namespace DiagModel.Protocol.Tests
             ecu.Set(0x10, "01", "00 0F A0 00 5A").Set(0x10, "02", "05 81").Set(0x10, "03", "25 03 04");
         }
 
+        // A fresh stand-in ECU of Data/ecu.xml (one text replaced), connected to as Flash does.
+        private Vci Connect(string from = "KWP", string to = "KWP")
+        {
+            var path = Path.Combine(Path.GetTempPath(), "diagmodel-ecu.xml");
+            File.WriteAllText(path, File.ReadAllText("Data/ecu.xml").Replace(from, to));
+            Environment.SetEnvironmentVariable(Ecu.Setting, path);
+            Ecu.Load(path);
+            var vci = new Vci();
+            vci.SetProtocolConfig(cm.ProtocolConfig);
+            vci.Initialize(cm.CommandConnect);
+            return vci;
+        }
+
         private static object Call(object target, string method, params object[] args)
         {
             return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
         }
 
+        // ProcessActualValues dispatches on its own protocol names that no connector knows: on the fake.
         [Fact]
         public void ActualValues_DefinedRecordIsReadBackAsValues()
         {
@@ -75,7 +90,7 @@ namespace DiagModel.Protocol.Tests
         [Fact]
         public void Coding_WrittenCodingIsReadBack()
         {
-            var coding = new ProcessCoding(cm, ecu);
+            var coding = new ProcessCoding(cm, Connect());
             bool success;
 
             Assert.True(coding.WriteCoding(new byte[] {0x21, 0x07}, false, new byte[] {0xAA, 0xBB}));
@@ -83,6 +98,7 @@ namespace DiagModel.Protocol.Tests
             Assert.True(success);
         }
 
+        // The stand-in ECU has no user data (services 09/02): on the fake.
         [Fact]
         public void UserData_WrittenDataIsReadBack()
         {
@@ -95,35 +111,33 @@ namespace DiagModel.Protocol.Tests
         }
 
         [Theory]
-        [InlineData(0x03, 2, "12 34 56")]
-        [InlineData(0x30, 16, "")]
-        public void VagCodingRead_CodingTypeGivesResultAndCoding(byte type, int expected, string coding)
+        [InlineData("03", 2, "12 34 56")]
+        [InlineData("30", 16, "")]
+        public void VagCodingRead_CodingTypeGivesResultAndCoding(string type, int expected, string coding)
         {
-            ecu.Set(0x10, "9B", "00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 " + type.ToString("X2") + " 12 34 56 00 00");
             int result;
 
-            Assert.Equal(FakeEcu.Hex(coding), new ProcessCoding(cm, ecu).VAGCodingRead(out result));
+            Assert.Equal(Ecu.Bytes(coding), new ProcessCoding(cm, Connect("03 12 34", type + " 12 34")).VAGCodingRead(out result));
             Assert.Equal(expected, result);
         }
 
+        // The unit still takes the key to its level-01 seed: the job asked for one and sent no key.
         [Theory]
         [InlineData("00 00", true)]
         [InlineData("12 34", false)]
         public void SecureAccess_OnlyAnUnlockedUnitCountsAsGranted(string seed, bool granted)
         {
-            ecu.Set(0x10, "seed", seed);
+            var vci = Connect("seed=\"12 34\"", "seed=\"" + seed + "\"");
 
-            Assert.Equal(granted, new ProcessSecureAccess(cm, ecu).SecureAccess());
-            Assert.Equal(new[] {"27-01"}, ecu.Requests.Select(r => BitConverter.ToString(r)));
+            Assert.Equal(granted, new ProcessSecureAccess(cm, vci).SecureAccess());
+            Assert.Equal(Ecu.Bytes("67 02 34"), vci.SendRead(Ecu.Bytes("27 02 AB CD")));
         }
 
         [Fact]
         public void Cbs_ItemsAreReadAndAResetWritesTheYearTheReaderReads()
         {
-            ecu.Set(0x60, "80", "").Set(0x60, "1001",
-                "01 13 88 01 02 50 00 06 15 00 00 00 " +
-                "14 01 F4 02 01 64 00 06 D0 00 00 00");
-            var cbs = new ProcessCBS(cm, ecu);
+            var vci = Connect();
+            var cbs = new ProcessCBS(cm, vci);
 
             var items = cbs.GetCBSValues(false);
 
@@ -131,11 +145,12 @@ namespace DiagModel.Protocol.Tests
             Assert.Equal(new short[] {5000, 500}, items.Select(i => i.RemainingDistace));
             Assert.Equal(new byte[] {21, 16}, items.Select(i => i.ServiceYear));
             Assert.Equal(0, cbs.ResetCBSValue(items[1], 0, 0, 6, 16));
-            var write = ecu.Requests.Last();
-            Assert.Equal(new byte[] {0x2E, 0x10, 0x01, 0x01, 0x14}, write.Take(5));
+            var write = vci.SendRead(Ecu.Bytes("22 10 01")); // the unit's record, as the reset wrote it
+            Assert.Equal(new byte[] {0x62, 0x10, 0x01, 0x01, 0x14}, write.Take(5));
             Assert.Equal(new byte[] {6, 0xD0}, write.Skip(11).Take(2));
         }
 
+        // Hidden protocol names stop these jobs; the stand-in has no fault memory: on the fake.
         [Fact]
         public void HiddenStringJobs_EndInTheirUnknownProtocolPath()
         {
@@ -168,6 +183,7 @@ namespace DiagModel.Protocol.Tests
             Assert.Equal(valid, new ProcessFaultCodes(cm, ecu).ValidateResponse(ecu, FakeEcu.Hex(sent), FakeEcu.Hex(received)));
         }
 
+        // Vci's own DiscoverModulesBMWDCAN lists no modules: on the fake.
         [Fact]
         public void DiscoverModulesBmwdcan_ListsTheUnitsOnTheBus()
         {
