@@ -72,6 +72,8 @@ namespace Flash
         bool writeChangeParams = false;
         List<EcuParameter> changeParameters;
         private bool dataPrepared = false;
+        // The DES key (and IV) of the client files (.trx, tune and change files).
+        private const string ClientFileKey = "Qx7mT2vb";
 
         public string DMEType = string.Empty;
 
@@ -439,7 +441,7 @@ namespace Flash
         /// </summary>
         public void WriteInfoFile(string fileName, FlashReadData readData)
         {
-            System.Version version = Assembly.GetEntryAssembly().GetName().Version;
+            System.Version version = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version;
 
             System.IO.FileInfo fi = new System.IO.FileInfo(fileName);
 
@@ -1182,7 +1184,7 @@ namespace Flash
             XmlTextReader r;
             // A name ending in "x" is treated as an encrypted file, matching the "x" that
             // EncryptOutputFile appends. Any other name is read as plain XML.
-            r = (StringFunctions.Right(filename, 1) == "x") ? new XmlTextReader(StringFunctions.GetEncryptedFile(filename, "<encryption-key>")) : new XmlTextReader(new FileStream(filename, FileMode.Open));
+            r = (StringFunctions.Right(filename, 1) == "x") ? new XmlTextReader(StringFunctions.GetEncryptedFile(filename, ClientFileKey)) : new XmlTextReader(new FileStream(filename, FileMode.Open));
             r.DtdProcessing = DtdProcessing.Prohibit;
             this.FlashReadData = (FlashReadData)s.Deserialize(r);
             r.Close();
@@ -1238,8 +1240,8 @@ namespace Flash
         public FlashConfiguration LoadClientConfiguration()
         {
             // CodeBase is a file URI. Removing the "file:\" prefix that GetDirectoryName leaves
-            // turns it into a plain path.
-            string localExePath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).Replace(@"file:\", String.Empty);
+            // (on Linux "file:") turns it into a plain path.
+            string localExePath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).Replace(@"file:\", String.Empty).Replace("file:", String.Empty);
             string localClientCfgPath = localExePath + @"\ClientConfig.xml";
             if (!localExePath.Contains("Client"))
             {
@@ -1270,7 +1272,7 @@ namespace Flash
         public FlashConfiguration LoadConfiguration()
         {
             strConfigFile = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + @"\Config.xml";
-            strConfigFile = strConfigFile.Replace(@"file:\", String.Empty);
+            strConfigFile = strConfigFile.Replace(@"file:\", String.Empty).Replace("file:", String.Empty);
             this.flashConfig = LoadConfigurationFile();
             return this.flashConfig;
         }
@@ -1299,7 +1301,7 @@ namespace Flash
             // Always saves as Config.xml next to the executable, even if the configuration was
             // loaded from a client config path.
             strConfigFile = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\" + @"Config.xml";
-            strConfigFile = strConfigFile.Replace(@"file:\", String.Empty);
+            strConfigFile = strConfigFile.Replace(@"file:\", String.Empty).Replace("file:", String.Empty);
 
             XmlSerializer s = new XmlSerializer(typeof(FlashConfiguration));
             TextWriter w = new StreamWriter(strConfigFile);
@@ -1377,7 +1379,7 @@ namespace Flash
             bool hasChanges = false;
             bool hasData = false;
             XmlSerializer s = new XmlSerializer(typeof(FlashClientTune));
-            XmlTextReader r = new XmlTextReader(StringFunctions.GetEncryptedFile(clientFilePath, "<encryption-key>"));
+            XmlTextReader r = new XmlTextReader(StringFunctions.GetEncryptedFile(clientFilePath, ClientFileKey));
             r.DtdProcessing = DtdProcessing.Prohibit;
             // create an instance of XmlTextReader and specify it as
             // the parameter 
@@ -1516,7 +1518,7 @@ namespace Flash
         }
         private void EncryptOutputFile(string outputFileName)
         {
-            StringFunctions.EncryptFile(outputFileName, outputFileName + "x", "<encryption-key>");
+            StringFunctions.EncryptFile(outputFileName, outputFileName + "x", ClientFileKey);
             // While debugging, the unencrypted file is kept next to the encrypted one.
             if (System.Diagnostics.Debugger.IsAttached) return;
             File.Delete(outputFileName);
