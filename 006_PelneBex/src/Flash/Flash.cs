@@ -348,8 +348,8 @@ namespace Flash
             return true;
         }
         /// <summary>
-        /// Needs iflashProcess from an earlier engine detection. The success message is added even
-        /// when the process reports false, and the process result is what gets returned.
+        /// Needs iflashProcess from an earlier engine detection. The process result is what gets
+        /// returned.
         /// </summary>
         public bool WriteChanges(List<EcuParameter> changeParameters)
         {
@@ -361,7 +361,13 @@ namespace Flash
             }
 
             bool result = this.iflashProcess.WriteChanges(changeParameters);
-            ProgressMessages.Add("Write changes completed successfully");
+            if (result)
+                ProgressMessages.Add("Write changes completed successfully");
+            else
+            {
+                ErrorMessages.Add("Failed to write changes");
+                CriticalError = true;
+            }
             ProcessComplete = true;
 
             return result;
@@ -631,12 +637,10 @@ namespace Flash
                 }
 
             }
-            // The result of writing the changes is not checked, so the success message follows
-            // either way.
-            if (writeChangeParams)
-                this.WriteChanges(changeParameters);
+            if (writeChangeParams && !this.WriteChanges(changeParameters))
+                return false;
 
-            ProgressMessages.Add("Programming has been completed successfully, turn can off then on again before starting.");
+            ProgressMessages.Add("Programming has been completed successfully, turn car off then on again before starting.");
 
             ProcessComplete = true;
             return true;
@@ -698,10 +702,10 @@ namespace Flash
                 }
 
             }
-            if (writeChangeParams)
-                this.WriteChanges(changeParameters);
+            if (writeChangeParams && !this.WriteChanges(changeParameters))
+                return false;
 
-            ProgressMessages.Add("Programming has been completed successfully, turn can off then on again before starting.");
+            ProgressMessages.Add("Programming has been completed successfully, turn car off then on again before starting.");
 
             ProcessComplete = true;
             return true;
@@ -800,8 +804,11 @@ namespace Flash
 
             }
             // Here the changes come from the caller's current data, not from a loaded client file.
-            if (writeChangeParams)
-                this.WriteChanges(currentFlashData.ECUParameters);
+            if (writeChangeParams && !this.WriteChanges(currentFlashData.ECUParameters))
+            {
+                CommInProcess = false;
+                return false;
+            }
 
             ProgressMessages.Add("Programming has been completed successfully, turn car off then on again before starting.");
 
@@ -815,8 +822,8 @@ namespace Flash
         /// </summary>
         private bool ValidateFileSize(string fileName)
         {
-            if (StringFunctions.Right(fileName, 3) == "paf" | StringFunctions.Right(fileName, 3) == "daf" |
-                StringFunctions.Right(fileName, 3) == "mpc" | StringFunctions.Right(fileName, 3) == "org")
+            if (StringFunctions.Right(fileName.ToLower(), 3) == "paf" | StringFunctions.Right(fileName.ToLower(), 3) == "daf" |
+                StringFunctions.Right(fileName.ToLower(), 3) == "mpc" | StringFunctions.Right(fileName.ToLower(), 3) == "org")
             {
                 return true;
             }
@@ -839,7 +846,7 @@ namespace Flash
 
             // A map file for ME782/ME781T must be exactly 131072 bytes, the same size that
             // ExtractMapME781T produces. A mismatch returns false without adding an error message.
-            if ((this.FlashReadData.ModuleId == "ME782" | this.FlashReadData.ModuleId == "ME781T") & (StringFunctions.Right(fileName, 3) == "map"))
+            if ((this.FlashReadData.ModuleId == "ME782" | this.FlashReadData.ModuleId == "ME781T") & (StringFunctions.Right(fileName.ToLower(), 3) == "map"))
             {
                 if (fileData.Length != 131072)
                     return false;
@@ -906,7 +913,7 @@ namespace Flash
             // Zero means no probe recognized the ECU.
             if (dmeid == 0) return false; //Unsupported ECU or invalid response
             InitFlashInterface(dmeid);
-            return true;
+            return iflashProcess != null;
         }
         /// <summary>
         /// Probes are tried in a fixed order: UDS, then UDS2, then KWP2000 fast init, and finally
@@ -1050,10 +1057,11 @@ namespace Flash
 
         /// <summary>
         /// Maps the numeric engine type to its flash process. Types 5 and 6 only add a message. For
-        /// those, and for any unlisted number, iflashProcess keeps whatever it held before.
+        /// those, and for any unlisted number, iflashProcess is left empty.
         /// </summary>
         private void InitFlashInterface(int dmeId)
         {
+            iflashProcess = null;
             switch (dmeId)
             {
                 case -1:
@@ -1167,9 +1175,6 @@ namespace Flash
             XmlSerializer s = new XmlSerializer(typeof(FlashReadData));
             // VIN.tr file contains the binaries and information allowing the manipulation of the parameters 
             string outputFileName = System.IO.Path.Combine(this.FlashReadData.OutputPath, this.FlashReadData.VIN + ".tr");
-            // OutputPath is overwritten with the full file name before serializing, so the saved
-            // file records its own path. A second call would combine onto that file name.
-            this.FlashReadData.OutputPath = outputFileName;
             TextWriter w = new StreamWriter(outputFileName);
             s.Serialize(w, this.FlashReadData);
             w.Close();
@@ -1390,7 +1395,6 @@ namespace Flash
             r.Close();
 
             this.flashLicenseInfo = flashClientTune.LicenseInfo;
-            this.FlashReadData = flashClientTune.OrigFlashReadData;
 
             licenseValid = true;
             //Figure out which file type is included
@@ -1436,6 +1440,8 @@ namespace Flash
         /// </summary>
         public bool PrepareFileData(List<byte[]> dataFiles, string[] fileNames, bool includesChanges)
         {
+            // Files that match no write type leave None, so an earlier file is not written again.
+            writeType = WriteType.None;
             writeChangeParams = includesChanges;
             // A null name list with changes returns before DataPrepared is set, so WriteBin would
             // still refuse. An empty list does set it.
