@@ -117,5 +117,27 @@ namespace DiagnoseFramework
             get { return comment; }
             set { comment = value; }
         }
+
+        private string email;
+
+        /// <summary>
+        /// The customer's e-mail address.
+        /// </summary>
+        public string Email
+        {
+            get { return email; }
+            set { email = value; }
+        }
+
+        private string phone;
+
+        /// <summary>
+        /// The customer's phone number.
+        /// </summary>
+        public string Phone
+        {
+            get { return phone; }
+            set { phone = value; }
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using DiagnoseFramework;
 
 namespace Flash
 {
@@ -27,5 +28,7 @@ namespace Flash
         public List<EcuParameter> ECUParameters { get; set; }
         /// <summary>The "Prog Code" parameter, written back to the ECU after programming.</summary>
         public string ProgrammingCode { get; set; }
+        /// <summary>The customer who read the car (client side), for the tuner.</summary>
+        public Customer Customer { get; set; }
     }
 }

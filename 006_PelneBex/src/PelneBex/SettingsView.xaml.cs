@@ -17,20 +17,4 @@ namespace PelneBex
             InitializeComponent();
         }
     }
-
-    /// <summary>
-    /// View model for the settings view.
-    /// </summary>
-    public class SettingsViewModel : Screen 
-    {
-        /// <summary>
-        /// Gets the title of this window
-        /// </summary>
-        public string Title
-        {
-            // The window's Title attribute binds to this property, so the settings window always
-            // shows this fixed text.
-            get { return "Settings"; }
-        }
-    }
 }
