@@ -29,9 +29,14 @@ namespace KLineCanProtocols.Tests
             if (unit != null)
             {
                 File.WriteAllText(Path.Combine(Folder, "unit.xml"), unit);
-                var box = new Box(BoxEnd, Ecu.Load(Path.Combine(Folder, "unit.xml")));
-                new Thread(box.Run) { IsBackground = true }.Start();
+                Serve(Ecu.Load(Path.Combine(Folder, "unit.xml")));
             }
+        }
+
+        /// <summary>Starts the stand-in box on the "box" end, serving the given unit.</summary>
+        public void Serve(Ecu unit)
+        {
+            new Thread(new Box(BoxEnd, unit).Run) { IsBackground = true }.Start();
         }
 
         public string HostEnd => Path.Combine(Folder, "host");

@@ -1,9 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using DiagnoseFramework;
-using MicroCanBox;
+using KLineCanProtocols.Tests;
 using StandInEcu;
 using Xunit;
 
@@ -18,7 +16,7 @@ namespace PelneBex.Tests
     {
         protected const string Vin = "WP0ZZZ99ZTS392124";
         protected readonly string _folder = Path.Combine(Path.GetTempPath(), "flash-" + Guid.NewGuid().ToString("N"));
-        private Process _socat;
+        private SerialLink _link;
         protected Ecu _ecu;
         protected byte[] _image;
 
@@ -36,11 +34,7 @@ namespace PelneBex.Tests
         {
             Environment.SetEnvironmentVariable(MicroCAN2.Setting, null);
             Environment.SetEnvironmentVariable(Ecu.Setting, null);
-            if (_socat != null)
-            {
-                _socat.Kill();
-                _socat.WaitForExit();
-            }
+            _link?.Dispose();
             Directory.Delete(_folder, true);
         }
 
@@ -64,15 +58,9 @@ namespace PelneBex.Tests
         // The box serves the ECU at one end of the link; MicroCAN2 finds it at the other.
         protected void Link(params string[] edits)
         {
-            string unit = Unit(edits), host = Path.Combine(_folder, "host"), box = Path.Combine(_folder, "box");
-            _socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={host} pty,raw,echo=0,link={box}") { UseShellExecute = false });
-            for (int i = 0; i < 100 && !(File.Exists(host) && File.Exists(box)); i++)
-            {
-                Thread.Sleep(20);
-            }
-            _ecu = Ecu.Load(unit);
-            new Thread(new Box(box, _ecu).Run) { IsBackground = true }.Start();
-            Environment.SetEnvironmentVariable(MicroCAN2.Setting, host);
+            _ecu = Ecu.Load(Unit(edits));
+            _link = new SerialLink();
+            _link.Serve(_ecu);
         }
     }
 }
