@@ -142,8 +142,8 @@ namespace DiagModel.Protocol
                 writeCmd[1] = blockID[0];
                 writeCmd[2] = blockID[1];
                 codingData.CopyTo(writeCmd, 3);
-                _vehicleConnector.SendRead(writeCmd);
-                return false;
+                var response = _vehicleConnector.SendRead(writeCmd);
+                return response.Length > 1 && response[0] != 0x7F;
             }
             if (protocol == Protocols.KWP2000_fast)
             {

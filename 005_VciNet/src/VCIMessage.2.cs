@@ -106,6 +106,8 @@ namespace VciNet
                     break;
                 case "KWP-2000":
                 case "KWP2000":
+                case "Kwp2000":
+                case "Iso14230":
                     rawData[0] = 0x06;
                     break;
                 case "KWP-2000Lite":
@@ -120,6 +122,7 @@ namespace VciNet
                     rawData[0] = 0x08;
                     break;
                 case "DS2":
+                case "BmwDs2":
                     rawData[0] = 0x09;
                     break;
                 case "DS3":
@@ -132,6 +135,8 @@ namespace VciNet
                     rawData[0] = 0x10;
                     break;
                 case "KWP1281":
+                case "Kwp1281":
+                case "VagKwp1281":
                     rawData[0] = 0x0A;
                     break;
                 case "BMWUDS":

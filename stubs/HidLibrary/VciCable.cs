@@ -173,8 +173,9 @@ namespace HidLibrary
                     ushort raw = (ushort)Math.Round(_voltage / 0.00474);
                     Reply(command, new[] { (byte)(raw >> 8), (byte)raw });
                     return;
-                case 0x0B: // TEST_KLINE: 0 = bus seen on that line
-                    Reply(command, new byte[] { 0, 0 });
+                case 0x0B: // TEST_KLINE: 0 = bus seen on that line, as when the unit has a K-line link
+                    byte seen = (byte)(_ecu.Links.Any(l => l.Address >= 0) ? 0 : 1);
+                    Reply(command, new[] { seen, seen });
                     return;
                 case 0x12: // GET_MODE: the mode (1 = bootloader) in the command byte and the payload
                     byte mode = (byte)(Bootloader ? 1 : 0);

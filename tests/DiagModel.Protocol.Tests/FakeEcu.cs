@@ -8,13 +8,12 @@ namespace DiagModel.Protocol.Tests
 {
     /// <summary>
     /// A test connector for the jobs that cannot run through Vci: units by address, each with records
-    /// by id (hex), answered sid + 0x40, id, record (or 7F sid 31); 2C/21 F0 define and read one, 09 writes one.
+    /// by id (hex), answered sid + 0x40, id, record (or 7F sid 31); 09 writes one.
     /// </summary>
     public class FakeEcu : IVehicleConnector
     {
         public readonly Dictionary<byte, Dictionary<string, byte[]>> Units = new Dictionary<byte, Dictionary<string, byte[]>>();
         public readonly List<byte[]> Requests = new List<byte[]>();
-        private readonly List<Tuple<string, int, int>> _defined = new List<Tuple<string, int, int>>();
         private ProtocolConfig _config;
 
         public static byte[] Hex(string text) { return Ecu.Bytes(text); }
@@ -39,33 +38,14 @@ namespace DiagModel.Protocol.Tests
             var sid = request[0];
             var echo = new[] {(byte) (sid + 0x40)}.Concat(request.Skip(1));
             byte[] data;
-            switch (sid)
+            if (sid == 0x09)
             {
-                case 0x2C:
-                    Define(request);
-                    return echo.Take(2).ToArray();
-                case 0x09:
-                    unit[Key(request, 1, 1)] = request.Skip(2).ToArray();
-                    return echo.Take(2).ToArray();
+                unit[Key(request, 1, 1)] = request.Skip(2).ToArray();
+                return echo.Take(2).ToArray();
             }
-            if (sid == 0x21 && request.Length == 2 && request[1] == 0xF0)
-                return echo.Concat(_defined.SelectMany(d => unit[d.Item1].Skip(d.Item2 - 1).Take(d.Item3))).ToArray();
             return unit.TryGetValue(Key(request, 1, request.Length - 1), out data)
                 ? echo.Concat(data).ToArray()
                 : new byte[] {0x7F, sid, 0x31};
-        }
-
-        // 2C F0 entries: 01 pos len lid posInRecord | 02 pos len cidHi cidLo posInRecord | 04 clears.
-        private void Define(byte[] request)
-        {
-            for (var i = 2; i < request.Length;)
-            {
-                var mode = request[i];
-                if (mode == 0x04) { _defined.Clear(); i++; continue; }
-                var idLength = mode == 0x01 ? 1 : 2;
-                _defined.Add(Tuple.Create(Key(request, i + 3, idLength), (int) request[i + 3 + idLength], (int) request[i + 2]));
-                i += 4 + idLength;
-            }
         }
 
         public List<byte[]> SendRead(List<byte[]> dataToSend)

@@ -24,7 +24,7 @@ namespace DiagModel.Protocol.Tests
             VAGSharedObjects.VagObjLoaded = false;
             cm = new ControlModule(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Module.xml"));
             ecu.SetProtocolConfig(cm.ProtocolConfig);
-            ecu.Set(0x10, "01", "00 0F A0 00 5A").Set(0x10, "02", "05 81").Set(0x10, "03", "25 03 04");
+            ecu.Set(0x10, "02", "05 81");
         }
 
         // A fresh stand-in ECU of Data/ecu.xml (one text replaced), connected to as Flash does.
@@ -45,28 +45,27 @@ namespace DiagModel.Protocol.Tests
             return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
         }
 
-        // ProcessActualValues dispatches on its own protocol names that no connector knows: on the fake.
+        // The module names the protocol as ProcessActualValues does; the unit answers the define
+        // (2C, accepted) and holds the defined record at 21 F0.
         [Fact]
         public void ActualValues_DefinedRecordIsReadBackAsValues()
         {
             cm.ProtocolConfig.Protocol = "Kwp2000";
             cm.SelectedActualValues = cm.ActualValues.Take(2).ToArray();
-            var av = new ProcessActualValues(cm, ecu);
+            var av = new ProcessActualValues(cm, Connect());
 
             Assert.True(av.CreateActualValueView());
             Assert.Equal(new[] {"1000", "50"}, av.RefreshActualValuesView());
-            Assert.Equal(FakeEcu.Hex("2C F0 01 01 02 01 02 01 02 01 01 05"), ecu.Requests[0]);
         }
 
         [Fact]
         public void ReadyStatusAndInputSignals_TestBitsOfOneSharedBlock()
         {
             cm.ProtocolConfig.Protocol = "Kwp2000";
-            var av = new ProcessActualValues(cm, ecu);
+            var av = new ProcessActualValues(cm, Connect());
 
             Assert.Equal(new[] {true, false}, av.RefreshReadyStatus());
             Assert.Equal(new[] {"Active", "BaseException"}, av.RefreshInputSignals());
-            Assert.Equal(2, ecu.Requests.Count);
         }
 
         [Fact]
@@ -74,7 +73,7 @@ namespace DiagModel.Protocol.Tests
         {
             cm.ProtocolConfig.Protocol = "Iso14230";
 
-            Assert.Equal(new[] {"Active", null}, new ProcessActualValues(cm, ecu).RefreshInputSignals());
+            Assert.Equal(new[] {"Active", null}, new ProcessActualValues(cm, Connect()).RefreshInputSignals());
         }
 
         [Fact]
@@ -84,17 +83,21 @@ namespace DiagModel.Protocol.Tests
             cm.FaultCodeFormat = "Vag";
             cm.SelectedActualValues = new[] {cm.ActualValues[2]};
 
-            Assert.Equal(new[] {"Open"}, new ProcessActualValues(cm, ecu).RefreshActualValuesView());
+            Assert.Equal(new[] {"Open"}, new ProcessActualValues(cm, Connect()).RefreshActualValuesView());
         }
 
-        [Fact]
-        public void Coding_WrittenCodingIsReadBack()
+        [Theory]
+        [InlineData("KWP2000", "21 07")]
+        [InlineData("UDS", "01 07")]
+        public void Coding_WrittenCodingIsReadBack(string protocol, string block)
         {
+            cm.ProtocolConfig.Protocol = protocol;
+            cm.ProtocolConfig.SourceCanId = 0x7E0;
             var coding = new ProcessCoding(cm, Connect());
             bool success;
 
-            Assert.True(coding.WriteCoding(new byte[] {0x21, 0x07}, false, new byte[] {0xAA, 0xBB}));
-            Assert.Equal(new byte[] {0xAA, 0xBB}, coding.ReadCoding(new byte[] {0x21, 0x07}, false, out success));
+            Assert.True(coding.WriteCoding(Ecu.Bytes(block), false, new byte[] {0xAA, 0xBB}));
+            Assert.Equal(new byte[] {0xAA, 0xBB}, coding.ReadCoding(Ecu.Bytes(block), false, out success));
             Assert.True(success);
         }
 

@@ -62,6 +62,7 @@ namespace KLineCanProtocols.Tests
         [InlineData("KWP2000Lite", "KWPOnCAN", "<Link protocol='KWP2000Lite' address='12'/>")]
         [InlineData("TP16", null, "<Link protocol='TP16' request='740' response='300'/>")]
         [InlineData("TP16", null, "<Link protocol='TP16' address='12'/>")]
+        [InlineData("Kwp2000", "Fast", "<Link protocol='KWP2000' address='12'/>")]
         public void InitialisesAndReadsARecord(string protocol, string initType, string link)
         {
             using (new SerialLink(Unit(link)))
@@ -69,6 +70,18 @@ namespace KLineCanProtocols.Tests
                 MicroCAN2 box = Connect(Config(protocol, initType));
                 Assert.True(box.Initialize(Commands(0x1A, 0x9B)));
                 Assert.Equal(Record, box.SendRead(new byte[] { 0x21, 0x01 }));
+            }
+        }
+
+        // A name MicroCAN2 has no protocol class for.
+        [Fact]
+        public void ProtocolWithoutAClassAnswersNothing()
+        {
+            using (new SerialLink(Unit("<Link protocol='KWP2000' address='12'/>")))
+            {
+                MicroCAN2 box = Connect(Config("Kwp2000Slow"));
+                Assert.False(box.Initialize(Commands(0x1A, 0x9B)));
+                Assert.Empty(box.SendRead(new byte[] { 0x21, 0x01 }));
             }
         }
 

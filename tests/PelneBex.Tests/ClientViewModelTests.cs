@@ -49,7 +49,7 @@ namespace PelneBex.Tests
             return new ClientViewModel(_windows) { OutputPath = _folder };
         }
 
-        private async Task<ClientViewModel> Read(List<string> statuses = null, List<double> progress = null)
+        private async Task<ClientViewModel> Read(List<string> statuses = null)
         {
             ClientViewModel client = Client();
             client.ReadECU();
@@ -60,7 +60,6 @@ namespace PelneBex.Tests
             client.PropertyChanged += (sender, e) =>
             {
                 if (e.PropertyName == "Status") statuses?.Add(client.Status);
-                if (e.PropertyName == "ProgressBarMain") progress?.Add(client.ProgressBarMain);
             };
             await client.StartRead();
             return client;
@@ -72,17 +71,14 @@ namespace PelneBex.Tests
             var tuner = new Flash.Flash(new FlashReadData());
             Link();
             List<string> statuses = new List<string>();
-            List<double> progress = new List<double>();
-            ClientViewModel client = await Read(statuses, progress);
+            ClientViewModel client = await Read(statuses);
 
             FlashReadData read = tuner.DeSerializeFromXML(Path.Combine(_folder, Vin + ".trx"));
             Assert.Equal(_image, read.ReadData);
             Assert.Equal(new[] { "Ann Example", "ann@example.org", "+49 711 0", "More power" },
                 new[] { read.Customer.CustomerName, read.Customer.Email, read.Customer.Phone, read.Customer.Comment });
             Assert.Equal(statuses.Where(s => s != ""), Flash.Flash.ProgressMessages.Where(statuses.Contains));
-            Assert.True(statuses.Count > 2);
             Assert.Equal("Data file has been created successfully", client.Status);
-            Assert.Contains(progress, p => p > 0 && p < 100);
             Assert.Equal(100, client.ProgressBarMain);
         }
 

@@ -126,8 +126,9 @@ namespace PelneBex.Tests
             Assert.Equal(_image, _ecu.Memory);
         }
 
-        // The tuner writes a prepared bin; a later preparation that matches no write type must not
-        // write the earlier file again.
+        // The tuner writes a prepared bin. Nothing is written after it by a loaded file with neither
+        // changes nor data, a bin that is neither the whole window nor the map area, or a
+        // preparation that matches no write type.
         [Fact]
         public void WritesPreparedBinOnlyWhilePrepared()
         {
@@ -140,10 +141,17 @@ namespace PelneBex.Tests
             Assert.Equal("P0815", Record(0x99));
 
             _ecu.Memory[0] ^= 0xFF;
+            byte[] before = _ecu.Memory.ToArray();
+            string acl = Path.Combine(_folder, Vin + ".acl");
+            flash.CreateClientChangeFile(acl);
+            flash.LoadClientTuneFile(acl + "x", out bool licenseValid);
+            Assert.False(flash.WriteClientFile());
+            Assert.True(flash.PrepareFileData(new List<byte[]> { new byte[0x1000] }, new[] { "short.bin" }, false));
+            Assert.False(flash.WriteBin(flash.FlashReadData));
             flash.PrepareFileData(new List<byte[]> { new byte[16] }, new[] { "tune.daf" }, false);
             Assert.False(flash.WriteBin(flash.FlashReadData));
-            Assert.Equal("Failed to write flash", Errors);
-            Assert.NotEqual(tuned[0], _ecu.Memory[0]);
+            Assert.Equal("Failed to write flash; File is not the correct size for the ECU; Failed to write flash; Failed to write flash", Errors);
+            Assert.Equal(before, _ecu.Memory);
         }
 
         [Fact]

@@ -70,6 +70,18 @@ namespace VciNet.Tests
             Assert.Equal(expected, vci.Read());
         }
 
+        // The unit keeps one of its two links.
+        [Theory]
+        [InlineData("UDS", "Both K-lines are working normally vehicle bus detected.  ")]
+        [InlineData("KWP2000", "No bus connected on either K-Line  ")]
+        public void LineTestSeesTheBusOnlyWithAKLineUnit(string removedLink, string expected)
+        {
+            Attach("<Link protocol=\"" + removedLink, "<Gone protocol=\"" + removedLink);
+            string status;
+            new Vci().LineTest(out status);
+            Assert.Equal(expected, status);
+        }
+
         // 61 01 and 123 bytes: a reply gathered over NEXT_FRAME reports keeps its last byte.
         [Fact]
         public void LongReplyArrivesWhole()

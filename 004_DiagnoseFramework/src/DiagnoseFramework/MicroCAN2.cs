@@ -353,6 +353,7 @@ namespace DiagnoseFramework
                     _currentProtocol = new DS1(protocolConfig, this);
                     break;
                 case "DS2":
+                case "BmwDs2":
                     _currentProtocol = new DS2(protocolConfig, this);
                     break;
                 case "KWP-2000Lite":
@@ -372,6 +373,8 @@ namespace DiagnoseFramework
                     break;
                 case "KWP-2000":
                 case "KWP2000":
+                case "Kwp2000":
+                case "Iso14230":
                     _currentProtocol = new KWP2000(protocolConfig, this);
                     break;
                 default:
@@ -387,22 +390,25 @@ namespace DiagnoseFramework
 
         public byte[] SendRead(byte[] dataToSend)
         {
-            return _currentProtocol.SendRead(dataToSend);
+            return _currentProtocol == null ? new byte[0] : _currentProtocol.SendRead(dataToSend);
         }
 
         public List<byte[]> SendRead(List<byte[]> dataToSend)
         {
-            return _currentProtocol.SendRead(dataToSend);
+            return _currentProtocol == null ? new List<byte[]>() : _currentProtocol.SendRead(dataToSend);
         }
 
         public byte[] Read()
         {
-            return _currentProtocol.Read();
+            return _currentProtocol == null ? new byte[0] : _currentProtocol.Read();
         }
 
         public void Send(byte[] dataToSend)
         {
-            _currentProtocol.Send(dataToSend);
+            if (_currentProtocol != null)
+            {
+                _currentProtocol.Send(dataToSend);
+            }
         }
 
         /// <summary>Drops the line bytes and CAN frames received so far.</summary>

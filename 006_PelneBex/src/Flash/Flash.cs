@@ -1411,7 +1411,8 @@ namespace Flash
                 hasData = true;
             }
 
-            // If the file has neither changes nor data, writeType keeps its previous value.
+            // A file with neither changes nor data leaves None, so an earlier file is not written again.
+            writeType = WriteType.None;
             if (hasChanges && !hasData)
             {
                 writeType = WriteType.ChangesOnly;

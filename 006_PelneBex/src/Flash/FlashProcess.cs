@@ -173,11 +173,16 @@ namespace Flash
         }
 
         /// <summary>
-        /// A whole image fills the window; a shorter one is the window's tail (the 128 KiB map area
-        /// of an ME7.8.1T, as Flash.ExtractMapME781T cuts it).
+        /// A whole image fills the window; the 128 KiB map area (as Flash.ExtractMapME781T cuts it)
+        /// is the window's tail. Any other length is refused before anything is written.
         /// </summary>
         public bool WriteFlash(byte[] data)
         {
+            if (data.Length != memoryEnd - memoryStart && data.Length != 0x20000)
+            {
+                Flash.ErrorMessages.Add("File is not the correct size for the ECU");
+                return false;
+            }
             return WriteMemory(memoryEnd - data.Length, data) && WriteProgrammingCode();
         }
 
