@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Caliburn.Micro;
@@ -48,7 +49,7 @@ namespace PelneBex
         public string OutputPath { get; set; }
 
         /// <summary>
-        /// The tuner's file WriteECU writes to the car (no control of ClientView sets it).
+        /// The tuner's file WriteECU writes to the car; WriteECU asks for it while it is empty.
         /// </summary>
         public string TuneFile { get; set; }
 
@@ -95,11 +96,20 @@ namespace PelneBex
         }
 
         /// <summary>
-        /// Loads the tuner's file and, once the customer agrees to the warning, writes it to the car.
+        /// Asks for the tuner's file when none is chosen, loads it and, once the customer agrees to
+        /// the warning, writes it to the car. Cancelling the file dialog ends it.
         /// </summary>
         public async Task WriteECU()
         {
             this.Back();
+            if (string.IsNullOrEmpty(this.TuneFile))
+            {
+                this.TuneFile = AskForTuneFile();
+                if (this.TuneFile == null)
+                {
+                    return;
+                }
+            }
             try
             {
                 this.flash.LoadClientTuneFile(this.TuneFile, out bool licenseValid);
@@ -118,6 +128,15 @@ namespace PelneBex
         public Task FinishedClose()
         {
             return this.TryCloseAsync();
+        }
+
+        // WPF's open-file dialog, on the files a tuner sends (Flash encrypts them to <VIN>.trx and
+        // <VIN>.aclx). In a method of its own, so that only a call loads PresentationFramework.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string AskForTuneFile()
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "Tuner's files (*.trx;*.aclx)|*.trx;*.aclx|All files (*.*)|*.*" };
+            return dialog.ShowDialog() == true ? dialog.FileName : null;
         }
 
         // Flash's outcome fields are cleared before each job, which runs on a worker thread while
