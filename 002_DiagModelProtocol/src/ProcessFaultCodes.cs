@@ -2695,7 +2695,7 @@ namespace DiagModel.Protocol
             }
             int count = 0;
             var faults = new byte[9];
-            // Nothing is decoded unless bit 0x80 of byte 1 is set. Bits 0x80 to 0x02 of byte 2
+            // Nothing is decoded unless bit 0x80 of byte 1 is set. Bits 0x80 to 0x01 of byte 2
             // give ids 8 down to 1. Bit 0x01 of byte 1 adds 9.
             if ((faultData[1] & 0x80) == 0x80)
             {

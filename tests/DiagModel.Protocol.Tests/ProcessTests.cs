@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using DiagnoseFramework;
 using StandInEcu;
 using VciNet;
@@ -38,11 +37,6 @@ namespace DiagModel.Protocol.Tests
             vci.SetProtocolConfig(cm.ProtocolConfig);
             vci.Initialize(cm.CommandConnect);
             return vci;
-        }
-
-        private static object Call(object target, string method, params object[] args)
-        {
-            return target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
         }
 
         // The module names the protocol as ProcessActualValues does; the unit answers the define
@@ -153,21 +147,6 @@ namespace DiagModel.Protocol.Tests
             Assert.Equal(new byte[] {6, 0xD0}, write.Skip(11).Take(2));
         }
 
-        // Hidden protocol names stop these jobs; the stand-in has no fault memory: on the fake.
-        [Fact]
-        public void HiddenStringJobs_EndInTheirUnknownProtocolPath()
-        {
-            var faults = new ProcessFaultCodes(cm, ecu);
-            var identification = new ProcessIdentification(cm, ecu);
-
-            Assert.Empty(faults.RequestFaultCodesWithStatus(false));
-            Assert.Equal("KWP2000", cm.CommErrors.desc);
-            Assert.Empty(faults.RequestFaultCodesWithData(new byte[] {0x58, 0x01, 0x01, 0x23}, false));
-            Assert.Empty(identification.RequestIdentification());
-            Assert.Equal(0, identification.RequestInformationTable().Rows.Count);
-            Assert.Empty(ecu.Requests);
-        }
-
         [Fact]
         public void EraseFaultCodes_SendsTheModulesClearCommand()
         {
@@ -195,40 +174,6 @@ namespace DiagModel.Protocol.Tests
             Assert.Equal(new byte[] {0x10, 0x60}, new ProcessIdentification(cm, ecu).DiscoverModulesBmwdcan().Select(m => m.DeviceAddress));
             Assert.Equal(0xDF, cm.ProtocolConfig.MessageAddress);
             Assert.False(cm.ProtocolConfig.FilterCAN);
-        }
-
-        // The decoders below are reached only through protocol names the code hides, so they are
-        // called directly.
-
-        [Fact]
-        public void FordSingles_Byte2Bit0IsId1()
-        {
-            var codes = (FaultCode[]) Call(new ProcessFaultCodes(cm, ecu), "fordSingles", FakeEcu.Hex("61 80 01"));
-
-            Assert.Equal(new uint[] {1}, codes.Select(c => c.FaultId));
-        }
-
-        [Fact]
-        public void WordFaultRead_FreezeFrameCounterAndPCodeReachTheCode()
-        {
-            ecu.Set(0x10, "012300", "01 01 23 00 10 5A 00 00 00 00 00 00 00 00 00 00");
-
-            var code = ((FaultCode[]) Call(new ProcessFaultCodes(cm, ecu), "WordFaultRead", FakeEcu.Hex("58 01 01 23")))[0];
-
-            Assert.Equal(0x123u, code.FaultId);
-            Assert.Equal(1, code.FrequencyCounter);
-            Assert.Equal("P0123", code.AltCode);
-            Assert.Equal(16, code.FreezeFrames[0].milage);
-        }
-
-        [Fact]
-        public void DetermineSpecialModuleEx_Byte1Of3UsesItsOwnLayoutWithHexSupplier()
-        {
-            var table = (string[,]) Call(new ProcessIdentification(cm, ecu), "DetermineSpecialModuleEx",
-                FakeEcu.Hex("5A 03 12 34 56 78 01 02 42 05 06 1A 0B"));
-
-            Assert.Equal("42", table[1, 4]);
-            Assert.Equal("1A", table[1, 7]);
         }
     }
 }

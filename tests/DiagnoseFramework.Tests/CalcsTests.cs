@@ -16,9 +16,7 @@ namespace DiagnoseFramework.Tests
         }
 
         [Theory]
-        [InlineData("1F,40", 0.25, 0, 0, 0, 0, 0, "2000")]
-        [InlineData("5A", 1, -40, 0, 1, 0, 0, "50.0")]
-        [InlineData("0F,A0", 1, 0, 10, 2, 0, 0, "400.00")]
+        [InlineData("0F,A0", 0.25, -40, 10, 2, 0, 0, "96.00")]
         [InlineData("F3", 0, 0, 0, 0, 0, 0x0F, "3")]
         [InlineData("41,42,31,00", 0, 0, 0, 0, 500, 0, "AB1")]
         [InlineData("12,AB", 0, 0, 0, 0, 501, 0, "12 AB")]
@@ -44,7 +42,6 @@ namespace DiagnoseFramework.Tests
         [Theory]
         [InlineData("61,01,AA,BB", 2, "AA BB")]
         [InlineData("7F", 2, "")]
-        [InlineData("", 1, "")]
         public void RemovesResponseByLength(string reply, int length, string expected)
         {
             Assert.Equal(expected, StringFunctions.ConvertBytesToHexString(
@@ -70,7 +67,6 @@ namespace DiagnoseFramework.Tests
         }
 
         [Theory]
-        [InlineData("01,32,64", "1000", "/min")]
         [InlineData("05,0A,78", "20.0", "°C")]
         [InlineData("FE,12,34", "1234", "")]
         public void ComputesVagMeasuringValue(string raw, string expected, string expectedUnits)

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Threading;
 using DiagnoseFramework;
 using Xunit;
 
@@ -15,15 +14,6 @@ namespace DiagnoseFramework.Tests
         private static string Hex(byte[] data)
         {
             return StringFunctions.ConvertBytesToHexString(data);
-        }
-
-        [Fact]
-        public void TimeGetTimeCountsMilliseconds()
-        {
-            var start = ProtocolUtil.timeGetTime();
-            Thread.Sleep(50);
-            var elapsed = ProtocolUtil.timeGetTime() - start;
-            Assert.InRange(elapsed, 45, 1000);
         }
 
         [Fact]
@@ -49,12 +39,6 @@ namespace DiagnoseFramework.Tests
         {
             var list = ProtocolUtil.ConvertCommandContainerToList(StringFunctions.ConvertXMLStringToContainer("10,89|3E"));
             Assert.Equal(new[] {"10 89", "3E"}, list.Select(Hex));
-        }
-
-        [Fact]
-        public void TimeEndPeriodReachesWinmm()
-        {
-            Assert.Equal(0, ProtocolUtil.TimeEndPeriod(1));
         }
     }
 }

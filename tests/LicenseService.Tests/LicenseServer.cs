@@ -78,14 +78,15 @@ namespace LicenseService.Tests
 
         public static string Body(HttpResponseMessage response) => response.Content.ReadAsStringAsync().Result;
 
-        /// <summary>The first value of a query on the service's database.</summary>
-        public object Scalar(string sql)
+        /// <summary>The first value of a query on the service's database; the values fill @p0, @p1, ….</summary>
+        public object Scalar(string sql, params object[] values)
         {
             using (var db = new SqliteConnection("Data Source=" + Path.Combine(site, "App_Data", "license.db")))
             using (var command = db.CreateCommand())
             {
                 db.Open();
                 command.CommandText = sql;
+                for (var i = 0; i < values.Length; i++) command.Parameters.Add(new SqliteParameter("@p" + i, values[i]));
                 return command.ExecuteScalar();
             }
         }

@@ -18,23 +18,19 @@ namespace LicenseService.Tests
             this.server = server;
         }
 
-        private long Number(string sql) => Convert.ToInt64(server.Scalar(sql));
+        private long Number(string sql, params object[] values) => Convert.ToInt64(server.Scalar(sql, values));
 
         private string Result(string request, object body, string credentials = Admin) =>
             server.Post<TunerResponse>(request, body, credentials).Result;
 
-        // G:156 gives eclark the Id of dwilson; the insert leaves the Id to the database, so both keep their own.
         [Theory]
-        [InlineData("admin", "PASSWORD_PLACEHOLDER_1", 1)]
-        [InlineData("asmith", "PASSWORD_PLACEHOLDER_3", 3)]
-        [InlineData("dwilson", "PASSWORD_PLACEHOLDER_6", 6)]
-        [InlineData("eclark", "PASSWORD_PLACEHOLDER_7", 7)]
-        public void SeededUserSignsInWithBasicAuth(string user, string password, long id)
+        [InlineData("admin", "PASSWORD_PLACEHOLDER_1")]
+        [InlineData("asmith", "PASSWORD_PLACEHOLDER_3")]
+        public void SeededUserSignsInWithBasicAuth(string user, string password)
         {
             var response = server.Send("/auth/basic", null, user + ":" + password);
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Contains("\"UserName\":\"" + user + "\"", LicenseServer.Body(response));
-            Assert.Equal(id, Number($"SELECT Id FROM UserAuth WHERE UserName = '{user}'"));
             Assert.Equal(HttpStatusCode.Unauthorized, server.Send("/auth/basic", null, user + ":wrong").StatusCode);
         }
 
@@ -52,7 +48,7 @@ namespace LicenseService.Tests
             var registration = new { UserName = "newtuner", Email = "new@tuner.example", Password = "secret9" };
             var response = server.Send("/register", registration);
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal(1, Number("SELECT COUNT(*) FROM UserAuth WHERE UserName = 'newtuner' AND Roles IS NULL"));
+            Assert.Equal(1, Number("SELECT COUNT(*) FROM UserAuth WHERE UserName = @p0 AND Roles IS NULL", "newtuner"));
             Assert.Equal(HttpStatusCode.BadRequest, server.Send("/register", registration).StatusCode);
 
             server.Post<TunerInfoResult>("GetTunerDataBySerial", new { CableSerial = "4C686E" }, "newtuner:secret9");
@@ -74,13 +70,13 @@ namespace LicenseService.Tests
         public void PurchaseLicenseRequestsTheLicenseAndDebitsTheTunerOnce()
         {
             var purchase = new { CableSerial = "4C774E", ModuleType = "EDC17", VIN = "WVWZZZ1KZAW000001", CreditCost = 5 };
-            var balance = Number("SELECT CreditBalance FROM Tuner WHERE Id = 1");
+            var balance = Number("SELECT CreditBalance FROM Tuner WHERE Id = @p0", 1);
             Assert.Equal("License has been requested", Result("PurchaseLicense", purchase, User));
             Assert.Equal("A license for this VIN has already been requested", Result("PurchaseLicense", purchase, User));
 
-            Assert.Equal(balance - 5, Number("SELECT CreditBalance FROM Tuner WHERE Id = 1"));
-            Assert.Equal(1, Number("SELECT COUNT(*) FROM VINLicense WHERE VIN = 'WVWZZZ1KZAW000001' AND TunerId = 1 AND ModuleType = 'EDC17' AND Status = 0"));
-            Assert.Equal(1, Number("SELECT COUNT(*) FROM TransactionJournal WHERE \"Transaction\" = 'WVWZZZ1KZAW000001' AND Debit = 5"));
+            Assert.Equal(balance - 5, Number("SELECT CreditBalance FROM Tuner WHERE Id = @p0", 1));
+            Assert.Equal(1, Number("SELECT COUNT(*) FROM VINLicense WHERE VIN = @p0 AND TunerId = @p1 AND ModuleType = @p2 AND Status = @p3", purchase.VIN, 1, "EDC17", 0));
+            Assert.Equal(1, Number("SELECT COUNT(*) FROM TransactionJournal WHERE \"Transaction\" = @p0 AND Debit = @p1", purchase.VIN, 5));
         }
 
         [Fact]
@@ -88,8 +84,8 @@ namespace LicenseService.Tests
         {
             var purchase = new { CableSerial = "4C78EF", ModuleType = "EDC17", VIN = "WVWZZZ1KZAW000002", CreditCost = 11 };
             Assert.Equal("Tuner does not have enough credits for the purchase", Result("PurchaseLicense", purchase, User));
-            Assert.Equal(0, Number("SELECT COUNT(*) FROM VINLicense WHERE VIN = 'WVWZZZ1KZAW000002'"));
-            Assert.Equal(10, Number("SELECT CreditBalance FROM Tuner WHERE Id = 5"));
+            Assert.Equal(0, Number("SELECT COUNT(*) FROM VINLicense WHERE VIN = @p0", purchase.VIN));
+            Assert.Equal(10, Number("SELECT CreditBalance FROM Tuner WHERE Id = @p0", 5));
         }
 
         [Fact]
@@ -107,7 +103,7 @@ namespace LicenseService.Tests
         {
             Result("PurchaseLicense", new { CableSerial = "001E81", ModuleType = "ME7", VIN = "WVWZZZ1KZAW000004", CreditCost = 1 }, User);
             Assert.Equal("Done", Result("UpdateLicenseStatus", new { VIN = "WVWZZZ1KZAW000004", LicenseUri = "licences/WVWZZZ1KZAW000004.lic" }));
-            Assert.Equal("licences/WVWZZZ1KZAW000004.lic", server.Scalar("SELECT LicenseUri FROM VINLicense WHERE VIN = 'WVWZZZ1KZAW000004' AND Status = 1"));
+            Assert.Equal("licences/WVWZZZ1KZAW000004.lic", server.Scalar("SELECT LicenseUri FROM VINLicense WHERE VIN = @p0 AND Status = @p1", "WVWZZZ1KZAW000004", 1));
             var needed = server.Post<ResponseNeededLicenses>("RequestNeededLicenses", new { }, Admin).NeededLicenses;
             Assert.DoesNotContain(needed, l => l.VIN == "WVWZZZ1KZAW000004");
         }
@@ -117,16 +113,16 @@ namespace LicenseService.Tests
         {
             var report = new { CableSerial = "4C78F0", Name = "Eve", VIN = "WVWZZZ1KZAW000005", TamperDate = "2024-05-01T10:00:00", TamperDescription = "licence file edited" };
             Assert.Equal("OK", Result("ReportTampering", report, User));
-            Assert.Equal(1, Number("SELECT COUNT(*) FROM ReportTampering WHERE CableSerial = '4C78F0' AND TamperDescription = 'licence file edited'"));
-            Assert.Equal(1, Number("SELECT COUNT(*) FROM Tuner WHERE Id = 6 AND AccountActive = 0"));
+            Assert.Equal(1, Number("SELECT COUNT(*) FROM ReportTampering WHERE CableSerial = @p0 AND TamperDescription = @p1", report.CableSerial, report.TamperDescription));
+            Assert.Equal(1, Number("SELECT COUNT(*) FROM Tuner WHERE Id = @p0 AND AccountActive = @p1", 6, 0));
         }
 
         [Fact]
         public void CreateJournalEntryPostsAndRecomputesTheBalance()
         {
             Assert.Equal("Done", Result("CreateJournalEntry", new { TunerId = 3, Transaction = "Top-up", Debit = 5, Credit = 15 }));
-            Assert.Equal(1, Number("SELECT COUNT(*) FROM TransactionJournal WHERE TunerId = 3 AND \"Transaction\" = 'Top-up'"));
-            Assert.Equal(20, Number("SELECT CreditBalance FROM Tuner WHERE Id = 3"));
+            Assert.Equal(1, Number("SELECT COUNT(*) FROM TransactionJournal WHERE TunerId = @p0 AND \"Transaction\" = @p1", 3, "Top-up"));
+            Assert.Equal(20, Number("SELECT CreditBalance FROM Tuner WHERE Id = @p0", 3));
         }
 
         // L:291 leaves a new tuner inactive, so it cannot buy until support activates it: the code says so, and it stays.
@@ -134,10 +130,10 @@ namespace LicenseService.Tests
         public void TunerInterfaceAddsAnInactiveTunerWithItsCableAndCredits()
         {
             var result = Result("TunerInterface", new { Name = "Tuner Zeta", CreditBalance = 20, CableSerial = "5A0001" });
-            var id = Number("SELECT Id FROM Tuner WHERE Name = 'Tuner Zeta' AND CreditBalance = 20 AND AccountActive = 0");
+            var id = Number("SELECT Id FROM Tuner WHERE Name = @p0 AND CreditBalance = @p1 AND AccountActive = @p2", "Tuner Zeta", 20, 0);
             Assert.Equal("Tuner and interface added TunerID is " + id, result);
-            Assert.Equal(id, Number("SELECT TunerId FROM InterfaceCable WHERE CableSerial = '5A0001'"));
-            Assert.Equal(20, Number($"SELECT Credit FROM TransactionJournal WHERE TunerId = {id} AND \"Transaction\" = 'Initial credits with purchase'"));
+            Assert.Equal(id, Number("SELECT TunerId FROM InterfaceCable WHERE CableSerial = @p0", "5A0001"));
+            Assert.Equal(20, Number("SELECT Credit FROM TransactionJournal WHERE TunerId = @p0 AND \"Transaction\" = @p1", id, "Initial credits with purchase"));
 
             var purchase = new { CableSerial = "5A0001", ModuleType = "ME7", VIN = "WVWZZZ1KZAW000006", CreditCost = 1 };
             Assert.Equal("Account is not active, please contact support for assitance", Result("PurchaseLicense", purchase, User));

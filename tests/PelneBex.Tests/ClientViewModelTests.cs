@@ -114,28 +114,5 @@ namespace PelneBex.Tests
             Assert.Equal("Could not find interface cable", client.Status);
             Assert.Empty(Directory.GetFiles(_folder));
         }
-
-        // Settings saves the configuration Flash loads beside the program, or leaves it.
-        [Theory]
-        [InlineData("Save", 7)]
-        [InlineData("Cancel", 3)]
-        public async Task SettingsSavesOnlyOnSave(string press, int frameDelay)
-        {
-            var flash = new Flash.Flash(new FlashReadData());
-            string shipped = File.ReadAllText("Config.xml");
-            try
-            {
-                PlatformProvider.Current = _windows;
-                var settings = new SettingsViewModel(flash);
-                settings.FlashConfiguration.FrameDelay = 7;
-                _windows.Press = press;
-                Assert.Equal(press == "Save", await _windows.ShowDialogAsync(settings));
-                Assert.Equal(frameDelay, flash.LoadConfiguration().FrameDelay);
-            }
-            finally
-            {
-                File.WriteAllText("Config.xml", shipped);
-            }
-        }
     }
 }

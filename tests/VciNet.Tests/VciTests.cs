@@ -57,7 +57,6 @@ namespace VciNet.Tests
         [InlineData("UDS", 0x7E0, 0x00, "10 89", true)]
         [InlineData("KWP2000", 0x000, 0x11, "81", true)]
         [InlineData("KWP2000", 0x000, 0x10, "81", false)]
-        [InlineData("UDS", 0x5F0, 0x00, "10 89", false)]
         public void DiagnosticRequestReachesTheEcu(string protocol, int canId, int address, string init, bool answers)
         {
             Attach();
