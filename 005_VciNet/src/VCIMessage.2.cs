@@ -53,15 +53,14 @@ namespace VciNet
         }
 
         /// <summary>
-        /// Frames a command as 0x00, length, command, data. Command is always reported as
-        /// CONFIG_PROTOCOL here, whatever command is framed.
+        /// Frames a command as 0x00, length, command, data.
         /// </summary>
         public VciMessage(VCICommand command, byte[] data)
         {
             // Copy the data into the array, place the command in first byte, then the size in second byte and data in the rest
             Payload = new byte[data.Length];
             data.CopyTo(Payload, 0);
-            Command = VCICommand.CONFIG_PROTOCOL;
+            Command = command;
 
             RawData = new byte[data.Length + 3];
             data.CopyTo(RawData, 3);

@@ -282,7 +282,10 @@ namespace VciNet
                 return false;
             }
             /* Send set bootloader to TRUE command */
-            EnterBootloader();
+            if (!EnterBootloader())
+            {
+                return false;
+            }
             var fileBytes = File.ReadAllBytes(firmwarePath);
             // This is a ceiling division. An empty file gives zero pages, so the method only
             // enters and then leaves the bootloader.
@@ -337,16 +340,16 @@ namespace VciNet
             }
             // LeaveBootloader clears the flag, resets the device and reopens it, so the handle
             // changes after this call.
-            LeaveBootloader();
-            return true;
+            return LeaveBootloader();
         }
 
         /// <summary>
         /// This variant assumes the device is already in bootloader mode. It writes 32-byte blocks
         /// in 36-byte messages (4 address bytes plus data) but still leaves the bootloader at the
-        /// end.
+        /// end. It returns false when the file is missing, a block gets no reply or the device
+        /// does not come back after the reset.
         /// </summary>
-        public void UpdateFirmwareNoSwitch(string firmwarePath)
+        public bool UpdateFirmwareNoSwitch(string firmwarePath)
         {
             const int FLASH_BASE_ADDRESS = 0x8000;
 
@@ -354,7 +357,7 @@ namespace VciNet
             if (!File.Exists(firmwarePath))
             {
                 _logger.Info("File path for firmware file is invalid");
-                return;
+                return false;
             }
             var fileBytes = File.ReadAllBytes(firmwarePath);
             int totalPages = (fileBytes.Length) / 256;
@@ -391,14 +394,14 @@ namespace VciNet
                     var writeFlash = new VciMessage(VCICommand.WRITE_FLASH, sectionWithAddress);
                     if (SendReadVCIMessage(writeFlash).Payload == null)
                     {
-                        // On a failed block it returns silently, without leaving the bootloader or
+                        // On a failed block it returns false, without leaving the bootloader or
                         // logging.
-                        return;
+                        return false;
                     }
                 }
             }
             /* Reset the MCU */
-            LeaveBootloader();
+            return LeaveBootloader();
         }
 
         /// <summary>
