@@ -35,7 +35,7 @@ namespace LicenseService
 
                 var dbFactory = new OrmLiteConnectionFactory(connectionInfo, SqlServerDialect.Provider);
 
-                Plugins.Add(new AuthFeature(() => new AuthUserSession(),
+                Plugins.Add(new AuthFeature(() => new CustomUserSession(),
                     new IAuthProvider[] {
                         new BasicAuthProvider()
                     }));
@@ -51,7 +51,7 @@ namespace LicenseService
                 string salt;
                 string hash;
 
-                saltedhash.GetHashAndSaltString("PASSWORD_PLACEHOLDER_1", out hash, out salt);
+                saltedhash.GetHashAndSaltString(ConfigurationManager.AppSettings["Password.admin"], out hash, out salt);
                 userRep.DropAndReCreateTables();
 
                 userRep.CreateUserAuth(new UserAuth
@@ -66,9 +66,9 @@ namespace LicenseService
                     PasswordHash = hash,
                     Roles = new List<string> { "Admin" }
 
-                }, "PASSWORD_PLACEHOLDER_1");
+                }, ConfigurationManager.AppSettings["Password.admin"]);
 
-                saltedhash.GetHashAndSaltString("PASSWORD_PLACEHOLDER_2", out hash, out salt);
+                saltedhash.GetHashAndSaltString(ConfigurationManager.AppSettings["Password.jdoe"], out hash, out salt);
 
                 userRep.CreateUserAuth(new UserAuth
                 {
@@ -82,10 +82,10 @@ namespace LicenseService
                     PasswordHash = hash,
                     Roles = new List<string> { "Admin" }
 
-                }, "PASSWORD_PLACEHOLDER_2");
+                }, ConfigurationManager.AppSettings["Password.jdoe"]);
 
 
-                saltedhash.GetHashAndSaltString("PASSWORD_PLACEHOLDER_3", out hash, out salt);
+                saltedhash.GetHashAndSaltString(ConfigurationManager.AppSettings["Password.asmith"], out hash, out salt);
 
                 userRep.CreateUserAuth(new UserAuth
                 {
@@ -99,9 +99,9 @@ namespace LicenseService
                     PasswordHash = hash,
                     Roles = new List<string> { "user" }
 
-                }, "PASSWORD_PLACEHOLDER_3");
+                }, ConfigurationManager.AppSettings["Password.asmith"]);
 
-                saltedhash.GetHashAndSaltString("PASSWORD_PLACEHOLDER_4", out hash, out salt);
+                saltedhash.GetHashAndSaltString(ConfigurationManager.AppSettings["Password.bjones"], out hash, out salt);
 
                 userRep.CreateUserAuth(new UserAuth
                 {
@@ -115,9 +115,9 @@ namespace LicenseService
                     PasswordHash = hash,
                     Roles = new List<string> { "user" }
 
-                }, "PASSWORD_PLACEHOLDER_4");
+                }, ConfigurationManager.AppSettings["Password.bjones"]);
 
-                saltedhash.GetHashAndSaltString("PASSWORD_PLACEHOLDER_5", out hash, out salt);
+                saltedhash.GetHashAndSaltString(ConfigurationManager.AppSettings["Password.cbrown"], out hash, out salt);
 
                 userRep.CreateUserAuth(new UserAuth
                 {
@@ -131,9 +131,9 @@ namespace LicenseService
                     PasswordHash = hash,
                     Roles = new List<string> { "user" }
 
-                }, "PASSWORD_PLACEHOLDER_5");
+                }, ConfigurationManager.AppSettings["Password.cbrown"]);
 
-                saltedhash.GetHashAndSaltString("PASSWORD_PLACEHOLDER_6", out hash, out salt);
+                saltedhash.GetHashAndSaltString(ConfigurationManager.AppSettings["Password.dwilson"], out hash, out salt);
 
                 userRep.CreateUserAuth(new UserAuth
                 {
@@ -147,13 +147,13 @@ namespace LicenseService
                     PasswordHash = hash,
                     Roles = new List<string> { "user" }
 
-                }, "PASSWORD_PLACEHOLDER_6");
+                }, ConfigurationManager.AppSettings["Password.dwilson"]);
 
-                saltedhash.GetHashAndSaltString("PASSWORD_PLACEHOLDER_7", out hash, out salt);
+                saltedhash.GetHashAndSaltString(ConfigurationManager.AppSettings["Password.eclark"], out hash, out salt);
 
                 userRep.CreateUserAuth(new UserAuth
                 {
-                    Id = 6,
+                    Id = 7,
                     UserName = "eclark",
                     DisplayName = "Eve",
                     Email = "eclark@mail.example",
@@ -163,7 +163,7 @@ namespace LicenseService
                     PasswordHash = hash,
                     Roles = new List<string> { "user" }
 
-                }, "PASSWORD_PLACEHOLDER_7");
+                }, ConfigurationManager.AppSettings["Password.eclark"]);
 
 
                 Routes.Add<Tuner>("/LicenseService")
@@ -208,6 +208,7 @@ namespace LicenseService
                 dbConn.Insert<TransactionJournal>(new TransactionJournal { TunerId = 4, Transaction = "Initial deposit", Debit = 0, Credit = 25, TimeStamp = DateTime.Now });
                 dbConn.Insert<TransactionJournal>(new TransactionJournal { TunerId = 5, Transaction = "Initial deposit", Debit = 0, Credit = 10, TimeStamp = DateTime.Now });
                 dbConn.Insert<TransactionJournal>(new TransactionJournal { TunerId = 6, Transaction = "Initial deposit", Debit = 0, Credit = 10, TimeStamp = DateTime.Now });
+                dbConn.Dispose();
             }
         }
 
