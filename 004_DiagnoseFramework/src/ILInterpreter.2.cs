@@ -952,13 +952,16 @@ internal sealed partial class ILInterpreter
             case ValueKind.Enum:
                 if (signed)
                 {
-                    // Enums are read through ToUInt64, so a negative-valued enum fails there
-                    // before the range check.
-                    value = checked((int)Convert.ToUInt64(((ObjectValue)objVar).ta()));
+                    // Enums are read through ToInt64, so a negative-valued enum reaches the range
+                    // check; a ulong enum above long.MaxValue is out of range anyway and throws.
+                    value = checked((int)Convert.ToInt64(((ObjectValue)objVar).ta()));
                 }
                 else
                 {
-                    value = (int)Convert.ToUInt64(((ObjectValue)objVar).ta());
+                    // A ulong enum is read through ToUInt64, any other through ToInt64, and the
+                    // value is truncated to 32 bits.
+                    object enumValue = ((ObjectValue)objVar).ta();
+                    value = Convert.GetTypeCode(enumValue) == TypeCode.UInt64 ? (int)Convert.ToUInt64(enumValue) : (int)Convert.ToInt64(enumValue);
                 }
                 break;
             default:

@@ -25,10 +25,11 @@ internal sealed partial class ILInterpreter
 			}
 			else if (val2 == ValueKind.Enum)
 			{
-				// Convert.ToUInt64 throws OverflowException for a negative enum value in both
-				// modes. Only the signed path also throws above long.MaxValue; the unsigned path
-				// wraps 0xFFFFFFFFFFFFFFFF to -1.
-				intPtr = (asSigned ? new IntPtr(checked((long)Convert.ToUInt64(((ObjectValue)val).GetValue()))) : new IntPtr(unchecked((long)Convert.ToUInt64(((ObjectValue)val).GetValue()))));
+				// A ulong enum is read through ToUInt64: only the signed path throws above
+				// long.MaxValue; the unsigned path wraps 0xFFFFFFFFFFFFFFFF to -1. Any other enum is
+				// read through ToInt64, so a negative value converts in both modes.
+				object enumValue = ((ObjectValue)val).GetValue();
+				intPtr = (Convert.GetTypeCode(enumValue) != TypeCode.UInt64) ? new IntPtr(Convert.ToInt64(enumValue)) : (asSigned ? new IntPtr(checked((long)Convert.ToUInt64(enumValue))) : new IntPtr(unchecked((long)Convert.ToUInt64(enumValue))));
 			}
 			else
 			{
@@ -584,6 +585,10 @@ internal sealed partial class ILInterpreter
 		{
 			Type[] genericArguments = parameterType.GetGenericArguments();
 			Type[] genericArguments2 = argumentType.GetGenericArguments();
+			if (genericArguments.Length != genericArguments2.Length)
+			{
+				return false;
+			}
 			for (int i = 0; i < genericArguments.Length; i++)
 			{
 				if (!AreTypesCompatible(genericArguments[i], genericArguments2[i], false))
@@ -887,7 +892,8 @@ internal sealed partial class ILInterpreter
 		bool num;
 		if (val2.GetKind() == ValueKind.Double)
 		{
-			num = !CompareGreater(val2, val);
+			// Unordered counts as not equal, so a NaN on either side takes the branch.
+			num = ((SmallValue)val2).GetValue() != ((SmallValue)val).GetValue();
 		}
 		else
 		{
