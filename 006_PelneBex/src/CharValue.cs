@@ -88,7 +88,7 @@ internal sealed class CharValue : TypedValue
                 break;
 
             case ValueKind.Bool:
-                SetChar(Convert.ToChar(((BoolValue) source).GetBool()));
+                SetChar((char)Convert.ToByte(((BoolValue) source).GetBool()));
                 break;
 
             case ValueKind.NativePointer:
@@ -96,7 +96,7 @@ internal sealed class CharValue : TypedValue
                 break;
 
             case ValueKind.Decimal:
-                SetChar(Convert.ToChar(((DecimalValue) source).GetDecimal()));
+                SetChar((char)Convert.ToUInt16(((DecimalValue) source).GetDecimal()));
                 break;
 
             case ValueKind.Char:
