@@ -642,7 +642,7 @@ internal sealed class BoolValue : TypedValue
                 SetBool(Convert.ToBoolean(((LongValue)other).GetLong()));
                 break;
             case ValueKind.Char:
-                SetBool(Convert.ToBoolean(((CharValue2)other).GetChar()));
+                SetBool(Convert.ToBoolean((int)((CharValue2)other).GetChar()));
                 break;
             case ValueKind.Int16:
                 SetBool(Convert.ToBoolean(((Int16Value)other).GetInt16()));
@@ -654,10 +654,10 @@ internal sealed class BoolValue : TypedValue
                 SetBool(Convert.ToBoolean(((OffsetValue)other).GetOffset()));
                 break;
             case ValueKind.NativeInt:
-                SetBool(Convert.ToBoolean((object)((NativeIntValue)other).GetPointerValue()));
+                SetBool(Convert.ToBoolean((long)(IntPtr)((NativeIntValue)other).GetPointerValue()));
                 break;
             case ValueKind.UIntPtr:
-                SetBool(Convert.ToBoolean((object)((UIntPtrValue)other).GetUIntPtr()));
+                SetBool(Convert.ToBoolean((ulong)(UIntPtr)((UIntPtrValue)other).GetUIntPtr()));
                 break;
             case ValueKind.Bool:
                 SetBool(((BoolValue)other).GetBool());
