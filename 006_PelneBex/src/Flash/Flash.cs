@@ -62,8 +62,7 @@ namespace Flash
         /// </summary>
         List<IPAFCommand> instructionList;
         /// <summary>
-        /// Accumulates the offsets reported for each PAF file and is never reset. Preparing PAF
-        /// data twice on one instance adds both sets.
+        /// Adds up the offsets reported for the PAF files of the last PrepareFileData.
         /// </summary>
         int transferSize = 0;
         byte[] fileDataMpc;
@@ -1458,6 +1457,7 @@ namespace Flash
                 return true;
             }
             instructionList = new List<IPAFCommand>();
+            transferSize = 0;
             // Throws when the list is empty and includesChanges is false, or when fileNames is
             // null.
             string fileType = StringFunctions.Right(fileNames[0], 3).ToLower();
