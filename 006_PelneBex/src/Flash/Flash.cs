@@ -413,10 +413,10 @@ namespace Flash
 
             ProgressMessages.Add("Preparing to read flash");
 
-            // This failure path leaves CommInProcess true.
             if (!this.ReadECUFlashMemory())
             {
                 CriticalError = true;
+                CommInProcess = false;
                 return false;
             }
             ProgressMessages.Add("Flash memory has been read");
