@@ -844,11 +844,15 @@ namespace Flash
             }
 
             // A map file for ME782/ME781T must be exactly 131072 bytes, the same size that
-            // ExtractMapME781T produces. A mismatch returns false without adding an error message.
+            // ExtractMapME781T produces.
             if ((this.FlashReadData.ModuleId == "ME782" | this.FlashReadData.ModuleId == "ME781T") & (StringFunctions.Right(fileName.ToLower(), 3) == "map"))
             {
                 if (fileData.Length != 131072)
+                {
+                    ErrorMessages.Add("File is not the correct size for the ECU");
+                    CriticalError = true;
                     return false;
+                }
             }
 
             return true;
@@ -1356,8 +1360,8 @@ namespace Flash
 
             foreach (string strFile in binaryPath)
             {
-                // The first file that fails validation stops the method silently. No client file
-                // is written.
+                // The first file that fails validation stops the method with its error. No client
+                // file is written.
                 if (!ValidateFileSize(strFile)) return;
                 flashClientTune.WriteDataFiles.Add(File.ReadAllBytes(strFile));
             }
