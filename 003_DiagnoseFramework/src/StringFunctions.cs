@@ -769,7 +769,7 @@ namespace DiagnoseFramework
         /// <returns></returns>
         public static bool IsNumeric(string stringToCheck)
         {
-            Regex r = new Regex(@"^([0-9]+[.]?)*[0-9]*$");
+            Regex r = new Regex(@"^([0-9]+[.])*[0-9]*$");
             return r.Match(stringToCheck).Success;
         }
 
