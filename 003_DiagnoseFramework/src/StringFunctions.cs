@@ -1933,9 +1933,11 @@ namespace DiagnoseFramework
             ICryptoTransform desDecrypt = des.CreateDecryptor();
             var cryptostream = new CryptoStream(fileStream, desDecrypt, CryptoStreamMode.Read);
 
-            var streamReader = new StreamReader(cryptostream);
-            string returnString = streamReader.ReadToEnd();
-            return returnString;
+            using (var streamReader = new StreamReader(cryptostream))
+            {
+                string returnString = streamReader.ReadToEnd();
+                return returnString;
+            }
         }
 
         //Encrypted File Decoding
