@@ -658,6 +658,7 @@ namespace DiagnoseFramework
                 indexArray[count] = Convert.ToInt32(allSubKeys.GetValue(subKeyName));
                 count++;
             }
+            allSubKeys.Close();
 
             return indexArray;
         }
@@ -719,6 +720,7 @@ namespace DiagnoseFramework
             }
             else
             {
+                currentUser.Close();
                 Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\ELDERA\" + subKey);
                 currentUser = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\ELDERA\" + subKey);
             }
@@ -729,6 +731,8 @@ namespace DiagnoseFramework
                     currentUser.SetValue(data[i].ToString(CultureInfo.InvariantCulture),
                                          data[i].ToString(CultureInfo.InvariantCulture));
             }
+            if (currentUser != null)
+                currentUser.Close();
         }
 
         /// <summary>
