@@ -77,12 +77,16 @@ namespace DiagnoseFramework.DiagObjects
                     // separators.
                     sw.Write(data);
                     sw.Flush();
-                    // Any failure, such as a null or invalid path or a locked file, is swallowed,
-                    // and that event is lost without notice.
-                    sw.Close();
                 }
+                // Any failure, such as a null or invalid path or a locked file, is swallowed,
+                // and that event is lost without notice.
                 catch 
                 {}
+                finally
+                {
+                    if (sw != null)
+                        sw.Close();
+                }
             }
         }
     }
