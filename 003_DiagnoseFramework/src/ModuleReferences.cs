@@ -36,6 +36,7 @@ namespace DiagnoseFramework
             }
             catch
             {}
+            xmlTextReader.Close();
 
             XmlNodeList moduleNodes = xmlDocument.GetElementsByTagName( "ModuleID" );
             int count = moduleNodes.Count;
@@ -85,9 +86,6 @@ namespace DiagnoseFramework
                 this.ModuleRef[ moduleIndex ] = moduleReference ;
                 moduleIndex ++;
             }
-            // The reader is closed only on success; an exception thrown earlier leaves the stream
-            // open.
-            xmlTextReader.Close();
         }
     }
 }
