@@ -322,7 +322,9 @@ namespace DiagModel.Protocol
                 continue;
             }
             var frameLength = FindItemHeader(cbsValues);
-            var cbsCount = cbsValues.Length / frameLength;
+            // No item layout found (0), or a frame shorter than the 8 bytes an item is read from,
+            // gives no items.
+            var cbsCount = frameLength < 8 ? 0 : cbsValues.Length / frameLength;
             var cbsList = new CBSItem[cbsCount];
             _logger.Info("Found at least " + Convert.ToString(cbsCount));
             for (var i = 0; i < cbsCount; i++)

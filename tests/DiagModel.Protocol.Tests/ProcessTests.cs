@@ -147,6 +147,15 @@ namespace DiagModel.Protocol.Tests
             Assert.Equal(new byte[] {6, 0xD0}, write.Skip(11).Take(2));
         }
 
+        // 24 bytes whose first id is unknown fit neither item layout; 5 bytes hold no whole item.
+        [Theory]
+        [InlineData("01 13 88", "05 13 88")]
+        [InlineData("02 50 00 06 15 00 00 00 14 01 F4 02 01 64 00 06 D0 00 00 00", "02")]
+        public void Cbs_RecordWithNoWholeItemListsNone(string from, string to)
+        {
+            Assert.Empty(new ProcessCBS(cm, Connect(from, to)).GetCBSValues(false));
+        }
+
         [Fact]
         public void EraseFaultCodes_SendsTheModulesClearCommand()
         {
