@@ -1847,9 +1847,8 @@ namespace DiagModel.Protocol
                     }
                 }
 
-                // The buffer is changed in place. If this stage is reached, the address 0x11 stage
-                // later sends whatever identifier the buffer holds last: 145 or 159 here, or 155
-                // if CAN initialisation failed.
+                // The buffer is changed in place (145, then 159); the address 0x11 stage sets 155
+                // back before its read.
                 commandSA2[1] = 145;
                 string tempString2 = StringFunctions.BytesToAscii(StringFunctions.RemoveResponseHeader2Byte(this.vc.SendRead(commandSA2)));
 
@@ -1886,6 +1885,7 @@ namespace DiagModel.Protocol
 
             if (this.vc.Initialize(this.controlModule.CommandConnect))
             {
+                commandSA2[1] = 155;
                 string checkBytes = StringFunctions.BytesToAscii(this.vc.SendRead(commandSA2));
                 // The reply is normalised by replacing one substring before matching, and the
                 // connection is closed before any return from this stage.
