@@ -76,16 +76,13 @@ namespace DiagModel.Protocol
                 {
                     returnResults = this.MBUDSSpecialInformationsEx(results);
                 }
-
-                if (this.controlModule.FaultCodeFormat == k.bi(1365821487))
+                else if (this.controlModule.FaultCodeFormat == k.bi(1365821487))
                 {
                     returnResults = this.DetermineSpecialVDSOBD(results);
                 }
-
-                // This if/else always runs after the two checks above. Its result therefore
-                // replaces whatever the earlier ModuleID and first FaultCodeFormat checks
-                // assigned.
-                if (this.controlModule.FaultCodeFormat == k.bi(1365821501))
+                // The first check that matches decides the table; the generic decoder is the
+                // fallback.
+                else if (this.controlModule.FaultCodeFormat == k.bi(1365821501))
                 {
                     returnResults = this.DetermineSpecialVDSOBD(results);
                 }
@@ -110,15 +107,12 @@ namespace DiagModel.Protocol
                 {
                     returnResults = this.MBUDSSpecialInformationsEx(results);
                 }
-
-                if (this.controlModule.FaultCodeFormat == k.bi(1365821487))
+                else if (this.controlModule.FaultCodeFormat == k.bi(1365821487))
                 {
                     returnResults = this.DetermineSpecialVDSOBD(results);
                 }
-
-                // As in the branch above, this final if/else decides the returned table,
-                // overriding the two preceding assignments.
-                if (this.controlModule.FaultCodeFormat == k.bi(1365821501))
+                // As in the branch above, the first check that matches decides the table.
+                else if (this.controlModule.FaultCodeFormat == k.bi(1365821501))
                 {
                     returnResults = this.DetermineSpecialVDSOBD(results);
                 }
