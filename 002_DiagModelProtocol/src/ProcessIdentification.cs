@@ -1566,9 +1566,9 @@ namespace DiagModel.Protocol
         {
             string[,] returnResults = new string[2, 16];
 
-            // Offsets 166 to 226 are read, beyond the length guard. The table is only filled when
-            // the reply is longer than 166 bytes.
-            if (resultArray.Length > 166)
+            // Offsets 166 to 226 are read. The table is only filled when the reply reaches the
+            // single bytes at 210 and 211; the text at 219 stays empty on a shorter reply.
+            if (resultArray.Length > 211)
             {
                 returnResults[0, 0] = AnlaufString.fl();
                 returnResults[0, 1] = AnlaufString.ex();
