@@ -598,9 +598,9 @@ namespace DiagModel.Protocol
                 returnresult[0, 1] = k.bi(1365827089);
                 returnresult[1, 1] = tempDataString;
                 // Only for message address 16, three characters starting at the first occurrence
-                // of the marker are stored in the shared static DME type. If the marker is
-                // missing, IndexOf returns -1 and Substring throws, and nothing here catches it.
-                if (this.controlModule.ProtocolConfig.MessageAddress == 16)
+                // of the marker are stored in the shared static DME type. Without the marker the
+                // DME type is left as it is.
+                if (this.controlModule.ProtocolConfig.MessageAddress == 16 && tempDataString.IndexOf(k.bi(1365827304), StringComparison.Ordinal) >= 0)
                 {
                     ControlModule.Kwp1281DmeType = tempDataString.Substring(tempDataString.IndexOf(k.bi(1365827304), StringComparison.Ordinal), 3);
                 }
