@@ -1587,9 +1587,9 @@ namespace DiagModel.Protocol
         }
 
         /// <summary>
-        /// The layout is chosen from byte 1 of the reply. Replies shorter than 11 bytes return
-        /// labels only. All twelve value cells are written at the end, even when the selected case
-        /// leaves some empty or zero.
+        /// The layout is chosen from byte 1 of the reply. Replies shorter than 11 bytes, or than 13
+        /// for the binary layouts (all but 64), return labels only. All twelve value cells are
+        /// written at the end, even when the selected case leaves some empty or zero.
         /// </summary>
         private string[,] DetermineSpecialModuleEx(byte[] resultArray)
         {
@@ -1655,7 +1655,7 @@ namespace DiagModel.Protocol
                 resultMask = 128;
             }
 
-            if (resultArray.Length < 11)
+            if (resultArray.Length < 11 || (resultArray.Length < 13 && resultMask != 64))
             {
                 return returnResults;
             }
