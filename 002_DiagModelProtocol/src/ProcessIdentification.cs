@@ -167,7 +167,7 @@ namespace DiagModel.Protocol
         #region PorscheXXXGetInformations
 
         /// <summary>
-        /// Unlike RequestIdentification, most branches here build an N×2 table: one row per entry,
+        /// Unlike RequestIdentification, every branch here builds an N×2 table: one row per entry,
         /// with the label in column 0 and the value in column 1. RequestInformationTable depends on
         /// that layout.
         /// </summary>
@@ -199,7 +199,15 @@ namespace DiagModel.Protocol
             else if (protocol == k.bi(1365819914))
             {
                 results = this.vc.SendRead(this.controlModule.CommandConnect[0].command);
-                returnResults = this.DetermineSpecialModule(results);
+                // DetermineSpecialModule gives labels in row 0 and values in row 1; each becomes
+                // a row here, with a spare last row as the N×2 builders leave.
+                string[,] special = this.DetermineSpecialModule(results);
+                returnResults = new string[special.GetLength(1) + 1, 2];
+                for (int i = 0; i < special.GetLength(1); i++)
+                {
+                    returnResults[i, 0] = special[0, i];
+                    returnResults[i, 1] = special[1, i];
+                }
             }
             else if (protocol == k.bi(1365819929) || protocol == k.bi(1365819943) || protocol == k.bi(1365820132))
             {
