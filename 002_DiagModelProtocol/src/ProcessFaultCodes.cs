@@ -487,15 +487,14 @@ namespace DiagModel.Protocol
         }
 
         /// <summary>
-        /// Both replies must be at least 3 bytes, but byte 3 of the first reply is also read. A
-        /// 3-byte first reply throws, and nothing in this method catches it.
+        /// The first reply must be at least 4 bytes (bytes 0 to 3 are read), the second at least 3.
         /// </summary>
         private FaultCode[] GMLAN313CF(byte[] reccvdata, byte[] reccvdata2)
         {
             var codes = new FaultCode[16];
             int counter = 0;
 
-            if ((reccvdata2.Length < 3) | (reccvdata.Length < 3))
+            if ((reccvdata2.Length < 3) | (reccvdata.Length < 4))
             {
                 return new FaultCode[0];
             }
