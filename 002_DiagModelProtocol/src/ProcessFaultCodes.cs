@@ -691,12 +691,12 @@ namespace DiagModel.Protocol
             int i = 0;
             foreach (byte[] x in reccvdatak2000)
             {
-                // Any record shorter than 19 bytes replaces the whole result with an empty array.
-                // Later records then index into that empty array.
+                // Any record shorter than 19 bytes replaces the whole result with an empty array
+                // and ends the read.
                 if (x.Length < 19)
                 {
                     fc = new FaultCode[0];
-                    continue;
+                    break;
                 }
                 // In this format the fault id is byte 2 of each record.
                 uint id = x[2];
