@@ -740,10 +740,10 @@ namespace DiagModel.Protocol
                     0x1A, 0x9B
                 };
             // The reply is decoded as text and checked for a fixed prefix and a marker. When both
-            // are found, the module is read at the alternate address. Substring(0, 7) throws if
-            // the text is shorter than 7 characters.
+            // are found, the module is read at the alternate address. A text shorter than the
+            // 7-character prefix leaves the usual address.
             string reccv = Encoding.UTF7.GetString(conn.SendRead(start1));
-            if (reccv.Substring(0, 7) == k.bi(1365820689) && reccv.IndexOf(k.bi(1365820703), StringComparison.Ordinal) > 0)
+            if (reccv.Length >= 7 && reccv.Substring(0, 7) == k.bi(1365820689) && reccv.IndexOf(k.bi(1365820703), StringComparison.Ordinal) > 0)
             {
                 alternateAddress = true;
             }
