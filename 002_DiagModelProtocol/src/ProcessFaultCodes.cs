@@ -804,7 +804,7 @@ namespace DiagModel.Protocol
                 // fault.
                 if (new2[q, 0] > 0)
                 {
-                    tc[q].FaultId = (uint)new2[q, 0];
+                    tc[numOfFCds].FaultId = (uint)new2[q, 0];
                     if (new2[q, 0] > 0)
                     {
                         numOfFCds++;
@@ -812,9 +812,8 @@ namespace DiagModel.Protocol
                 }
             }
             var foundCodes = new FaultCode[numOfFCds];
-            // foundCodes is filled from the first numOfFCds slots of tc. A zero id in an early
-            // slot therefore shifts which slots are copied. Slots with no table match keep default
-            // values.
+            // The ids are packed into the first numOfFCds slots of tc, and foundCodes is filled
+            // from those. Slots with no table match keep default values.
             for (var g = 0; g < numOfFCds; g++)
             {
                 for (int j = 0; j < controlModule.PossibleFaultCodes.Count; j++)
