@@ -888,8 +888,8 @@ namespace DiagModel.Protocol
                 {
                     start1[1] = (byte)i;
                     byte[] reccvdata2 = conn.SendRead(start1);
-                    // A reply longer than 1 byte but shorter than 3 throws on reccvdata2[2].
-                    if (reccvdata2.Length > 1)
+                    // A reply shorter than 3 bytes holds no id and leaves the slot empty.
+                    if (reccvdata2.Length > 2)
                     {
                         fc[i - 1].FaultId = reccvdata2[2];
                     }
