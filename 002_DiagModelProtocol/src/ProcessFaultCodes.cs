@@ -2604,13 +2604,13 @@ namespace DiagModel.Protocol
 
         /// <summary>
         /// Each set bit maps to a fixed id. Example: bit 3 of byte 14 is id 5, and bit 0 of byte 15
-        /// is id 10. Byte 4 bit 0 and byte 16 bit 0 both give 18. The reply must reach byte 21 even
-        /// though only length above 3 is checked.
+        /// is id 10. Byte 4 bit 0 and byte 16 bit 0 both give 18. A reply that does not reach
+        /// byte 21 gives no codes.
         /// </summary>
         private FaultCode[] BitmaskFaultRead(byte[] faultData)
         {
             var noCodes = new FaultCode[0];
-            if (faultData.Length <= 3)
+            if (faultData.Length <= 21)
             {
                 return noCodes;
             }
