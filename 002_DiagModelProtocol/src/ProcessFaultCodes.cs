@@ -1748,7 +1748,7 @@ namespace DiagModel.Protocol
                             break;
                         }
                     }
-                    fc[i].FaultDesc += ProcessStatusByte(faultData[i + 2]);
+                    fc[i].FaultDesc += ProcessStatusByte(faultData[position - 2]);
                     if (controlModule.SupportsFreezeFrames)
                     {
                         fc[i].FreezeFrames = ReadFreezeFrames(ref fc[i]);
