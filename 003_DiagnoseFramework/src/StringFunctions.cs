@@ -2166,8 +2166,16 @@ namespace DiagnoseFramework
             if (currentCode > 0xFF)
                 return currentCode;
 
-            //Convert Hex to Decimal For 3 Byte Conversion
-            return Convert.ToUInt32(Convert.ToString((long)currentCode, 16), 10);
+            //Convert Hex to Decimal For 3 Byte Conversion; a byte with a digit A to F is no BCD code and
+            //gives 0, as in ByteBCDToInt
+            try
+            {
+                return Convert.ToUInt32(Convert.ToString((long)currentCode, 16), 10);
+            }
+            catch (FormatException)
+            {
+                return 0;
+            }
         }
 
         public static byte Calculate7BitParity(byte address)

@@ -84,6 +84,8 @@ namespace DiagnoseFramework.Tests
             Assert.Equal("AA BB", StringFunctions.ConvertBytesToHexString(StringFunctions.ConvertOptionValue("AA BB", "&hh")));
             Assert.Equal("00FF 1234 ", StringFunctions.ConvertUint16SToHexString(new ushort[] {0xFF, 0x1234}));
             Assert.Equal("Negative Response 0x89", StringFunctions.ErrorMeaning(0x89));
+            Assert.Equal(12u, StringFunctions.ConvertFCByteToInt(0x12));
+            Assert.Equal(0u, StringFunctions.ConvertFCByteToInt(0x1A));
         }
     }
 }
