@@ -1,3 +1,4 @@
+using System.Numerics;
 using DiagnoseFramework;
 
 namespace VciNet
@@ -56,15 +57,14 @@ namespace VciNet
     }
 
     /// <summary>
-    /// The exponent and modulus are each held in 64 bits, so the modulus can be at most 64 bits
-    /// long.
+    /// The exponent and modulus are each held as a BigInteger, so a modulus of any length fits.
     /// </summary>
     public struct RSAPubKey
     {
-        public ulong PublicExponent;
-        public ulong PublicModulus;
+        public BigInteger PublicExponent;
+        public BigInteger PublicModulus;
 
-        public RSAPubKey(ulong E, ulong N)
+        public RSAPubKey(BigInteger E, BigInteger N)
         {
             PublicExponent = E;
             PublicModulus = N;
@@ -73,10 +73,10 @@ namespace VciNet
 
     public struct RSAPriKey
     {
-        public ulong PrivateExponent;
-        public ulong PrivateModulus;
+        public BigInteger PrivateExponent;
+        public BigInteger PrivateModulus;
 
-        public RSAPriKey(ulong D, ulong N)
+        public RSAPriKey(BigInteger D, BigInteger N)
         {
             PrivateExponent = D;
             PrivateModulus = N;
