@@ -125,7 +125,7 @@ namespace LicenseService.Tests
             Assert.Equal(20, Number("SELECT CreditBalance FROM Tuner WHERE Id = @p0", 3));
         }
 
-        // L:291 leaves a new tuner inactive, so it cannot buy until support activates it: the code says so, and it stays.
+        // TunerInterface adds the tuner without setting AccountActive, so it cannot buy until support activates it.
         [Fact]
         public void TunerInterfaceAddsAnInactiveTunerWithItsCableAndCredits()
         {
