@@ -212,8 +212,7 @@ namespace LicenseService
             {
                 var NeededLicenses = db.Select<VINLicense>("Status={0}", 0);
 
-                ResponseNeededLicenses thisResponse = new ResponseNeededLicenses { NeededLicenses = NeededLicenses.ToArray() };
-                return thisResponse;
+                return new ResponseNeededLicenses { NeededLicenses = NeededLicenses.ToArray() };
             };
         }
 
@@ -232,14 +231,14 @@ namespace LicenseService
         /// <summary>
         /// This service stores the tampering report and deactivates the account of the tuner that owns the reported cable
         /// </summary>
-        /// <param name="reportLicense">Class defined from client</param>
+        /// <param name="reportTampering">Class defined from client</param>
         [Authenticate]
-        public object Post(ReportTampering reportLicense)
+        public object Post(ReportTampering reportTampering)
         {
             using (IDbConnection db = DbConnectionFactory.OpenDbConnection())
             {
-                InterfaceCable thisCable = db.QuerySingle<InterfaceCable>("Select TunerId FROM InterfaceCable WHERE CableSerial = {0}".SqlFormat(reportLicense.CableSerial));
-                db.Insert<ReportTampering>(reportLicense);
+                InterfaceCable thisCable = db.QuerySingle<InterfaceCable>("Select TunerId FROM InterfaceCable WHERE CableSerial = {0}".SqlFormat(reportTampering.CableSerial));
+                db.Insert<ReportTampering>(reportTampering);
                  
                 db.Update<Tuner>("AccountActive='false'", "Id=" + thisCable.TunerId );
              
@@ -285,14 +284,14 @@ namespace LicenseService
         /// <returns>Tuner Id</returns>
         public object Post(TunerInterface tunerInterface)    
         {
-            int LastToken;
+            int tunerId;
             using (IDbConnection db = DbConnectionFactory.OpenDbConnection())
             {
                 db.Insert<Tuner>(new Tuner { Name = tunerInterface.Name, CreditBalance = 0 });
 
-                LastToken = (int)db.GetLastInsertId();
+                tunerId = (int)db.GetLastInsertId();
 
-                db.Insert<InterfaceCable>(new InterfaceCable {  CableSerial = tunerInterface.CableSerial, TunerId = LastToken });
+                db.Insert<InterfaceCable>(new InterfaceCable {  CableSerial = tunerInterface.CableSerial, TunerId = tunerId });
 
                 if (tunerInterface.CreditBalance > 0)
                 {
@@ -301,22 +300,22 @@ namespace LicenseService
                     db.Insert<TransactionJournal>(new TransactionJournal
                     {
                         Credit = tunerInterface.CreditBalance,
-                        TunerId = LastToken,
+                        TunerId = tunerId,
                         Debit = 0,
                         Transaction = "Initial credits with purchase",
                         TimeStamp = DateTime.Now
                     });
                     
                     string SQL = "UPDATE Tuner Set CreditBalance = (SELECT Sum([Credit]) - Sum([Debit]) as 'Balance' " +
-                    "FROM [LicenseService].[dbo].[TransactionJournal] WHERE TunerId = " + LastToken.ToString() +
-                    " GROUP BY [TunerId]) where id = " + LastToken.ToString();
+                    "FROM [LicenseService].[dbo].[TransactionJournal] WHERE TunerId = " + tunerId.ToString() +
+                    " GROUP BY [TunerId]) where id = " + tunerId.ToString();
 
                     db.ExecuteSql(SQL);
                 }
                    
             }
 
-            return new TunerResponse() { Result = "Tuner and interface added TunerID is " + LastToken.ToString() };
+            return new TunerResponse() { Result = "Tuner and interface added TunerID is " + tunerId.ToString() };
         }
 
         /// <summary>
