@@ -309,12 +309,12 @@ namespace DiagnoseFramework
             DateTime dt = DateTime.Now;
             string year = dt.Year.ToString(CultureInfo.InvariantCulture);
             string month = Pad(dt.Month.ToString(CultureInfo.InvariantCulture), 2, "0");
-            string day = Pad(dt.Hour.ToString(CultureInfo.InvariantCulture), 2, "0");
-            string hour = Pad(dt.Day.ToString(CultureInfo.InvariantCulture), 2, "0");
+            string hour = Pad(dt.Hour.ToString(CultureInfo.InvariantCulture), 2, "0");
+            string day = Pad(dt.Day.ToString(CultureInfo.InvariantCulture), 2, "0");
             string min = Pad(dt.Minute.ToString(CultureInfo.InvariantCulture), 2, "0");
             string sec = Pad(dt.Second.ToString(CultureInfo.InvariantCulture), 2, "0");
 
-            return year + "-" + month + "-" + hour + "-" + day + "-" + min + "-" + sec;
+            return year + "-" + month + "-" + day + "-" + hour + "-" + min + "-" + sec;
         }
 
         /// <summary>
