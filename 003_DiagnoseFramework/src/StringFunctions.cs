@@ -549,8 +549,7 @@ namespace DiagnoseFramework
         public static uint SetLowByte(uint currentVal, byte lowByte)
         {
             var mask = currentVal & 0xFFFFFF00;
-            byte newVal = lowByte;
-            return mask + newVal;
+            return mask + lowByte;
         }
 
         //Remove Command ID
@@ -1939,8 +1938,7 @@ namespace DiagnoseFramework
 
             using (var streamReader = new StreamReader(cryptostream))
             {
-                string returnString = streamReader.ReadToEnd();
-                return returnString;
+                return streamReader.ReadToEnd();
             }
         }
 
@@ -2033,10 +2031,7 @@ namespace DiagnoseFramework
             if (data.Length < 1)
                 return string.Empty;
 
-            IEnumerable<byte> rgBytes = data;
-            string dtcString = string.Empty;
-            dtcString = rgBytes.Aggregate(dtcString, (current, intByte) => current + ConvertByteToHexString(intByte));
-            return dtcString;
+            return data.Aggregate(string.Empty, (current, intByte) => current + ConvertByteToHexString(intByte));
         }
 
         /// <summary>
