@@ -24,9 +24,9 @@ namespace DiagnoseFramework
             int segment = 0;
             CodeValue[] CodingCodeValue = new CodeValue[] { };
             int CV = 0;
-            CodeValueOption[] CodeValueOption = new CodeValueOption[] { };
+            CodeValueOption[] CodeValueOptions = new CodeValueOption[] { };
             int CVoption = 0;
-            CodingChecksum[] CodingChecksumstest = new CodingChecksum[] { };
+            CodingChecksum[] CodingChecksums = new CodingChecksum[] { };
             int Checksum = 0;
             string ReadCodeMask = String.Empty;
         
@@ -113,7 +113,7 @@ namespace DiagnoseFramework
                                     Checksum = 0;
                                     // Checks are attached to the segment read most recently, and
                                     // the counter restarts for each segment.
-                                    CodingChecksumstest = new CodingChecksum[Convert.ToInt32(reader.Value)];
+                                    CodingChecksums = new CodingChecksum[Convert.ToInt32(reader.Value)];
                                 }
                             }
                             reader.MoveToElement();
@@ -155,7 +155,7 @@ namespace DiagnoseFramework
                                     // Options go into a new array for each value, and its length
                                     // comes from OptionCount. A value with options but no
                                     // OptionCount would write into the previous value's array.
-                                    CodeValueOption = new CodeValueOption[Convert.ToInt32(reader.Value)];
+                                    CodeValueOptions = new CodeValueOption[Convert.ToInt32(reader.Value)];
                                 }
                             }
                             reader.MoveToElement();
@@ -186,11 +186,11 @@ namespace DiagnoseFramework
                             reader.MoveToElement();
                         }
                         option.Description = reader.ReadString();
-                        CodeValueOption[CVoption] = option;
+                        CodeValueOptions[CVoption] = option;
                         CVoption++;
                         // The partly filled array is assigned each time. After the last option it
                         // holds every entry, and until then the remaining slots are null.
-                        CodingCodeValue[CV - 1].CodeValueOptions = CodeValueOption;
+                        CodingCodeValue[CV - 1].CodeValueOptions = CodeValueOptions;
                         // Reattaches the value array to the current segment, so a segment's
                         // CodeValues stays null until its first option is read.
                         SegmentArr[segment - 1].CodeValues = CodingCodeValue;
@@ -235,8 +235,8 @@ namespace DiagnoseFramework
                         }
                         // A check element that comes before any CodingSegment makes segment - 1
                         // equal -1 and throws.
-                        CodingChecksumstest[Checksum] = checksum;
-                        SegmentArr[segment - 1].CodingChecksums = CodingChecksumstest;
+                        CodingChecksums[Checksum] = checksum;
+                        SegmentArr[segment - 1].CodingChecksums = CodingChecksums;
                         Checksum++;
                     }
                 }
@@ -249,7 +249,7 @@ namespace DiagnoseFramework
         #region Fields
         string warning;
         string memoryformat;
-        int segment;
+        int segmentCount;
         byte index;
         string filename;
         #endregion
@@ -268,8 +268,8 @@ namespace DiagnoseFramework
         
         public int SegmentCount
         {
-            get { return segment; }
-            set { segment = value; }
+            get { return segmentCount; }
+            set { segmentCount = value; }
         }
 
         public string FileName
