@@ -555,8 +555,7 @@ namespace DiagnoseFramework {
                 }
                 num = 0;
                 foreach (XmlNode node4 in elementsByTagName4) {
-                    FaultCode faultCode;
-                    faultCode = default(FaultCode);
+                    FaultCode faultCode = default(FaultCode);
                     foreach (XmlAttribute attrib4 in node4.Attributes) {
                         // "3digitfaultid", "faultId" and "5digitfaultid" all fill FaultId as
                         // hexadecimal. For example, "01A2" becomes 418. If several are present,
@@ -616,9 +615,8 @@ namespace DiagnoseFramework {
                 ActualValues = new ActualValues[elementsByTagName5.Count];
                 num = 0;
                 foreach (XmlNode xmlNode15 in elementsByTagName5) {
-                    XmlAttributeCollection attributes = xmlNode15.Attributes;
                     ActualValues actualValue = new ActualValues();
-                    foreach (XmlAttribute xmlAttribute2 in attributes) {
+                    foreach (XmlAttribute xmlAttribute2 in xmlNode15.Attributes) {
                         if (xmlAttribute2.Name == "avid") {
                             actualValue.AVId = Convert.ToInt32(xmlAttribute2.Value);
                         }
@@ -703,10 +701,8 @@ namespace DiagnoseFramework {
                 ActualValueGroups = new ActualValueGroups[elementsByTagName6.Count];
                 num = 0;
                 foreach (XmlNode node6 in elementsByTagName6) {
-                    XmlAttributeCollection attributes2 = node6.Attributes;
-                    ActualValueGroups actualValueGroups;
-                    actualValueGroups = default(ActualValueGroups);
-                    foreach (XmlAttribute xmlAttribute3 in attributes2) {
+                    ActualValueGroups actualValueGroups = default(ActualValueGroups);
+                    foreach (XmlAttribute xmlAttribute3 in node6.Attributes) {
                         if (xmlAttribute3.Name == "sortPos") {
                             actualValueGroups.SortPost = Convert.ToInt32(xmlAttribute3.Value);
                         }
@@ -920,8 +916,7 @@ namespace DiagnoseFramework {
                 SupportsCoding = true;
                 var codingIndex = 0;
                 foreach (XmlNode xmlNode20 in elementsByTagName11) {
-                    CodingReferance codingReferance;
-                    codingReferance = default(CodingReferance);
+                    CodingReferance codingReferance = default(CodingReferance);
                     foreach (XmlAttribute attrib9 in xmlNode20.Attributes) {
                         if (attrib9.Name == "codingIndex") {
                             // codingIndex is hexadecimal and must fit in one byte ("FF" at most).
@@ -1026,11 +1021,10 @@ namespace DiagnoseFramework {
                 FreezeFrameReferances = new FreezeFrameReferance[elementsByTagName14.Count];
                 num = 0;
                 foreach (XmlNode xmlNode22 in elementsByTagName14) {
-                    XmlAttributeCollection attributes3 = xmlNode22.Attributes;
                     // Exactly four references are kept; missing ones stay zero, and a zero
                     // reference may need to be treated as empty by callers.
                     FreezeFrameReferances[num].referances = new uint[4];
-                    foreach (XmlAttribute xmlAttribute9 in attributes3) {
+                    foreach (XmlAttribute xmlAttribute9 in xmlNode22.Attributes) {
                         if (xmlAttribute9.Name == "faultCode") {
                             FreezeFrameReferances[num].faultCode = Convert.ToUInt32(xmlAttribute9.Value, 16);
                         }
@@ -1084,9 +1078,8 @@ namespace DiagnoseFramework {
                 // Each format element restarts from default values, so with several elements only
                 // the last one's settings remain.
                 foreach (XmlNode node14 in elementsByTagName16) {
-                    XmlAttributeCollection attributes4 = node14.Attributes;
                     _freezeFrameFormatting = default(FreezeFrameFormatting);
-                    foreach (XmlAttribute xmlAttribute11 in attributes4) {
+                    foreach (XmlAttribute xmlAttribute11 in node14.Attributes) {
                         if (xmlAttribute11.Name == "readCommand") {
                             _freezeFrameFormatting.readCommand = StringFunctions.ConvertXMLStringToBytes(xmlAttribute11.Value);
                         }
