@@ -527,7 +527,6 @@ namespace VciNet
         public void SetupLogging()
         {
             var fileTarget = new FileTarget { Layout = "${qpc} ${logger} ${message}" };
-            var myTarget = new NullTarget();
             if (Debugger.IsAttached)
             {
                 fileTarget.FileName = Application.StartupPath + "\\logfile.log";
@@ -1101,7 +1100,6 @@ namespace VciNet
 
         public byte[] ReadKLine(int kline, int timeout)
         {
-            var received = new byte[0];
             var readKline = new VciMessage(VCICommand.READ_KLINE, new byte[] { });
             return SendReadVCIMessage(readKline).Payload;
         }
@@ -1145,7 +1143,6 @@ namespace VciNet
         /// </summary>
         private bool WriteEEPROMSection(ushort address, byte[] data)
         {
-            ushort readAddress = (ushort)address;
             if (address + data.Length > 0x4000)
             {
                 return false;
@@ -1154,7 +1151,7 @@ namespace VciNet
             {
                 return false;
             }
-            byte[] targetAddress = BitConverter.GetBytes(readAddress);
+            byte[] targetAddress = BitConverter.GetBytes(address);
             var writeData = new byte[data.Length + 3];
             targetAddress.CopyTo(writeData, 0);
             writeData[2] = (byte)data.Length;
