@@ -126,10 +126,10 @@ namespace VciNet
             DevicePreset = true;
         }
 
-        public Vci(HidDevice hidId)
+        public Vci(HidDevice hidDevice)
         {
             SetupLogging();
-            _selectedDevice = hidId;
+            _selectedDevice = hidDevice;
             _selectedDevice?.OpenDevice();
             _logger.Info("Logging started");
             _logger.Info("VCI Detected");
