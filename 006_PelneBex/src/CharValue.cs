@@ -54,7 +54,7 @@ internal sealed class CharValue : TypedValue
                 break;
 
             case ValueKind.IntAlt:
-                SetChar((char)((IntValue2) source).GetInt());
+                SetChar((char)((Int32Value) source).GetInt());
                 break;
 
             case ValueKind.Long:

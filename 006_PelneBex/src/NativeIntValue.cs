@@ -74,7 +74,7 @@ internal sealed class NativeIntValue : TypedValue
                 return this;
 
             case ValueKind.Int:
-                this.SetPointerValue(new IntPtr(((IntValue2) source).GetInt()));
+                this.SetPointerValue(new IntPtr(((Int32Value) source).GetInt()));
                 return this;
 
             case ValueKind.Long:

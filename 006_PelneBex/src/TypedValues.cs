@@ -366,7 +366,7 @@ internal sealed class ObjectValue : TypedValue
     }
 }
 
-internal sealed class IntValue2 : TypedValue
+internal sealed class Int32Value : TypedValue
 {
     private int value;
 
@@ -408,7 +408,7 @@ internal sealed class IntValue2 : TypedValue
 
     public override TypedValue Clone()
     {
-        IntValue2 copy = new IntValue2();
+        Int32Value copy = new Int32Value();
         copy.SetInt(value);
         copy.SetValueType(GetValueType());
         return copy;
@@ -439,7 +439,7 @@ internal sealed class IntValue2 : TypedValue
                 SetInt(((SmallIntValue)other).GetSmallInt());
                 break;
             case ValueKind.Int:
-                SetInt(((IntValue2)other).GetInt());
+                SetInt(((Int32Value)other).GetInt());
                 break;
             case ValueKind.Long:
                 SetInt(Convert.ToInt32(((LongValue)other).GetLong()));
@@ -549,7 +549,7 @@ internal sealed class LongValue : TypedValue
                 SetLong(((SmallIntValue)other).GetSmallInt());
                 break;
             case ValueKind.Int:
-                SetLong(((IntValue2)other).GetInt());
+                SetLong(((Int32Value)other).GetInt());
                 break;
             case ValueKind.Long:
                 SetLong(((LongValue)other).GetLong());
@@ -636,7 +636,7 @@ internal sealed class BoolValue : TypedValue
                 SetBool(Convert.ToBoolean(((SmallIntValue)other).GetSmallInt()));
                 break;
             case ValueKind.Int:
-                SetBool(Convert.ToBoolean(((IntValue2)other).GetInt()));
+                SetBool(Convert.ToBoolean(((Int32Value)other).GetInt()));
                 break;
             case ValueKind.Long:
                 SetBool(Convert.ToBoolean(((LongValue)other).GetLong()));
@@ -759,7 +759,7 @@ internal sealed class ByteValue : TypedValue
                 SetByte((byte)((SmallIntValue)other).GetSmallInt());
                 break;
             case ValueKind.Int:
-                SetByte((byte)((IntValue2)other).GetInt());
+                SetByte((byte)((Int32Value)other).GetInt());
                 break;
             case ValueKind.Long:
                 SetByte((byte)((LongValue)other).GetLong());
