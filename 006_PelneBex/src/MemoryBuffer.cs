@@ -115,7 +115,7 @@ internal class MemoryBuffer : IDisposable
 
     public virtual void Close()
     {
-        Dispose2(true);
+        Dispose(true);
         GC.SuppressFinalize(this);
     }
 
@@ -124,7 +124,7 @@ internal class MemoryBuffer : IDisposable
         Close();
     }
 
-    protected virtual void Dispose2(bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
         // Repeat Close or Dispose calls are no-ops. The array is kept, so GetRawBuffer still
         // returns it.
