@@ -47,7 +47,7 @@ public sealed class UiTaskRunner
 	public Task ContinueWithUi2<TResult>(Task<TResult> antecedent, Action action)
 	{
 		Task<TResult> task = antecedent;
-		var handler = new SuccessHandler2<TResult>();
+		var handler = new ContinueHandler<TResult>();
 		handler.Callback = action;
 		return task.ContinueWith(new Action<Task<TResult>>(handler.Handle), CancellationToken.None, TaskContinuationOptions.None, this.scheduler);
 	}
@@ -83,7 +83,7 @@ public sealed class UiTaskRunner
 	public Task ContinueOnFault2<TResult>(Task<TResult> antecedent, Action<Exception> action)
 	{
 		Task<TResult> task = antecedent;
-		var handler = new FaultedHandler2<TResult>();
+		var handler = new FaultedHandler<TResult>();
 		handler.Callback = action;
 		return task.ContinueWith(new Action<Task<TResult>>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, this.GetScheduler());
 	}
@@ -91,7 +91,7 @@ public sealed class UiTaskRunner
 	public Task ContinueOnCancel2(Task antecedent, Action action)
 	{
 		Task task = antecedent;
-		var handler = new CanceledHandler2();
+		var handler = new CanceledHandler();
 		handler.Callback = action;
 		// Runs only if the antecedent ends cancelled.
 		return task.ContinueWith(new Action<Task>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnCanceled, this.GetScheduler());
@@ -126,7 +126,7 @@ public sealed class UiTaskRunner
 		}
 	}
 
-	private sealed class SuccessHandler2<T>
+	private sealed class ContinueHandler<T>
 	{
 		public Action Callback;
 
@@ -146,7 +146,7 @@ public sealed class UiTaskRunner
 		}
 	}
 
-	private sealed class CanceledHandler2
+	private sealed class CanceledHandler
 	{
 		public Action Callback;
 
@@ -166,7 +166,7 @@ public sealed class UiTaskRunner
 		}
 	}
 
-	private sealed class FaultedHandler2<T>
+	private sealed class FaultedHandler<T>
 	{
 		public Action<Exception> Callback;
 
