@@ -44,7 +44,7 @@ public sealed class UiTaskRunner
 		return task.ContinueWith(new Action<Task>(handler.Handle), CancellationToken.None, TaskContinuationOptions.None, this.scheduler);
 	}
 
-	public Task ContinueWithUi2<TResult>(Task<TResult> antecedent, Action action)
+	public Task ContinueWithUi<TResult>(Task<TResult> antecedent, Action action)
 	{
 		Task<TResult> task = antecedent;
 		var handler = new ContinueHandler<TResult>();
@@ -61,7 +61,7 @@ public sealed class UiTaskRunner
 		return task.ContinueWith(new Action<Task>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, this.scheduler);
 	}
 
-	public Task ContinueOnSuccess2<TResult>(Task<TResult> antecedent, Action<TResult> action)
+	public Task ContinueOnSuccess<TResult>(Task<TResult> antecedent, Action<TResult> action)
 	{
 		Task<TResult> task = antecedent;
 		var handler = new ResultHandler<TResult>();
@@ -80,7 +80,7 @@ public sealed class UiTaskRunner
 		return task.ContinueWith(new Action<Task>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, this.GetScheduler());
 	}
 
-	public Task ContinueOnFault2<TResult>(Task<TResult> antecedent, Action<Exception> action)
+	public Task ContinueOnFault<TResult>(Task<TResult> antecedent, Action<Exception> action)
 	{
 		Task<TResult> task = antecedent;
 		var handler = new FaultedHandler<TResult>();
@@ -88,7 +88,7 @@ public sealed class UiTaskRunner
 		return task.ContinueWith(new Action<Task<TResult>>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, this.GetScheduler());
 	}
 
-	public Task ContinueOnCancel2(Task antecedent, Action action)
+	public Task ContinueOnCancel(Task antecedent, Action action)
 	{
 		Task task = antecedent;
 		var handler = new CanceledHandler();
