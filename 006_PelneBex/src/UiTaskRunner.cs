@@ -36,73 +36,65 @@ public sealed class UiTaskRunner
 
 	public Task ContinueWithUi(Task antecedent, Action action)
 	{
-		Task task = antecedent;
 		var handler = new ContinueHandler();
 		handler.Callback = action;
 		// Runs whatever state the antecedent ends in, so the action cannot tell success from fault
 		// or cancellation.
-		return task.ContinueWith(new Action<Task>(handler.Handle), CancellationToken.None, TaskContinuationOptions.None, this.scheduler);
+		return antecedent.ContinueWith(new Action<Task>(handler.Handle), CancellationToken.None, TaskContinuationOptions.None, this.scheduler);
 	}
 
 	public Task ContinueWithUi<TResult>(Task<TResult> antecedent, Action action)
 	{
-		Task<TResult> task = antecedent;
 		var handler = new ContinueHandler<TResult>();
 		handler.Callback = action;
-		return task.ContinueWith(new Action<Task<TResult>>(handler.Handle), CancellationToken.None, TaskContinuationOptions.None, this.scheduler);
+		return antecedent.ContinueWith(new Action<Task<TResult>>(handler.Handle), CancellationToken.None, TaskContinuationOptions.None, this.scheduler);
 	}
 
 	public Task ContinueOnSuccess(Task antecedent, Action action)
 	{
-		Task task = antecedent;
 		var handler = new SuccessHandler();
 		handler.Callback = action;
 		// Skipped when the antecedent faults or is cancelled; the returned task is then cancelled.
-		return task.ContinueWith(new Action<Task>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, this.scheduler);
+		return antecedent.ContinueWith(new Action<Task>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, this.scheduler);
 	}
 
 	public Task ContinueOnSuccess<TResult>(Task<TResult> antecedent, Action<TResult> action)
 	{
-		Task<TResult> task = antecedent;
 		var handler = new ResultHandler<TResult>();
 		handler.Callback = action;
 		// Runs only after success, so reading the result here does not rethrow.
-		return task.ContinueWith(new Action<Task<TResult>>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, this.GetScheduler());
+		return antecedent.ContinueWith(new Action<Task<TResult>>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, this.GetScheduler());
 	}
 
 	public Task ContinueOnFault(Task antecedent, Action<Exception> action)
 	{
-		Task task = antecedent;
 		var handler = new FaultedHandler();
 		handler.Callback = action;
 		// The action receives the AggregateException wrapping the antecedent's errors, not the
 		// inner exception.
-		return task.ContinueWith(new Action<Task>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, this.GetScheduler());
+		return antecedent.ContinueWith(new Action<Task>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, this.GetScheduler());
 	}
 
 	public Task ContinueOnFault<TResult>(Task<TResult> antecedent, Action<Exception> action)
 	{
-		Task<TResult> task = antecedent;
 		var handler = new FaultedHandler<TResult>();
 		handler.Callback = action;
-		return task.ContinueWith(new Action<Task<TResult>>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, this.GetScheduler());
+		return antecedent.ContinueWith(new Action<Task<TResult>>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, this.GetScheduler());
 	}
 
 	public Task ContinueOnCancel(Task antecedent, Action action)
 	{
-		Task task = antecedent;
 		var handler = new CanceledHandler();
 		handler.Callback = action;
 		// Runs only if the antecedent ends cancelled.
-		return task.ContinueWith(new Action<Task>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnCanceled, this.GetScheduler());
+		return antecedent.ContinueWith(new Action<Task>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnCanceled, this.GetScheduler());
 	}
 
 	public Task ContinueOnCancel<TResult>(Task<TResult> antecedent, Action action)
 	{
-		Task<TResult> task = antecedent;
 		var handler = new CanceledHandler<TResult>();
 		handler.Callback = action;
-		return task.ContinueWith(new Action<Task<TResult>>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnCanceled, this.GetScheduler());
+		return antecedent.ContinueWith(new Action<Task<TResult>>(handler.Handle), CancellationToken.None, TaskContinuationOptions.OnlyOnCanceled, this.GetScheduler());
 	}
 
 	private sealed class ResultHandler<T>
