@@ -1023,8 +1023,8 @@ namespace Flash
         {
             int returnValue = 0;
             icontrolModule.ProtocolConfig.Protocol = "UDS";
-            icontrolModule.ProtocolConfig.DeviceCanId = (ushort)0x6F0;
-            icontrolModule.ProtocolConfig.SourceCanId = (ushort)0x5F0;
+            icontrolModule.ProtocolConfig.DeviceCanId = 0x6F0;
+            icontrolModule.ProtocolConfig.SourceCanId = 0x5F0;
             icontrolModule.ProtocolConfig.InterPacketTime = flashConfig.FrameDelay;
             ivehicleConnector.SetProtocolConfig(icontrolModule.ProtocolConfig);
 
