@@ -140,7 +140,7 @@ namespace Flash
         /// The struct is passed as a class instance so the native call can fill it in.
         /// </summary>
         [DllImport("Kernel32", EntryPoint = "GetSystemPowerStatus")]
-        private static extern bool GetSystemPowerStatus(SystemPowerStatus systemPowerStatus_0);
+        private static extern bool GetSystemPowerStatus(SystemPowerStatus systemPowerStatus);
         public bool CheckForACPower()
         {
             SystemPowerStatus sysPower = new SystemPowerStatus();
