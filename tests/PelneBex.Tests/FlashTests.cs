@@ -36,7 +36,7 @@ namespace PelneBex.Tests
         [InlineData("SW0156", "11", "ME78T")]
         [InlineData("SW0193", "11", "ME781TRecovery")]
         [InlineData("SW0156", "10", "ME711")]
-        [InlineData("SW0S3.", "11", "MS31")] // not supported: refused, not driven by no process
+        [InlineData("SW0S3.", "11", "MS31")] // not supported: no process drives it, so it is refused
         public void DetectsCableAndEngineTypeAndReadsParameters(string identification, string address, string type)
         {
             Flash.Flash flash = Attach("SW0156", identification, "address=\"11", "address=\"" + address);
