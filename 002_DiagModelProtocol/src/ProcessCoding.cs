@@ -19,8 +19,7 @@ namespace DiagModel.Protocol
 
         public void SecureAccess(string temp)
         {
-            var psa = new ProcessSecureAccess(_controlModule, _vehicleConnector);
-            var result = psa.SecureAccess();
+            new ProcessSecureAccess(_controlModule, _vehicleConnector).SecureAccess();
         }
 
         private static bool IsProtocolWithoutCoding(string protocol)

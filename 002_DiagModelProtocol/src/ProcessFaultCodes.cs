@@ -3292,8 +3292,7 @@ namespace DiagModel.Protocol
             // The secure-access handshake runs on this module and connection. Its result is not
             // checked, so the clear is attempted whether or not the module unlocked. The seedkey
             // argument is not passed on.
-            var SKGO = new ProcessSecureAccess(this.controlModule, this.conn);
-            bool WeakBool = SKGO.SecureAccess();
+            new ProcessSecureAccess(this.controlModule, this.conn).SecureAccess();
         }
 
         /// <summary>

@@ -230,8 +230,7 @@ namespace DiagModel.Protocol
         /// </summary>
         private void PorscheInformationsSeedKey(string seedKey)
         {
-            ProcessSecureAccess cSecureAccess = new ProcessSecureAccess(this.controlModule, this.vc);
-            cSecureAccess.SecureAccess();
+            new ProcessSecureAccess(this.controlModule, this.vc).SecureAccess();
         }
 
         /// <summary>
