@@ -124,13 +124,11 @@ namespace DiagModel.Protocol
             }
             if (protocol == k.bi(1365819954))
             {
-                byte[] reccvdato20312K2 = conn.SendRead(controlModule.CommandReadFaults[0].command);
-                return K2000Read(reccvdato20312K2, 1);
+                return K2000Read(conn.SendRead(controlModule.CommandReadFaults[0].command), 1);
             }
             if (protocol == k.bi(1365820638))
             {
-                byte[] reccvdato20312K22 = conn.SendRead(controlModule.CommandReadFaults[0].command);
-                return K2000Read(reccvdato20312K22, 1);
+                return K2000Read(conn.SendRead(controlModule.CommandReadFaults[0].command), 1);
             }
             if (protocol == k.bi(1365820155) || protocol == k.bi(1365820100))
             {
@@ -446,13 +444,11 @@ namespace DiagModel.Protocol
                     counter++;
                 }
 
-                var faultCodes1 = new FaultCode[counter];
+                faultCodes = new FaultCode[counter];
                 for (i = 0; i < counter; i++)
                 {
-                    faultCodes1[i] = fc[i];
+                    faultCodes[i] = fc[i];
                 }
-
-                faultCodes = faultCodes1;
 
             }
             catch (Exception)
@@ -775,7 +771,7 @@ namespace DiagModel.Protocol
                 start4[3] = 0x88;
             }
 
-            var new2 = new byte[10, 2];
+            var readPairs = new byte[10, 2];
             for (int j = 0; j < 10; j++)
             {
                 var temp = conn.SendRead(start4);
@@ -783,18 +779,17 @@ namespace DiagModel.Protocol
                 {
                     // Bytes 1 and 2 of each reply are kept. Byte 0 is skipped. A reply shorter
                     // than 3 bytes throws here, and nothing in this method catches it.
-                    new2[j, b] = temp[b + 1];
+                    readPairs[j, b] = temp[b + 1];
                 }
                 // Each of the 10 reads steps the address by 30. Example: 3680650 + 30 = 3680680 =
                 // 0x3829A8, so the next request carries 0x38, 0x29, 0xA8.
                 highReading = highReading + 30;
-                byte[] Add;
-                Add = BitConverter.GetBytes(highReading);
-                // The bytes of the little-endian int are written in reverse (Add[2], Add[1],
-                // Add[0]) so the address goes out high byte first.
-                start4[1] = Add[2];
-                start4[2] = Add[1];
-                start4[3] = Add[0];
+                byte[] addressBytes = BitConverter.GetBytes(highReading);
+                // The bytes of the little-endian int are written in reverse (addressBytes[2],
+                // addressBytes[1], addressBytes[0]) so the address goes out high byte first.
+                start4[1] = addressBytes[2];
+                start4[2] = addressBytes[1];
+                start4[3] = addressBytes[0];
             }
             var tc = new FaultCode[10];
             int numOfFCds = 0;
@@ -802,10 +797,10 @@ namespace DiagModel.Protocol
             {
                 // Only the first byte of each read pair is taken as a fault id, and zero means no
                 // fault.
-                if (new2[q, 0] > 0)
+                if (readPairs[q, 0] > 0)
                 {
-                    tc[numOfFCds].FaultId = (uint)new2[q, 0];
-                    if (new2[q, 0] > 0)
+                    tc[numOfFCds].FaultId = (uint)readPairs[q, 0];
+                    if (readPairs[q, 0] > 0)
                     {
                         numOfFCds++;
                     }
@@ -1120,8 +1115,7 @@ namespace DiagModel.Protocol
         /// <returns></returns>
         private string FindforExtraStatus(byte faultByte)
         {
-            byte temp = faultByte;
-            if (temp <= 0x11)
+            if (faultByte <= 0x11)
             {
                 if (faultByte == 0x00)
                 {
