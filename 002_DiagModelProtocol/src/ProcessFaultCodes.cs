@@ -3298,7 +3298,7 @@ namespace DiagModel.Protocol
             foreach (FaultCode faultCode in controlModule.CurrentFaultCodes)
             {
 
-                byte[] setSpeed1 =
+                byte[] command =
                     {
                         0x19,
                         0x06,
@@ -3312,9 +3312,9 @@ namespace DiagModel.Protocol
                 // bits, and they are written high byte first. Example: FaultId 0x1234 gives bytes
                 // 3 and 4 = 0x12, 0x34. Any bits above 16 are dropped.
                 byte[] sw = BitConverter.GetBytes(faultCode.FaultId);
-                setSpeed1[3] = sw[1];
-                setSpeed1[4] = sw[0];
-                conn.SendRead(setSpeed1);
+                command[3] = sw[1];
+                command[4] = sw[0];
+                conn.SendRead(command);
             }
             return true;
         }
