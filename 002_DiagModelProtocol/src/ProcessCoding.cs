@@ -260,10 +260,9 @@ namespace DiagModel.Protocol
             result = 0;
             var codingData = new byte[0];
             var protocol = _controlModule.ProtocolConfig.Protocol;
-            var @switch = protocol == Protocols.KWP2000_ecu || protocol == Protocols.KWP2000_MB ||
-                          protocol == Protocols.KWP2000;
 
-            if (@switch)
+            if (protocol == Protocols.KWP2000_ecu || protocol == Protocols.KWP2000_MB ||
+                protocol == Protocols.KWP2000)
             {
                 var cmdRead = new byte[] {0x1A, 0x9B};
                 var rawCoding = StringFunctions.RemoveResponseHeaderKwp2000(_vehicleConnector.SendRead(cmdRead));

@@ -29,12 +29,10 @@ namespace DiagModel.Protocol
         /// </summary>
         public void PopulateInitialResults(List<byte[]> initialData)
         {
-            byte[] results = null;
             this.initalResults = new List<byte[]>();
             foreach (byte[] result in initialData)
             {
-                results = result;
-                this.initalResults.Add(results);
+                this.initalResults.Add(result);
             }
         }
 
