@@ -94,8 +94,7 @@ namespace DiagModel.Protocol
                 case "Kwp2000Slow":
                     return true;
                 default:
-                    var cm = new ComError {desc = "Unknown protocol: " + controlModule.ProtocolConfig.Protocol};
-                    controlModule.CommErrors = cm;
+                    controlModule.CommErrors = new ComError {desc = "Unknown protocol: " + controlModule.ProtocolConfig.Protocol};
                     break;
             }
 
@@ -274,8 +273,7 @@ namespace DiagModel.Protocol
                 case "Kwp1281":
                     return CalculateReadyStatusISO();
                 default:
-                    var cm = new ComError {desc = "Unknown protocol: " + controlModule.ProtocolConfig.Protocol};
-                    controlModule.CommErrors = cm;
+                    controlModule.CommErrors = new ComError {desc = "Unknown protocol: " + controlModule.ProtocolConfig.Protocol};
                     break;
             }
 
@@ -512,8 +510,7 @@ namespace DiagModel.Protocol
                 case "Kwp1281":
                     return RefreshInputSignalsAlfaRomeo();
                 default:
-                    var cm = new ComError {desc = "Unknown protocol: " + controlModule.ProtocolConfig.Protocol};
-                    controlModule.CommErrors = cm;
+                    controlModule.CommErrors = new ComError {desc = "Unknown protocol: " + controlModule.ProtocolConfig.Protocol};
                     break;
             }
 
@@ -831,8 +828,7 @@ namespace DiagModel.Protocol
                 case "VagKwp1281":
                     return RefreshActualValuesVagKwp1281();
                 default:
-                    var cm = new ComError {desc = "Unknown protocol: " + controlModule.ProtocolConfig.Protocol};
-                    controlModule.CommErrors = cm;
+                    controlModule.CommErrors = new ComError {desc = "Unknown protocol: " + controlModule.ProtocolConfig.Protocol};
                     break;
             }
 

@@ -100,11 +100,10 @@ namespace DiagModel.Protocol
             }
             else if (!IsProtocolWithoutCoding(protocol))
             {
-                var error = new ComError
+                _controlModule.CommErrors = new ComError
                 {
                     desc = "Unknown protocol " + _controlModule.ProtocolConfig.Protocol
                 };
-                _controlModule.CommErrors = error;
             }
 
             return new byte[0];
@@ -184,11 +183,10 @@ namespace DiagModel.Protocol
             }
             if (!IsProtocolWithoutCoding(protocol))
             {
-                var error = new ComError
+                _controlModule.CommErrors = new ComError
                 {
                     desc = "Unknown protocol " + _controlModule.ProtocolConfig.Protocol
                 };
-                _controlModule.CommErrors = error;
             }
 
             return false;
@@ -219,11 +217,10 @@ namespace DiagModel.Protocol
             }
             else if (protocol != Protocols.KWP2000 && protocol != Protocols.UDS && !IsProtocolWithoutCoding(protocol))
             {
-                var error = new ComError
+                _controlModule.CommErrors = new ComError
                 {
                     desc = "Unknown protocol " + _controlModule.ProtocolConfig.Protocol
                 };
-                _controlModule.CommErrors = error;
             }
             return new byte[0];
         }
@@ -246,11 +243,10 @@ namespace DiagModel.Protocol
             }
             else if (protocol != Protocols.KWP2000 && protocol != Protocols.UDS && !IsProtocolWithoutCoding(protocol))
             {
-                var error = new ComError
+                _controlModule.CommErrors = new ComError
                 {
                     desc = "Unknown protocol " + _controlModule.ProtocolConfig.Protocol
                 };
-                _controlModule.CommErrors = error;
             }
             return false;
         }

@@ -177,8 +177,7 @@ namespace DiagModel.Protocol
 
             // Unknown protocols record a communication error on the module and return an empty
             // array rather than throwing.
-            var commErrors = new ComError { desc = k.bi(1365820556) + controlModule.ProtocolConfig.Protocol };
-            controlModule.CommErrors = commErrors;
+            controlModule.CommErrors = new ComError { desc = k.bi(1365820556) + controlModule.ProtocolConfig.Protocol };
             return codes;
         }
 
@@ -264,8 +263,7 @@ namespace DiagModel.Protocol
 
             // Same fallback as the live read: an unknown protocol records an error and decodes
             // nothing.
-            var commErrors = new ComError { desc = k.bi(1365820556) + controlModule.ProtocolConfig.Protocol };
-            controlModule.CommErrors = commErrors;
+            controlModule.CommErrors = new ComError { desc = k.bi(1365820556) + controlModule.ProtocolConfig.Protocol };
             return codes;
         }
 
