@@ -195,7 +195,7 @@ namespace DiagModel.Protocol
             {
                 _logger.Info("No CBS value changes requested");
             }
-            else if (selectcbs.ResetType == (byte) 2)
+            else if (selectcbs.ResetType == 2)
             {
                 _logger.Info("Adjusting CBS value to " + Convert.ToString(AdjustMonth, 10) + "." +
                              Convert.ToString(AdjustYear));

@@ -797,7 +797,7 @@ namespace DiagModel.Protocol
                 // fault.
                 if (readPairs[q, 0] > 0)
                 {
-                    tc[numOfFCds].FaultId = (uint)readPairs[q, 0];
+                    tc[numOfFCds].FaultId = readPairs[q, 0];
                     if (readPairs[q, 0] > 0)
                     {
                         numOfFCds++;
@@ -1095,7 +1095,7 @@ namespace DiagModel.Protocol
                 }
                 else
                 {
-                    logger.Info(k.bi(1365820888) + Convert.ToString((long)fc.FaultId, 16) + k.bi(1365820845));
+                    logger.Info(k.bi(1365820888) + Convert.ToString(fc.FaultId, 16) + k.bi(1365820845));
                 }
                 counter++;
                 if (counter == count)
@@ -2994,7 +2994,7 @@ namespace DiagModel.Protocol
             byte[] command = controlModule.FreezeFrameFormatting.readCommand;
             // The id's low 16 bits are written into the module's stored read command, high byte
             // first, at the configured position. The shared array is changed in place.
-            BitConverter.GetBytes(StringFunctions.SwitchEndianShort((short)faultCode.FaultId)).CopyTo(command, (int)controlModule.FreezeFrameFormatting.faultCodePostion);
+            BitConverter.GetBytes(StringFunctions.SwitchEndianShort((short)faultCode.FaultId)).CopyTo(command, controlModule.FreezeFrameFormatting.faultCodePostion);
             byte[] reply = conn.SendRead(command);
             if (reply.Length < 4)
             {
@@ -3003,8 +3003,8 @@ namespace DiagModel.Protocol
             if (reply.Length > 16)
             {
                 // The counter and AltCode are set on the caller's code, which is passed by ref.
-                faultCode.FrequencyCounter = reply[(int)controlModule.FreezeFrameFormatting.countPosition];
-                faultCode.AltCode = StringFunctions.ConvertBytesPCodeToString(reply, (int)controlModule.FreezeFrameFormatting.pCodePosition, 2);
+                faultCode.FrequencyCounter = reply[controlModule.FreezeFrameFormatting.countPosition];
+                faultCode.AltCode = StringFunctions.ConvertBytesPCodeToString(reply, controlModule.FreezeFrameFormatting.pCodePosition, 2);
                 int frameCount = faultCode.FrequencyCounter;
                 if (frameCount > 3)
                 {
@@ -3100,7 +3100,7 @@ namespace DiagModel.Protocol
         {
             var tobeReturned = k.bi(1365820797);
             // The low nibble selects the text, and 0 gives an empty string with no prefix.
-            switch ((byte)(currentByte & 0x0F))
+            switch (currentByte & 0x0F)
             {
                 case 0x00:
                     return string.Empty;

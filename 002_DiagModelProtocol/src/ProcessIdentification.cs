@@ -331,7 +331,7 @@ namespace DiagModel.Protocol
                     strFault = k.bi(1365824955);
                 }
 
-                int intFaultCode = Convert.ToInt32(results[0] & 127);
+                int intFaultCode = results[0] & 127;
                 strFault = strFault + Convert.ToString(intFaultCode);
             }
 
