@@ -319,7 +319,6 @@ namespace DiagModel.Protocol
             for (var i = 0; i < cbsValues.Length; i++)
             {
                 cbsValues[i] = cbsResult[i + 3];
-                continue;
             }
             var frameLength = FindItemHeader(cbsValues);
             // No item layout found (0), or a frame shorter than the 8 bytes an item is read from,
