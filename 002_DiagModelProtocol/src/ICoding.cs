@@ -5,7 +5,7 @@ namespace DiagModel.Protocol
     /// </summary>
     public interface ICoding
     {
-        void SecureAccess(string temp);
+        void SecureAccess(string seedKey);
         byte[] ReadCoding(byte[] blockID, bool seedKeyRequired, out bool success);
         bool WriteCoding(byte[] blockID, bool seedKeyRequired, byte[] codingData);
         byte[] ReadUserData(byte blockID, out bool success);

@@ -17,7 +17,7 @@ namespace DiagModel.Protocol
             _vehicleConnector = vehicleConnector;
         }
 
-        public void SecureAccess(string temp)
+        public void SecureAccess(string seedKey)
         {
             new ProcessSecureAccess(_controlModule, _vehicleConnector).SecureAccess();
         }
