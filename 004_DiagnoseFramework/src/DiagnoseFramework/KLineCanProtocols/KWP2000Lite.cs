@@ -223,7 +223,7 @@ namespace DiagnoseFramework.KLineCanProtocols
 
         public void KeepAlive(CommandContainer[] keepAliveCommand)
         {
-            var data = SendRead(keepAliveCommand[0].command);
+            SendRead(keepAliveCommand[0].command);
         }
 
         /// <summary>
@@ -255,16 +255,14 @@ namespace DiagnoseFramework.KLineCanProtocols
         {
             // 0x82 is sent as the service byte. The reply is read but ignored, so Disconnect never
             // fails because the ECU is silent.
-            var data = new byte[] { 0x82 };
-            this.SendRead(data);
+            this.SendRead(new byte[] { 0x82 });
             
             Log.Info("Disconnect: ");
         }
 
         public List<byte[]> SendRead(List<byte[]> dataToSend)
         {
-            List<byte[]> result = dataToSend.Select(data => SendRead(data)).ToList();
-            return result;
+            return dataToSend.Select(data => SendRead(data)).ToList();
         }
 
         public byte[] SendRead(byte[] dataToSend)

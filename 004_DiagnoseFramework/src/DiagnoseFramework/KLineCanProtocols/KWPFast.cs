@@ -181,7 +181,7 @@ namespace DiagnoseFramework.KLineCanProtocols
         
         public void KeepAlive(CommandContainer[] keepAliveCommand)
         {
-            var data = SendRead(keepAliveCommand[0].command);
+            SendRead(keepAliveCommand[0].command);
         }
 
         public void ConfigureInterfaceForSimulation()
@@ -196,12 +196,10 @@ namespace DiagnoseFramework.KLineCanProtocols
 
         public List<byte[]> SendRead(List<byte[]> dataToSend)
         {
-            byte[] firstSend;
             var result = new List<byte[]>();
             foreach (var send in dataToSend)
             {
-                firstSend = send;
-                result.Add(SendRead(firstSend));                
+                result.Add(SendRead(send));                
             }            
             return result;
         }
@@ -300,7 +298,6 @@ namespace DiagnoseFramework.KLineCanProtocols
         /// </summary>
         private byte[] ReadCAN()
         {
-            bool _;
             uint originAddress = 0x600;
             originAddress = originAddress + _protocolConfig.ToolAddress;
 

@@ -57,7 +57,7 @@ namespace DiagnoseFramework.KLineCanProtocols
 
         public void KeepAlive(CommandContainer[] keepAliveCommand)
         {
-            var data = SendRead(keepAliveCommand[0].command);
+            SendRead(keepAliveCommand[0].command);
         }
 
         public void ConfigureInterfaceForSimulation()
