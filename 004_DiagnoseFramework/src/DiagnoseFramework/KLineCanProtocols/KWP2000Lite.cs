@@ -102,18 +102,15 @@ namespace DiagnoseFramework.KLineCanProtocols
         private bool TryInitKLWP(byte kLine)
         {
             _microCAN2.CommandMode();
-            // The out values are named result and value here, but other methods receive the same
-            // pair as interpacket and interByte. The order in which they go into sendArray follows
-            // that naming.
-            _microCAN2.InterByteCalc(_protocolConfig.InterByteTime, out var result, out var value);
+            _microCAN2.InterByteCalc(_protocolConfig.InterByteTime, out var interByteLow, out var interByteHigh);
             _microCAN2.SetTimeouts(500, 500);
 
             byte[] sendArray = new byte[5];
             sendArray[0] = 0x12;
             sendArray[1] = _protocolConfig.MessageAddress;
             sendArray[2] = kLine;
-            sendArray[3] = value;
-            sendArray[4] = result;
+            sendArray[3] = interByteHigh;
+            sendArray[4] = interByteLow;
             _microCAN2.SetTimeouts(500, 500);
             _microCAN2.SendMessageK2CP(sendArray);
             // This reads away the box's own reply to the command, so that ReadMessageKLWP sees the
@@ -134,7 +131,7 @@ namespace DiagnoseFramework.KLineCanProtocols
             // The first timeout is long because the box performs the wake-up pattern before it
             // answers.
             _microCAN2.SetTimeouts(2500, 500);
-            _microCAN2.InterByteCalc(_protocolConfig.InterByteTime, out byte interpacket, out byte interByte);
+            _microCAN2.InterByteCalc(_protocolConfig.InterByteTime, out _, out _);
             byte[] sendArray = new byte[5];
             sendArray[0] = 0x13;
             sendArray[1] = _protocolConfig.InitAddress;
@@ -193,7 +190,7 @@ namespace DiagnoseFramework.KLineCanProtocols
         {
             _microCAN2.CommandMode();
             _microCAN2.SetTimeouts(500, 500);
-            _microCAN2.InterByteCalc(_protocolConfig.InterByteTime, out var result, out var value);
+            _microCAN2.InterByteCalc(_protocolConfig.InterByteTime, out var interByteLow, out var interByteHigh);
 
             // Here the out order is (low, high), but the bytes are stored high first in sendArray.
             _microCAN2.KWPBaudToUBRR((uint)_protocolConfig.BaudRate, out var baudL, out var baudH);
@@ -201,8 +198,8 @@ namespace DiagnoseFramework.KLineCanProtocols
             byte[] sendArray = new byte[6];
             sendArray[0] = 0x11;
             sendArray[1] = kLine;
-            sendArray[2] = value;
-            sendArray[3] = result;
+            sendArray[2] = interByteHigh;
+            sendArray[3] = interByteLow;
             sendArray[4] = baudH;
             sendArray[5] = baudL;
 
@@ -234,15 +231,15 @@ namespace DiagnoseFramework.KLineCanProtocols
         {
             _microCAN2.CommandMode();
             _microCAN2.SetTimeouts(500, 500);
-            _microCAN2.InterByteCalc(_protocolConfig.InterByteTime, out var result, out var value);
+            _microCAN2.InterByteCalc(_protocolConfig.InterByteTime, out var interByteLow, out var interByteHigh);
 
             _microCAN2.KWPBaudToUBRR((uint)_protocolConfig.BaudRate, out var baudL, out var baudH);
 
             byte[] sendArray = new byte[6];
             sendArray[0] = 0x11;
             sendArray[1] = 0x01;
-            sendArray[2] = value;
-            sendArray[3] = result;
+            sendArray[2] = interByteHigh;
+            sendArray[3] = interByteLow;
             sendArray[4] = baudH;
             sendArray[5] = baudL;
 
@@ -285,7 +282,7 @@ namespace DiagnoseFramework.KLineCanProtocols
 
             int startTime = ProtocolUtil.timeGetTime();
             int maxResponseTime = 400;
-            bool night = false;
+            bool done = false;
             int timeout = startTime + maxResponseTime;
             do
             {
@@ -318,7 +315,7 @@ namespace DiagnoseFramework.KLineCanProtocols
                         }
                         else if (recData[2] == 0x22)
                         {
-                            night = true;
+                            done = true;
                         }
                         else if (recData[2] == 0x23)
                         {                            
@@ -330,15 +327,15 @@ namespace DiagnoseFramework.KLineCanProtocols
                         }
                         else
                         {
-                            night = true;
+                            done = true;
                         }
                     }
                 }
                 if (timeout < ProtocolUtil.timeGetTime())
                 {                    
-                    night = true;
+                    done = true;
                 }
-            } while (night == false);
+            } while (done == false);
                         
             // Once the deadline passes, this holds the last frame read, which may be empty or an
             // unrelated frame.

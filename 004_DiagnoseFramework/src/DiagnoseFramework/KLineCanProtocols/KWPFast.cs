@@ -157,10 +157,8 @@ namespace DiagnoseFramework.KLineCanProtocols
         private void KWPInitKLine(byte klineR)
         {
             _microCAN2.CommandMode();
-            _microCAN2.InterByteCalc(_protocolConfig.InterByteTime, out var interbyte, out var interpacket);
-            // The out names are swapped compared with the (low, high) order used elsewhere, so
-            // sendArray[9] is the second out value.
-            _microCAN2.KWPBaudToUBRR(9600, out var baudh, out var baudl);
+            _microCAN2.InterByteCalc(_protocolConfig.InterByteTime, out var interByteLow, out var interByteHigh);
+            _microCAN2.KWPBaudToUBRR(9600, out var baudl, out var baudh);
             byte[] sendArray = new byte[11];
             sendArray[0] = 0x0f;
             sendArray[1] = 0x03;
@@ -169,10 +167,10 @@ namespace DiagnoseFramework.KLineCanProtocols
             sendArray[4] = 0x00;
             sendArray[5] = 0x08;
             sendArray[6] = 0x01;
-            sendArray[7] = interpacket;
-            sendArray[8] = interbyte;
-            sendArray[9] = baudl;
-            sendArray[10] = baudh;
+            sendArray[7] = interByteHigh;
+            sendArray[8] = interByteLow;
+            sendArray[9] = baudh;
+            sendArray[10] = baudl;
             _microCAN2.SendMessageK2CP(sendArray);
             // Resets the header state the box keeps for service 0x03; ReadBMWDS3 calls the
             // no-argument form after each frame.
@@ -217,7 +215,7 @@ namespace DiagnoseFramework.KLineCanProtocols
         /// </summary>
         public byte[] Read()
         {
-            bool night = false;
+            bool done = false;
             int maxResponseTime = 400;
             int startTime = ProtocolUtil.timeGetTime();
             int timeout = startTime + maxResponseTime;
@@ -246,7 +244,7 @@ namespace DiagnoseFramework.KLineCanProtocols
                         }
                         else if (recData[2] == 0x22)
                         {
-                            night = true;
+                            done = true;
                         }
                         else if (recData[2] == 0x23)
                         {
@@ -256,15 +254,15 @@ namespace DiagnoseFramework.KLineCanProtocols
                         }
                         else
                         {
-                            night = true;
+                            done = true;
                         }
                     }
                 }
                 if (timeout < ProtocolUtil.timeGetTime())
                 {
-                    night = true;
+                    done = true;
                 }     
-            } while (night == false);
+            } while (done == false);
 
             return recData;
         }
