@@ -166,17 +166,17 @@ internal sealed partial class ILInterpreter
     private StackValue AndValues(StackValue a, StackValue b)
     {
         StackValue result;
-        switch (a.__nd13c1b3415642ee00ee8259f())
+        switch (a.GetKind())
         {
             case ValueKind.Int32:
-                switch (b.__nd13c1b3415642ee00ee8259f())
+                switch (b.GetKind())
                 {
                     case ValueKind.Int32:
                     {
-                        int value = ((Int32Value)a).ahb();
-                        int value2 = ((Int32Value)b).ahb();
+                        int value = ((Int32Value)a).GetValue();
+                        int value2 = ((Int32Value)b).GetValue();
                         Int32Value obj = new Int32Value();
-                        obj.ahc(value & value2);
+                        obj.SetValue(value & value2);
                         result = obj;
                         break;
                     }
@@ -184,21 +184,21 @@ internal sealed partial class ILInterpreter
                     {
                         // An Int32 with a long-backed enum widens to Int64, for example 0xFF &
                         // (long)flags.
-                        int value5 = ((Int32Value)a).ahb();
-                        Type underlyingType = Enum.GetUnderlyingType(b.__n24b13ebbf3a737c7dd3287bb().GetType());
+                        int value5 = ((Int32Value)a).GetValue();
+                        Type underlyingType = Enum.GetUnderlyingType(b.GetObject().GetType());
                         bool flag = underlyingType == typeof(long) || underlyingType == typeof(ulong);
                         if (flag)
                         {
-                            long y = Convert.ToInt64(b.__n24b13ebbf3a737c7dd3287bb());
+                            long y = Convert.ToInt64(b.GetObject());
                             Int64Value obj = new Int64Value();
-                            obj.mn((long)value5 & y);
+                            obj.SetValue((long)value5 & y);
                             result = obj;
                         }
                         else
                         {
-                            int y2 = Convert.ToInt32(b.__n24b13ebbf3a737c7dd3287bb());
+                            int y2 = Convert.ToInt32(b.GetObject());
                             Int32Value obj2 = new Int32Value();
-                            obj2.ahc(value5 & y2);
+                            obj2.SetValue(value5 & y2);
                             result = obj2;
                         }
                         break;
@@ -208,23 +208,23 @@ internal sealed partial class ILInterpreter
                 }
                 return result;
             case ValueKind.Int64:
-                switch (b.__nd13c1b3415642ee00ee8259f())
+                switch (b.GetKind())
                 {
                     case ValueKind.Int64:
                     {
-                        long num2 = ((Int64Value)a).mm();
-                        long value7 = ((Int64Value)b).mm();
+                        long num2 = ((Int64Value)a).GetValue();
+                        long value7 = ((Int64Value)b).GetValue();
                         Int64Value obj = new Int64Value();
-                        obj.mn(num2 & value7);
+                        obj.SetValue(num2 & value7);
                         result = obj;
                         break;
                     }
                     case ValueKind.Enum:
                     {
-                        long num3 = ((Int64Value)a).mm();
-                        long y3 = Convert.ToInt64(b.__n24b13ebbf3a737c7dd3287bb());
+                        long num3 = ((Int64Value)a).GetValue();
+                        long y3 = Convert.ToInt64(b.GetObject());
                         Int64Value obj = new Int64Value();
-                        obj.mn(num3 & y3);
+                        obj.SetValue(num3 & y3);
                         result = obj;
                         break;
                     }
@@ -233,60 +233,60 @@ internal sealed partial class ILInterpreter
                 }
                 return result;
             case ValueKind.Enum:
-                switch (b.__nd13c1b3415642ee00ee8259f())
+                switch (b.GetKind())
                 {
                     case ValueKind.Int32:
                     {
-                        Type underlyingType2 = Enum.GetUnderlyingType(a.__n24b13ebbf3a737c7dd3287bb().GetType());
+                        Type underlyingType2 = Enum.GetUnderlyingType(a.GetObject().GetType());
                         bool flag2 = underlyingType2 == typeof(long) || underlyingType2 == typeof(ulong);
                         if (flag2)
                         {
-                            long x = Convert.ToInt64(a.__n24b13ebbf3a737c7dd3287bb());
-                            long value8 = ((Int32Value)b).ahb();
+                            long x = Convert.ToInt64(a.GetObject());
+                            long value8 = ((Int32Value)b).GetValue();
                             Int64Value obj = new Int64Value();
-                            obj.mn(x & value8);
+                            obj.SetValue(x & value8);
                             result = obj;
                         }
                         else
                         {
-                            int x2 = Convert.ToInt32(a.__n24b13ebbf3a737c7dd3287bb());
-                            int value9 = ((Int32Value)b).ahb();
+                            int x2 = Convert.ToInt32(a.GetObject());
+                            int value9 = ((Int32Value)b).GetValue();
                             Int32Value obj2 = new Int32Value();
-                            obj2.ahc(x2 & value9);
+                            obj2.SetValue(x2 & value9);
                             result = obj2;
                         }
                         break;
                     }
                     case ValueKind.Int64:
                     {
-                        long x3 = Convert.ToInt64(a.__n24b13ebbf3a737c7dd3287bb());
-                        long value10 = ((Int64Value)b).mm();
+                        long x3 = Convert.ToInt64(a.GetObject());
+                        long value10 = ((Int64Value)b).GetValue();
                         Int64Value obj = new Int64Value();
-                        obj.mn(x3 & value10);
+                        obj.SetValue(x3 & value10);
                         result = obj;
                         break;
                     }
                     case ValueKind.Enum:
                     {
-                        Type underlyingType3 = Enum.GetUnderlyingType(a.__n24b13ebbf3a737c7dd3287bb().GetType());
-                        Type underlyingType4 = Enum.GetUnderlyingType(b.__n24b13ebbf3a737c7dd3287bb().GetType());
+                        Type underlyingType3 = Enum.GetUnderlyingType(a.GetObject().GetType());
+                        Type underlyingType4 = Enum.GetUnderlyingType(b.GetObject().GetType());
                         // Two enums give a 64-bit result if either one is long-backed, so upper
                         // bits are never cut off.
                         bool flag3 = underlyingType3 == typeof(long) || underlyingType3 == typeof(ulong) || underlyingType4 == typeof(long) || underlyingType4 == typeof(ulong);
                         if (flag3)
                         {
-                            long x4 = Convert.ToInt64(a.__n24b13ebbf3a737c7dd3287bb());
-                            long y4 = Convert.ToInt64(b.__n24b13ebbf3a737c7dd3287bb());
+                            long x4 = Convert.ToInt64(a.GetObject());
+                            long y4 = Convert.ToInt64(b.GetObject());
                             Int64Value obj = new Int64Value();
-                            obj.mn(x4 & y4);
+                            obj.SetValue(x4 & y4);
                             result = obj;
                         }
                         else
                         {
-                            int x5 = Convert.ToInt32(a.__n24b13ebbf3a737c7dd3287bb());
-                            int y5 = Convert.ToInt32(b.__n24b13ebbf3a737c7dd3287bb());
+                            int x5 = Convert.ToInt32(a.GetObject());
+                            int y5 = Convert.ToInt32(b.GetObject());
                             Int32Value obj2 = new Int32Value();
-                            obj2.ahc(x5 & y5);
+                            obj2.SetValue(x5 & y5);
                             result = obj2;
                         }
                         break;
@@ -306,9 +306,9 @@ internal sealed partial class ILInterpreter
     /// </summary>
     private void StoreByteElement(StackValue a)
     {
-        object value = this.PopValue().__n24b13ebbf3a737c7dd3287bb();
-        long arrIndex = this.abp();
-        Array array = (Array)this.PopValue().__n24b13ebbf3a737c7dd3287bb();
+        object value = this.PopValue().GetObject();
+        long arrIndex = this.PopIndex();
+        Array array = (Array)this.PopValue().GetObject();
         // One store path serves sbyte, byte and bool arrays; each element type needs its own
         // converted value before the typed array write, or the cast out of the converted value
         // fails.
@@ -316,30 +316,30 @@ internal sealed partial class ILInterpreter
         bool flag = elementType == typeof(sbyte);
         if (flag)
         {
-            StackValue converted = ValueConverter.jt(value, typeof(sbyte));
-            ((sbyte[])array)[arrIndex] = (sbyte)converted.__n24b13ebbf3a737c7dd3287bb();
+            StackValue converted = ValueConverter.ToStackValue(value, typeof(sbyte));
+            ((sbyte[])array)[arrIndex] = (sbyte)converted.GetObject();
         }
         else
         {
             bool flag2 = elementType == typeof(byte);
             if (flag2)
             {
-                StackValue converted = ValueConverter.jt(value, typeof(byte));
-                ((byte[])array)[arrIndex] = (byte)converted.__n24b13ebbf3a737c7dd3287bb();
+                StackValue converted = ValueConverter.ToStackValue(value, typeof(byte));
+                ((byte[])array)[arrIndex] = (byte)converted.GetObject();
             }
             else
             {
                 bool flag3 = elementType == typeof(bool);
                 if (flag3)
                 {
-                    StackValue converted = ValueConverter.jt(value, typeof(bool));
-                    ((bool[])array)[arrIndex] = (bool)converted.__n24b13ebbf3a737c7dd3287bb();
+                    StackValue converted = ValueConverter.ToStackValue(value, typeof(bool));
+                    ((bool[])array)[arrIndex] = (bool)converted.GetObject();
                 }
                 else
                 {
                     // Any other element type goes to the general store path with sbyte as the
                     // source type.
-                    this.abu(typeof(sbyte), value, arrIndex, array);
+                    this.StoreArrayElement(typeof(sbyte), value, arrIndex, array);
                 }
             }
         }
@@ -356,13 +356,13 @@ internal sealed partial class ILInterpreter
     private void OpPushIndex(StackValue a)
     {
         Builder value = new Builder();
-        value.agz(((IndexValue)a).jq());
-        this.yk(value);
+        value.SetIndex(((IndexValue)a).GetValue());
+        this.PushValue(value);
     }
 
     private void OpPushOperand(StackValue a)
     {
-        this.yk(a);
+        this.PushValue(a);
     }
 
 
@@ -374,72 +374,72 @@ internal sealed partial class ILInterpreter
     private void ConvertToUInt32(bool signed)
     {
         StackValue objVar = this.PopValue();
-        ValueKind dataType = objVar.__nd13c1b3415642ee00ee8259f();
+        ValueKind dataType = objVar.GetKind();
         uint value;
         switch (dataType)
         {
             case ValueKind.Small:
                 if (signed)
                 {
-                    value = checked((uint)((SmallValue)objVar).tg());
+                    value = checked((uint)((SmallValue)objVar).GetValue());
                 }
                 else
                 {
-                    value = (uint)((SmallValue)objVar).tg();
+                    value = (uint)((SmallValue)objVar).GetValue();
                 }
                 break;
             case ValueKind.Int32:
                 if (signed)
                 {
-                    value = checked((uint)((Int32Value)objVar).ahb());
+                    value = checked((uint)((Int32Value)objVar).GetValue());
                 }
                 else
                 {
-                    value = (uint)((Int32Value)objVar).ahb();
+                    value = (uint)((Int32Value)objVar).GetValue();
                 }
                 break;
             case ValueKind.Int64:
                 if (signed)
                 {
-                    value = checked((uint)((Int64Value)objVar).mm());
+                    value = checked((uint)((Int64Value)objVar).GetValue());
                 }
                 else
                 {
-                    value = (uint)((Int64Value)objVar).mm();
+                    value = (uint)((Int64Value)objVar).GetValue();
                 }
                 break;
             case ValueKind.Enum:
                 if (signed)
                 {
-                    value = checked((uint)Convert.ToUInt64(((ObjectValue)objVar).ta()));
+                    value = checked((uint)Convert.ToUInt64(((ObjectValue)objVar).GetValue()));
                 }
                 else
                 {
-                    value = (uint)Convert.ToUInt64(((ObjectValue)objVar).ta());
+                    value = (uint)Convert.ToUInt64(((ObjectValue)objVar).GetValue());
                 }
                 break;
             default:
                 throw new InvalidOperationException();
         }
         Int32Value intVar = new Int32Value();
-        intVar.ahc(unchecked((int)value));
-        this.yk(intVar);
+        intVar.SetValue(unchecked((int)value));
+        this.PushValue(intVar);
     }
 
 
     private void OpStoreLocal(StackValue a)
     {
-        StackValue objVar = this.ti[(int)((IndexValue)a).jq()];
+        StackValue objVar = this.handlers[(int)((IndexValue)a).GetValue()];
         StackValue obj = this.PopValue();
-        objVar.__nea6a531238797e75fc597f66(obj);
+        objVar.Assign(obj);
     }
 
 
     private void OpStoreLocal2(StackValue a)
     {
-        StackValue objVar = this.ti[2];
+        StackValue objVar = this.handlers[2];
         StackValue obj = this.PopValue();
-        objVar.__nea6a531238797e75fc597f66(obj);
+        objVar.Assign(obj);
     }
 
 
@@ -467,28 +467,28 @@ internal sealed partial class ILInterpreter
     private void ConvertToByteChecked(StackValue a)
     {
         StackValue objVar = this.PopValue();
-        ValueKind dataType = objVar.__nd13c1b3415642ee00ee8259f();
+        ValueKind dataType = objVar.GetKind();
         byte value;
         switch (dataType)
         {
             case ValueKind.Small:
-                value = checked((byte)((SmallValue)objVar).tg());
+                value = checked((byte)((SmallValue)objVar).GetValue());
                 break;
             case ValueKind.Int32:
-                value = checked((byte)(uint)((Int32Value)objVar).ahb());
+                value = checked((byte)(uint)((Int32Value)objVar).GetValue());
                 break;
             case ValueKind.Int64:
-                value = checked((byte)(ulong)((Int64Value)objVar).mm());
+                value = checked((byte)(ulong)((Int64Value)objVar).GetValue());
                 break;
             case ValueKind.Enum:
-                value = checked((byte)Convert.ToUInt64(((ObjectValue)objVar).ta()));
+                value = checked((byte)Convert.ToUInt64(((ObjectValue)objVar).GetValue()));
                 break;
             default:
                 throw new InvalidOperationException();
         }
         Int32Value intVar = new Int32Value();
-        intVar.ahc(value);
-        this.yk(intVar);
+        intVar.SetValue(value);
+        this.PushValue(intVar);
     }
 
 
@@ -508,7 +508,7 @@ internal sealed partial class ILInterpreter
     private void OpLoadLocalReference(StackValue a)
     {
         FieldIndexValue operand = (FieldIndexValue)a;
-        this.yk(this.ti[(int)operand.qh()].__n1af9d4c52c1f73286b6710bf());
+        this.PushValue(this.handlers[(int)operand.GetValue()].__n1af9d4c52c1f73286b6710bf());
     }
 
     /// <summary>
@@ -652,7 +652,7 @@ internal sealed partial class ILInterpreter
     /// </summary>
     private void ResumeContinuation()
     {
-        if (this.tv.Count == 0)
+        if (this.continuations.Count == 0)
         {
             if (this.ub)
             {
@@ -662,18 +662,18 @@ internal sealed partial class ILInterpreter
         }
         else
         {
-            ILInterpreter.Continuation continuation = this.tv.ot();
+            ILInterpreter.Continuation continuation = this.continuations.Pop();
             if (continuation.GetValue() != null)
             {
                 ReturnValue value = new ReturnValue();
                 value.__n47b8747406ea84b24e4bd05d(continuation.GetValue());
-                this.yk(value);
+                this.PushValue(value);
             }
             else
             {
-                this.tz.ol();
+                this.valueStack.ol();
             }
-            this.xt(continuation.GetOffset());
+            this.SetPendingOffset(continuation.GetOffset());
         }
     }
 
@@ -698,21 +698,21 @@ internal sealed partial class ILInterpreter
     private void OpPushSeven(StackValue a)
     {
         Int32Value value = new Int32Value();
-        value.ahc(7);
-        this.yk(value);
+        value.SetValue(7);
+        this.PushValue(value);
     }
 
     /// <summary>
-    /// Pops the right operand first, so za receives them in their original push order.
+    /// Pops the right operand first, so ValuesEqual receives them in their original push order.
     /// </summary>
     private void OpBranchIfMatch(StackValue a)
     {
         StackValue objVar = this.PopValue();
         StackValue objVar2 = this.PopValue();
-        if (this.za(objVar2, objVar))
+        if (this.ValuesEqual(objVar2, objVar))
         {
-            uint value = ((ReferenceValue)a).sp();
-            this.xt(value);
+            uint value = ((ReferenceValue)a).GetValue();
+            this.SetPendingOffset(value);
         }
     }
 
@@ -726,7 +726,7 @@ internal sealed partial class ILInterpreter
 
     public bool IsSuspended()
     {
-        return this.tk;
+        return this.suspended;
     }
 
 
@@ -752,19 +752,19 @@ internal sealed partial class ILInterpreter
 
     private void OpCastClass(StackValue a)
     {
-        Type type = this.aco(((Int32Value)a).ahb());
+        Type type = this.ResolveType(((Int32Value)a).GetValue());
         StackValue objVar = this.PopValue();
-        if (objVar.__n24b13ebbf3a737c7dd3287bb() == null)
+        if (objVar.GetObject() == null)
         {
-            this.yk(objVar);
+            this.PushValue(objVar);
         }
         else
         {
-            Type type2 = objVar.__n24b13ebbf3a737c7dd3287bb().GetType();
+            Type type2 = objVar.GetObject().GetType();
             bool flag = type2 != type && !type.IsAssignableFrom(type2);
             if (!flag)
             {
-                this.yk(objVar);
+                this.PushValue(objVar);
             }
             else
             {
@@ -782,26 +782,26 @@ internal sealed partial class ILInterpreter
     private StackValue ShiftRight(StackValue a, StackValue b, bool unsigned)
     {
         StackValue result;
-        switch (a.__nd13c1b3415642ee00ee8259f())
+        switch (a.GetKind())
         {
             case ValueKind.Int32:
-                switch (b.__nd13c1b3415642ee00ee8259f())
+                switch (b.GetKind())
                 {
                     case ValueKind.Int32:
                         if (!unsigned)
                         {
-                            int value = ((Int32Value)a).ahb();
-                            int value2 = ((Int32Value)b).ahb();
+                            int value = ((Int32Value)a).GetValue();
+                            int value2 = ((Int32Value)b).GetValue();
                             Int32Value obj = new Int32Value();
-                            obj.ahc(value >> value2);
+                            obj.SetValue(value >> value2);
                             result = obj;
                         }
                         else
                         {
-                            uint v = (uint)((Int32Value)a).ahb();
-                            int value3 = ((Int32Value)b).ahb();
+                            uint v = (uint)((Int32Value)a).GetValue();
+                            int value3 = ((Int32Value)b).GetValue();
                             Int32Value obj = new Int32Value();
-                            obj.ahc((int)(v >> value3));
+                            obj.SetValue((int)(v >> value3));
                             result = obj;
                         }
                         break;
@@ -810,7 +810,7 @@ internal sealed partial class ILInterpreter
                     {
                         StackValue a2 = a;
                         Int32Value obj = new Int32Value();
-                        obj.ahc(Convert.ToInt32(b.__n24b13ebbf3a737c7dd3287bb()));
+                        obj.SetValue(Convert.ToInt32(b.GetObject()));
                         result = this.ShiftRight(a2, obj, unsigned);
                         break;
                     }
@@ -819,23 +819,23 @@ internal sealed partial class ILInterpreter
                 }
                 return result;
             case ValueKind.Int64:
-                switch (b.__nd13c1b3415642ee00ee8259f())
+                switch (b.GetKind())
                 {
                     case ValueKind.Int32:
                         if (!unsigned)
                         {
-                            long x = ((Int64Value)a).mm();
-                            int value2 = ((Int32Value)b).ahb();
+                            long x = ((Int64Value)a).GetValue();
+                            int value2 = ((Int32Value)b).GetValue();
                             Int64Value obj = new Int64Value();
-                            obj.mn(x >> value2);
+                            obj.SetValue(x >> value2);
                             result = obj;
                         }
                         else
                         {
-                            ulong x2 = (ulong)((Int64Value)a).mm();
-                            int value4 = ((Int32Value)b).ahb();
+                            ulong x2 = (ulong)((Int64Value)a).GetValue();
+                            int value4 = ((Int32Value)b).GetValue();
                             Int64Value obj = new Int64Value();
-                            obj.mn((long)(x2 >> value4));
+                            obj.SetValue((long)(x2 >> value4));
                             result = obj;
                         }
                         break;
@@ -843,7 +843,7 @@ internal sealed partial class ILInterpreter
                     {
                         StackValue a3 = a;
                         Int32Value obj = new Int32Value();
-                        obj.ahc(Convert.ToInt32(b.__n24b13ebbf3a737c7dd3287bb()));
+                        obj.SetValue(Convert.ToInt32(b.GetObject()));
                         result = this.ShiftRight(a3, obj, unsigned);
                         break;
                     }
@@ -855,18 +855,18 @@ internal sealed partial class ILInterpreter
             // shift is retried.
             case ValueKind.Enum:
             {
-                Type underlyingType = Enum.GetUnderlyingType(a.__n24b13ebbf3a737c7dd3287bb().GetType());
+                Type underlyingType = Enum.GetUnderlyingType(a.GetObject().GetType());
                 bool flag = underlyingType == typeof(long) || underlyingType == typeof(ulong);
                 if (flag)
                 {
                     Int64Value obj = new Int64Value();
-                    obj.mn(Convert.ToInt64(a.__n24b13ebbf3a737c7dd3287bb()));
+                    obj.SetValue(Convert.ToInt64(a.GetObject()));
                     result = this.ShiftRight(obj, b, unsigned);
                 }
                 else
                 {
                     Int32Value obj2 = new Int32Value();
-                    obj2.ahc(Convert.ToInt32(a.__n24b13ebbf3a737c7dd3287bb()));
+                    obj2.SetValue(Convert.ToInt32(a.GetObject()));
                     result = this.ShiftRight(obj2, b, unsigned);
                 }
                 return result;
@@ -882,24 +882,24 @@ internal sealed partial class ILInterpreter
 
     private void OpLoadFieldAddress(StackValue a)
     {
-        int offset = ((Int32Value)a).ahb();
-        FieldInfo field = this.adb(offset);
+        int token = ((Int32Value)a).GetValue();
+        FieldInfo field = this.ResolveField(token);
         StackValue objVar = this.PopValue();
         object instance;
         // An operand that holds a reference is resolved to its target before the field's owner
         // object is captured.
-        if (objVar.__n2371cadcc05cd8b0eaa227af())
+        if (objVar.IsReference())
         {
-            instance = this.xm(objVar).__n24b13ebbf3a737c7dd3287bb();
+            instance = this.LoadValue(objVar).GetObject();
         }
         else
         {
-            instance = objVar.__n24b13ebbf3a737c7dd3287bb();
+            instance = objVar.GetObject();
         }
         FieldAccess obj = new FieldAccess();
-        obj.fu(field);
-        obj.fs(instance);
-        this.yk(obj);
+        obj.SetField(field);
+        obj.SetInstance(instance);
+        this.PushValue(obj);
     }
 
 
@@ -915,38 +915,38 @@ internal sealed partial class ILInterpreter
     private void ConvertToInt32(bool signed)
     {
         StackValue objVar = this.PopValue();
-        ValueKind dataType = objVar.__nd13c1b3415642ee00ee8259f();
+        ValueKind dataType = objVar.GetKind();
         int value;
         switch (dataType)
         {
             case ValueKind.Small:
                 if (signed)
                 {
-                    value = checked((int)((SmallValue)objVar).tg());
+                    value = checked((int)((SmallValue)objVar).GetValue());
                 }
                 else
                 {
-                    value = (int)((SmallValue)objVar).tg();
+                    value = (int)((SmallValue)objVar).GetValue();
                 }
                 break;
             case ValueKind.Int32:
                 if (signed)
                 {
-                    value = ((Int32Value)objVar).ahb();
+                    value = ((Int32Value)objVar).GetValue();
                 }
                 else
                 {
-                    value = ((Int32Value)objVar).ahb();
+                    value = ((Int32Value)objVar).GetValue();
                 }
                 break;
             case ValueKind.Int64:
                 if (signed)
                 {
-                    value = checked((int)((Int64Value)objVar).mm());
+                    value = checked((int)((Int64Value)objVar).GetValue());
                 }
                 else
                 {
-                    value = (int)((Int64Value)objVar).mm();
+                    value = (int)((Int64Value)objVar).GetValue();
                 }
                 break;
             case ValueKind.Enum:
@@ -954,13 +954,13 @@ internal sealed partial class ILInterpreter
                 {
                     // Enums are read through ToInt64, so a negative-valued enum reaches the range
                     // check; a ulong enum above long.MaxValue is out of range anyway and throws.
-                    value = checked((int)Convert.ToInt64(((ObjectValue)objVar).ta()));
+                    value = checked((int)Convert.ToInt64(((ObjectValue)objVar).GetValue()));
                 }
                 else
                 {
                     // A ulong enum is read through ToUInt64, any other through ToInt64, and the
                     // value is truncated to 32 bits.
-                    object enumValue = ((ObjectValue)objVar).ta();
+                    object enumValue = ((ObjectValue)objVar).GetValue();
                     value = Convert.GetTypeCode(enumValue) == TypeCode.UInt64 ? (int)Convert.ToUInt64(enumValue) : (int)Convert.ToInt64(enumValue);
                 }
                 break;
@@ -968,8 +968,8 @@ internal sealed partial class ILInterpreter
                 throw new InvalidOperationException();
         }
         Int32Value intVar = new Int32Value();
-        intVar.ahc(value);
-        this.yk(intVar);
+        intVar.SetValue(value);
+        this.PushValue(intVar);
     }
 
     private ModuleHeader ReadModuleHeader(BinaryReader br)
@@ -1033,12 +1033,12 @@ internal sealed partial class ILInterpreter
     private void OpCallWithArguments(StackValue a)
     {
         Int32Value obj = (Int32Value)a;
-        MethodBase methodBase = this.zg(obj.ahb());
+        MethodBase methodBase = this.ResolveMethod(obj.GetValue());
         foreach (StackValue value in this.uj)
         {
-            this.yk(value);
+            this.PushValue(value);
         }
-        this.vb(methodBase, false);
+        this.InvokeMethod(methodBase, false);
     }
 
 
@@ -1075,18 +1075,18 @@ internal sealed partial class ILInterpreter
     private void OpSwitch(StackValue a)
     {
         StackValue objVar = this.PopValue();
-        ValueKind dataType = objVar.__nd13c1b3415642ee00ee8259f();
+        ValueKind dataType = objVar.GetKind();
         uint index;
         switch (dataType)
         {
             case ValueKind.Int32:
-                index = (uint)((Int32Value)objVar).ahb();
+                index = (uint)((Int32Value)objVar).GetValue();
                 break;
             case ValueKind.Int64:
-                index = (uint)((Int64Value)objVar).mm();
+                index = (uint)((Int64Value)objVar).GetValue();
                 break;
             case ValueKind.Enum:
-                index = (uint)Convert.ToInt64(objVar.__n24b13ebbf3a737c7dd3287bb());
+                index = (uint)Convert.ToInt64(objVar.GetObject());
                 break;
             default:
                 throw new InvalidOperationException();
@@ -1095,14 +1095,14 @@ internal sealed partial class ILInterpreter
         bool flag = unchecked((long)index) >= (long)targets.Length;
         if (!flag)
         {
-            uint value = (uint)targets[checked((int)index)].ahb();
-            this.xt(value);
+            uint value = (uint)targets[checked((int)index)].GetValue();
+            this.SetPendingOffset(value);
         }
     }
 
 
     private StackValue PopValue()
     {
-        return this.tz.ot();
+        return this.valueStack.Pop();
     }
 }

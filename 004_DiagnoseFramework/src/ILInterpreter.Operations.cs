@@ -289,7 +289,7 @@ internal sealed partial class ILInterpreter
 		ModuleHeader[] array = new ModuleHeader[reader.ReadInt16()];
 		for (int i = 0; i < array.Length; i++)
 		{
-			array[i] = ReadHeader(reader);
+			array[i] = ReadModuleHeader(reader);
 		}
 		return array;
 	}
