@@ -42,9 +42,7 @@ internal sealed partial class ILInterpreter
         /// </summary>
         public override int GetHashCode()
         {
-            int hashCode = this.GetMethod().GetHashCode();
-            bool flag = this.GetFlag();
-            return hashCode ^ flag.GetHashCode();
+            return this.GetMethod().GetHashCode() ^ this.GetFlag().GetHashCode();
         }
 
         public override bool Equals(object obj)
@@ -186,8 +184,7 @@ internal sealed partial class ILInterpreter
                         // (long)flags.
                         int value5 = ((Int32Value)a).GetValue();
                         Type underlyingType = Enum.GetUnderlyingType(b.GetObject().GetType());
-                        bool flag = underlyingType == typeof(long) || underlyingType == typeof(ulong);
-                        if (flag)
+                        if (underlyingType == typeof(long) || underlyingType == typeof(ulong))
                         {
                             long y = Convert.ToInt64(b.GetObject());
                             Int64Value obj = new Int64Value();
@@ -238,8 +235,7 @@ internal sealed partial class ILInterpreter
                     case ValueKind.Int32:
                     {
                         Type underlyingType2 = Enum.GetUnderlyingType(a.GetObject().GetType());
-                        bool flag2 = underlyingType2 == typeof(long) || underlyingType2 == typeof(ulong);
-                        if (flag2)
+                        if (underlyingType2 == typeof(long) || underlyingType2 == typeof(ulong))
                         {
                             long x = Convert.ToInt64(a.GetObject());
                             long value8 = ((Int32Value)b).GetValue();
@@ -272,8 +268,7 @@ internal sealed partial class ILInterpreter
                         Type underlyingType4 = Enum.GetUnderlyingType(b.GetObject().GetType());
                         // Two enums give a 64-bit result if either one is long-backed, so upper
                         // bits are never cut off.
-                        bool flag3 = underlyingType3 == typeof(long) || underlyingType3 == typeof(ulong) || underlyingType4 == typeof(long) || underlyingType4 == typeof(ulong);
-                        if (flag3)
+                        if (underlyingType3 == typeof(long) || underlyingType3 == typeof(ulong) || underlyingType4 == typeof(long) || underlyingType4 == typeof(ulong))
                         {
                             long x4 = Convert.ToInt64(a.GetObject());
                             long y4 = Convert.ToInt64(b.GetObject());
@@ -313,24 +308,21 @@ internal sealed partial class ILInterpreter
         // converted value before the typed array write, or the cast out of the converted value
         // fails.
         Type elementType = array.GetType().GetElementType();
-        bool flag = elementType == typeof(sbyte);
-        if (flag)
+        if (elementType == typeof(sbyte))
         {
             StackValue converted = ValueConverter.ToStackValue(value, typeof(sbyte));
             ((sbyte[])array)[arrIndex] = (sbyte)converted.GetObject();
         }
         else
         {
-            bool flag2 = elementType == typeof(byte);
-            if (flag2)
+            if (elementType == typeof(byte))
             {
                 StackValue converted = ValueConverter.ToStackValue(value, typeof(byte));
                 ((byte[])array)[arrIndex] = (byte)converted.GetObject();
             }
             else
             {
-                bool flag3 = elementType == typeof(bool);
-                if (flag3)
+                if (elementType == typeof(bool))
                 {
                     StackValue converted = ValueConverter.ToStackValue(value, typeof(bool));
                     ((bool[])array)[arrIndex] = (bool)converted.GetObject();
@@ -808,10 +800,9 @@ internal sealed partial class ILInterpreter
                     // An enum shift count is turned into Int32 and the shift is retried with it.
                     case ValueKind.Enum:
                     {
-                        StackValue a2 = a;
                         Int32Value obj = new Int32Value();
                         obj.SetValue(Convert.ToInt32(b.GetObject()));
-                        result = this.ShiftRight(a2, obj, unsigned);
+                        result = this.ShiftRight(a, obj, unsigned);
                         break;
                     }
                     default:
@@ -841,10 +832,9 @@ internal sealed partial class ILInterpreter
                         break;
                     case ValueKind.Enum:
                     {
-                        StackValue a3 = a;
                         Int32Value obj = new Int32Value();
                         obj.SetValue(Convert.ToInt32(b.GetObject()));
-                        result = this.ShiftRight(a3, obj, unsigned);
+                        result = this.ShiftRight(a, obj, unsigned);
                         break;
                     }
                     default:
@@ -856,8 +846,7 @@ internal sealed partial class ILInterpreter
             case ValueKind.Enum:
             {
                 Type underlyingType = Enum.GetUnderlyingType(a.GetObject().GetType());
-                bool flag = underlyingType == typeof(long) || underlyingType == typeof(ulong);
-                if (flag)
+                if (underlyingType == typeof(long) || underlyingType == typeof(ulong))
                 {
                     Int64Value obj = new Int64Value();
                     obj.SetValue(Convert.ToInt64(a.GetObject()));

@@ -8,7 +8,7 @@ internal sealed partial class ILInterpreter
 	/// Pops one numeric value and pushes it as a native-size integer. asSigned picks checked
 	/// conversion. Kinds other than Double, Int32, Int64 and Enum throw.
 	/// </summary>
-	private void StoreIntPtr(bool asSigned)
+	private void ConvertToIntPtr(bool asSigned)
 	{
 		StackValue val = PopValue();
 		ValueKind val2 = val.GetKind();
@@ -48,7 +48,7 @@ internal sealed partial class ILInterpreter
 		PushValue(intPtrValue);
 	}
 
-	private void FlushPending(StackValue a)
+	private void ConvertToInt32Checked(StackValue a)
 	{
 		ConvertToInt32(true);
 	}
@@ -257,8 +257,8 @@ internal sealed partial class ILInterpreter
 	{
 		// The index is on top of the array, so it is popped before the array.
 		long index = PopIndex();
-		Array expr_09 = (Array)PopValue().GetObject();
-		PushValue(ValueConverter.ToStackValue(expr_09.GetValue(index), expectedType));
+		Array array = (Array)PopValue().GetObject();
+		PushValue(ValueConverter.ToStackValue(array.GetValue(index), expectedType));
 	}
 
 	public static void NoOperation(string value)
@@ -600,14 +600,14 @@ internal sealed partial class ILInterpreter
 		return true;
 	}
 
-	private void InitializeArray(Type arrayType)
+	private void StoreElement(Type elementType)
 	{
 		// Pops in reverse push order: the value first, then the index, then the array.
 		StackValue val = PopValue();
-		object array = val.GetObject();
+		object value = val.GetObject();
 		long index = PopIndex();
-		Array value = (Array)PopValue().GetObject();
-		StoreArrayElement(arrayType, array, index, value);
+		Array array = (Array)PopValue().GetObject();
+		StoreArrayElement(elementType, value, index, array);
 	}
 
 	private void FinishExecution(StackValue a)
@@ -889,17 +889,17 @@ internal sealed partial class ILInterpreter
 	{
 		StackValue val = PopValue();
 		StackValue val2 = PopValue();
-		bool num;
+		bool notEqual;
 		if (val2.GetKind() == ValueKind.Double)
 		{
 			// Unordered counts as not equal, so a NaN on either side takes the branch.
-			num = ((SmallValue)val2).GetValue() != ((SmallValue)val).GetValue();
+			notEqual = ((SmallValue)val2).GetValue() != ((SmallValue)val).GetValue();
 		}
 		else
 		{
-			num = !ValuesEqual(val2, val);
+			notEqual = !ValuesEqual(val2, val);
 		}
-		if (num)
+		if (notEqual)
 		{
 			uint value = ((ReferenceValue)a).GetValue();
 			SetPendingOffset(value);
